@@ -1,0 +1,22 @@
+using CyveRel.Services;
+using CyveRel.Web.Framework.Components;
+
+var builder = WebApplication.CreateBuilder(args);
+// dotnet run serves the framework's and libraries' static assets from their build output.
+builder.WebHost.UseStaticWebAssets();
+
+builder.Services.AddRazorComponents()
+    .AddInteractiveServerComponents();
+
+var app = builder.Build();
+
+app.UseAntiforgery();
+
+app.MapStaticAssets();
+app.MapRazorComponents<App>()
+    .AddInteractiveServerRenderMode()
+    .AddAdditionalAssemblies(typeof(AppTranslations).Assembly);
+
+app.Run();
+
+public partial class Program;

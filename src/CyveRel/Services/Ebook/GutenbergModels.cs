@@ -52,3 +52,21 @@ public sealed record GutenbergInstallResult(
     bool Success,
     string Message,
     BookRecord? Book);
+
+public enum GutenbergNodeType
+{
+    Root,
+    TopRanking,
+    CategoryGroup,
+    Category,
+    Subtopic,
+    ReadingListGroup,
+    ReadingList
+}
+
+public enum GutenbergTranslationState
+{
+    Original,
+    MachineTranslated,
+    Reviewed
+}

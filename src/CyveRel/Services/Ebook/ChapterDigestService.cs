@@ -162,7 +162,7 @@ public sealed partial class ChapterDigestService : IChapterDigestService
             KeywordsSecondary: dtoJson.KeywordsSecondary ?? new(),
             QaPrimary: (dtoJson.QaPrimary ?? []).Select(q => new ChapterDigestQA(q.Question ?? "", q.Answer ?? "")).ToList(),
             QaSecondary: (dtoJson.QaSecondary ?? []).Select(q => new ChapterDigestQA(q.Question ?? "", q.Answer ?? "")).ToList(),
-            GeneratedAtUtc: DateTimeOffset.UtcNow);
+            CreatedAt: DateTimeOffset.UtcNow);
 
         // Saved before returning, so if the save fails the caller gets no digest.
         await _store.SaveChapterDigestAsync(digest, ct);

@@ -140,7 +140,7 @@ public sealed class CollectionService : ICollectionService
 
         // The count is used as the page size so that a single call fetches every local book. An
         // empty library returns before listing. Matching here uses the title only.
-        var totalBooks = await _localLibrary.CountBooksAsync(ct: ct);
+        var totalBooks = await _localLibrary.CountBooksAsync(null, null, ct);
         if (totalBooks == 0)
             return Array.Empty<LocalIndexedBook>();
 

@@ -29,9 +29,9 @@ public sealed record GutenbergCatalogNode(
     string Id,
     string Name,
     GutenbergNodeType NodeType,
-    string ParentId,
-    int BookCount,
-    string SourceKey);
+    string? ParentId = null,
+    int BookCount = 0,
+    string? SourceKey = null);
 
 public sealed record GutenbergCatalogSnapshot(
     DateTimeOffset LastRefreshedAt,
@@ -51,7 +51,7 @@ public sealed record GutenbergCatalogSnapshot(
 public sealed record GutenbergInstallResult(
     bool Success,
     string Message,
-    BookRecord? Book);
+    BookRecord? Book = null);
 
 public enum GutenbergNodeType
 {

@@ -121,7 +121,7 @@ public sealed class EpubArchiveParser : IEpubParser
             Authors: authors,
             Languages: languages,
             Identifier: identifier,
-            CoverPath: coverPath,
+            CoverHref: coverPath,
             Publishers: publishers,
             Subjects: subjects,
             Chapters: chapters);

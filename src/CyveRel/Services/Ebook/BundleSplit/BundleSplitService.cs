@@ -7,9 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using CyveRel.Ebook.Core;
-using CyveRel.Parsing.Ebook;
 using CyveRel.Services.LocalLibrary;
-using CyveRel.Services.Ebook.Library;
 
 namespace CyveRel.Services.Ebook.BundleSplit;
 

@@ -116,7 +116,7 @@ public sealed class Epub3NavBundleDetector : IBundleDetector
                 Title: entry.Title.Trim(),
                 Author: parsedBook.Author,
                 Language: parsedBook.Language,
-                Cover: i == 0 ? parsedBook.CoverHref : null, // first sub-book uses the EPUB cover
+                CoverHref: i == 0 ? parsedBook.CoverHref : null, // first sub-book uses the EPUB cover
                 StartChapterIndex: start,
                 EndChapterIndex: end));
         }

@@ -84,9 +84,9 @@ public sealed class NcxNavigationBundleDetector : IBundleDetector
                 continue;
 
             detected.Add(new DetectedSubBook(
-                BookTitle: entry.Title.Trim(),
-                AuthorInfo: parsedBook.Author,
-                LanguageCode: parsedBook.Language,
+                Title: entry.Title.Trim(),
+                Author: parsedBook.Author,
+                Language: parsedBook.Language,
                 CoverHref: i == 0 ? parsedBook.CoverHref : null,
                 StartChapterIndex: startIdx,
                 EndChapterIndex: endIdx));
@@ -111,7 +111,7 @@ public sealed class NcxNavigationBundleDetector : IBundleDetector
             : "hierarchical";
 
         return Task.FromResult(new BundleDetectionResult(
-            IsBundle: true,
+            IsBundled: true,
             Reason: $"Found {detected.Count} sub-books by NCX {structureType} navigation structure",
             SubBooks: detected));
     }
@@ -162,9 +162,9 @@ public sealed class NcxNavigationBundleDetector : IBundleDetector
                 continue;
 
             detected.Add(new DetectedSubBook(
-                BookTitle: entry.Title.Trim(),
-                AuthorInfo: parsedBook.Author,
-                LanguageCode: parsedBook.Language,
+                Title: entry.Title.Trim(),
+                Author: parsedBook.Author,
+                Language: parsedBook.Language,
                 CoverHref: i == 0 ? parsedBook.CoverHref : null,
                 StartChapterIndex: startIdx,
                 EndChapterIndex: endIdx));
@@ -174,7 +174,7 @@ public sealed class NcxNavigationBundleDetector : IBundleDetector
             return Task.FromResult(new BundleDetectionResult(false));
 
         return Task.FromResult(new BundleDetectionResult(
-            IsBundle: true,
+            IsBundled: true,
             Reason: $"Found {detected.Count} sub-books by NCX navigation structure (sparse ratio)",
             SubBooks: detected));
     }
@@ -219,9 +219,9 @@ public sealed class NcxNavigationBundleDetector : IBundleDetector
             }
 
             detected.Add(new DetectedSubBook(
-                BookTitle: entry.Title.Trim(),
-                AuthorInfo: parsedBook.Author,
-                LanguageCode: parsedBook.Language,
+                Title: entry.Title.Trim(),
+                Author: parsedBook.Author,
+                Language: parsedBook.Language,
                 CoverHref: i == 0 ? parsedBook.CoverHref : null,
                 StartChapterIndex: startIdx,
                 EndChapterIndex: endIdx));

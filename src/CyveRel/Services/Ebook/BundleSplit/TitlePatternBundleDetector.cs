@@ -27,12 +27,12 @@ public sealed partial class TitlePatternBundleDetector : IBundleDetector
 
         if (ChineseBundlePattern().IsMatch(title))
             return Task.FromResult(new BundleDetectionResult(
-                IsBundle: true,
+                IsBundled: true,
                 Reason: $"Title contains bundle keyword: \"{title}\""));
 
         if (EnglishBundlePattern().IsMatch(title))
             return Task.FromResult(new BundleDetectionResult(
-                IsBundle: true,
+                IsBundled: true,
                 Reason: $"Title contains bundle keyword: \"{title}\""));
 
         return Task.FromResult(new BundleDetectionResult(false));

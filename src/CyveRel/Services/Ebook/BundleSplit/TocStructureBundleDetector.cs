@@ -55,16 +55,16 @@ public sealed partial class TocStructureBundleDetector : IBundleDetector
             var bookTitle = titles[start].Title.Trim();
 
             detected.Add(new DetectedSubBook(
-                BookTitle: bookTitle,
-                AuthorInfo: parsedBook.Author,
-                LanguageCode: parsedBook.Language,
+                Title: bookTitle,
+                Author: parsedBook.Author,
+                Language: parsedBook.Language,
                 CoverHref: i == 0 ? parsedBook.CoverHref : null,
                 StartChapterIndex: start,
                 EndChapterIndex: end));
         }
 
         return Task.FromResult(new BundleDetectionResult(
-            IsBundle: true,
+            IsBundled: true,
             Reason: $"Found {detected.Count} sub-books by TOC structure analysis",
             SubBooks: detected));
     }

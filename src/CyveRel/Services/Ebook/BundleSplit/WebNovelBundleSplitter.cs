@@ -7,7 +7,7 @@ namespace CyveRel.Services.Ebook.BundleSplit;
 /// </summary>
 public sealed record DetectedSubBook(
     string Title,
-    string Author,
+    string? Author,
     string? Language,
     string? CoverHref,
     int StartChapterIndex,
@@ -15,8 +15,11 @@ public sealed record DetectedSubBook(
 
 public sealed record BundleDetectionResult(
     bool IsBundled,
-    string Reason,
-    IReadOnlyList<DetectedSubBook> SubBooks);
+    string? Reason = null,
+    IReadOnlyList<DetectedSubBook>? SubBooks = null)
+{
+    public IReadOnlyList<DetectedSubBook> SubBooks { get; init; } = SubBooks ?? [];
+}
 
 /// <summary>
 /// CurrentTitle may be null.

@@ -68,6 +68,6 @@ public sealed class Azw3FormatAdapter : IDocumentFormatAdapter
         return new RenderedContent(content, ContentRenderType.Html, "text/html");
     }
 
-    public Task<(byte[] Content, string MimeType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
-        => Task.FromResult<(byte[] Content, string MimeType)?>(null);
+    public Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
+        => Task.FromResult<(byte[] Data, string MediaType)?>(null);
 }

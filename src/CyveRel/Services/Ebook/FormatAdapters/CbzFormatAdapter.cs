@@ -39,12 +39,12 @@ public sealed class CbzFormatAdapter : IDocumentFormatAdapter
             Title: title,
             Authors: Array.Empty<string>(),
             Languages: Array.Empty<string>(),
-            Publisher: null,
+            Identifier: null,
             Subjects: Array.Empty<string>(),
             Description: null,
-            PublishedAt: null,
-            PageResources: Array.Empty<string>(),
-            Properties: null);
+            PublishDate: null,
+            Publishers: Array.Empty<string>(),
+            Extra: null);
 
         return metadata;
     }
@@ -118,7 +118,7 @@ public sealed class CbzFormatAdapter : IDocumentFormatAdapter
         ZipArchiveEntry? entry = archive.GetEntry(unit.Reference);
         if (entry is null)
         {
-            return new RenderedContent(string.Empty, ContentRenderType.Image);
+            return new RenderedContent(string.Empty, ContentRenderType.Image, GuessMediaType(unit.Reference));
         }
 
         await using System.IO.Stream stream = entry.Open();
@@ -136,7 +136,7 @@ public sealed class CbzFormatAdapter : IDocumentFormatAdapter
         return new RenderedContent(dataUri, ContentRenderType.Image, mediaType);
     }
 
-    public async Task<(byte[] Content, string MimeType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
+    public async Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
     {
         using ZipArchive archive = ZipFile.OpenRead(filePath);
 

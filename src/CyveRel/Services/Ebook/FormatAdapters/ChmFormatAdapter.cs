@@ -31,12 +31,12 @@ public sealed class ChmFormatAdapter : IDocumentFormatAdapter
             Title: title,
             Authors: Array.Empty<string>(),
             Languages: Array.Empty<string>(),
-            Publisher: null,
+            Identifier: null,
             Subjects: Array.Empty<string>(),
             Description: null,
-            PublishedAt: null,
-            PageResources: Array.Empty<string>(),
-            Properties: null);
+            PublishDate: null,
+            Publishers: Array.Empty<string>(),
+            Extra: null);
 
         return Task.FromResult(metadata);
     }
@@ -78,9 +78,9 @@ public sealed class ChmFormatAdapter : IDocumentFormatAdapter
             "text/html"));
     }
 
-    public Task<(byte[] Content, string MimeType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
+    public Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
     {
         // CHM decompression not implemented.
-        return Task.FromResult<(byte[] Content, string MimeType)?>(null);
+        return Task.FromResult<(byte[] Data, string MediaType)?>(null);
     }
 }

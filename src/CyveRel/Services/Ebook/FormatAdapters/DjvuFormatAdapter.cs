@@ -64,7 +64,7 @@ public sealed class DjvuFormatAdapter : IDocumentFormatAdapter
         }
     }
 
-    public Task<RenderedContent?> RenderContentAsync(string filePath, ContentUnit unit, CancellationToken ct = default)
+    public Task<RenderedContent> RenderContentAsync(string filePath, ContentUnit unit, CancellationToken ct = default)
     {
         var html = $"""
         <div style="text-align:center; padding:40px; color:#666;">
@@ -72,7 +72,7 @@ public sealed class DjvuFormatAdapter : IDocumentFormatAdapter
             <p>DJVU rendering is not yet available.</p>
         </div>
         """;
-        return Task.FromResult<RenderedContent?>(
+        return Task.FromResult<RenderedContent>(
             new RenderedContent(html, ContentRenderType.DjvuPage, "text/html"));
     }
 

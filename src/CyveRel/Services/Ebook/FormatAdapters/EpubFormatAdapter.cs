@@ -29,9 +29,9 @@ public sealed class EpubFormatAdapter : IDocumentFormatAdapter
             Identifier: book.Identifier,
             Publishers: book.Publishers,
             Description: null,
-            PublicationDate: null,
+            PublishDate: null,
             Subjects: book.Subjects,
-            ExtensionData: null);
+            Extra: null);
     }
 
     public async Task<string?> ExtractCoverAsync(string filePath, string outputDirectory, CancellationToken ct = default)

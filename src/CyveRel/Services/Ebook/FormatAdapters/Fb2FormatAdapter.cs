@@ -43,9 +43,9 @@ public sealed class Fb2FormatAdapter : IDocumentFormatAdapter
             Identifier: null,
             Publishers: Array.Empty<string>(),
             Description: description,
-            PublicationDate: null,
+            PublishDate: null,
             Subjects: subjects ?? new List<string>(),
-            ExtensionData: null);
+            Extra: null);
     }
 
     public async Task<string?> ExtractCoverAsync(string filePath, string outputDirectory, CancellationToken ct = default)

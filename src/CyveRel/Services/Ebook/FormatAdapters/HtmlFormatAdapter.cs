@@ -36,12 +36,12 @@ public sealed partial class HtmlFormatAdapter : IDocumentFormatAdapter
             Title: title,
             Authors: author is not null ? [author] : Array.Empty<string>(),
             Languages: language is not null ? [language] : Array.Empty<string>(),
-            Publisher: null,
-            Identifiers: Array.Empty<string>(),
+            Identifier: null,
+            Publishers: Array.Empty<string>(),
             Description: description,
-            PublishedAt: null,
-            Tags: Array.Empty<string>(),
-            ExtensionData: null);
+            PublishDate: null,
+            Subjects: Array.Empty<string>(),
+            Extra: null);
     }
 
     public Task<string?> ExtractCoverAsync(string filePath, string outputDirectory, System.Threading.CancellationToken ct = default)
@@ -69,7 +69,7 @@ public sealed partial class HtmlFormatAdapter : IDocumentFormatAdapter
         return new RenderedContent(html, ContentRenderType.Html, "text/html");
     }
 
-    public async Task<(byte[] Body, string ContentType)?> ReadResourceAsync(string filePath, string resourcePath,
+    public async Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath,
         System.Threading.CancellationToken ct = default)
     {
         var directory = Path.GetDirectoryName(filePath);

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
 namespace CyveRel.Services.Ebook.FormatAdapters;
 
 public enum DocumentFormat
@@ -9,7 +12,40 @@ public enum DocumentFormat
     EpubFiction,
     Docx,
     Pdf,
-    Unknown
+    Unknown,
+    Azw = 8,
+    Azw3 = 9,
+    Markdown = 10,
+    Fb2 = 11,
+    Cbz = 12,
+    Cbr = 13,
+    Rtf = 14,
+    Chm = 15,
+    Html = 16
+}
+
+/// <summary>
+/// What a content unit is: Pdf and Djvu list pages, Cbz and Cbr list images, Txt lists sections,
+/// the other formats list chapters.
+/// </summary>
+public enum ContentUnitKind
+{
+    Chapter,
+    Section,
+    Page,
+    Image
+}
+
+/// <summary>
+/// How to show RenderedContent.Content: Html markup, PlainText, Image (a data: URI) or DjvuPage
+/// (a placeholder for a DjVu page).
+/// </summary>
+public enum ContentRenderType
+{
+    Html,
+    PlainText,
+    Image,
+    DjvuPage
 }
 
 /// <summary>
@@ -30,7 +66,7 @@ public sealed record DocumentMetadata(
     string? Description,
     DateTimeOffset? PublishDate,
     IReadOnlyList<string> Subjects,
-    IReadOnlyDictionary<string, string?>? Extra)
+    IReadOnlyDictionary<string, string?>? Extra = null)
 {
     /// <summary>
     /// These return the first entry, or null when the list is empty.
@@ -45,26 +81,42 @@ public sealed record RenderedContent(
     ContentRenderType Type,
     string MediaType);
 
+/// Per-format adapter that hides "what's actually inside the container".
+/// Each adapter handles metadata extraction, content-unit enumeration,
+/// rendering, and cover-image extraction for one specific <see cref="DocumentFormat"/>.
 public interface IDocumentFormatAdapter
 {
+    /// Format this adapter handles.
     DocumentFormat Format { get; }
+
+    /// Filesystem extensions the adapter accepts (incl. the leading dot).
     IReadOnlyList<string> SupportedExtensions { get; }
+
+    /// True when this format supports multi-volume bundles (CBZ series).
     bool SupportsBundleDetection { get; }
 
-    Task<DocumentMetadata> ParseMetadataAsync(string filePath, CancellationToken ct = default);
-    Task<string?> ExtractCoverAsync(string filePath, string outputDirectory, CancellationToken ct = default);
-    Task<IReadOnlyList<ContentUnit>> GetContentUnitsAsync(string filePath, CancellationToken ct = default);
-    Task<RenderedContent?> RenderContentAsync(string filePath, ContentUnit unit, CancellationToken ct = default);
-    Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default);
-}
+    /// True when files of this format are included in library scans.
+    /// HtmlFormatAdapter sets this to false.
+    bool IncludeInLibraryScan => true;
 
-public interface IDocumentFormatRegistry
-{
-    IDocumentFormatAdapter? GetAdapter(string filePath);
-    IDocumentFormatAdapter? GetAdapter(DocumentFormat format);
-    IReadOnlySet<string> SupportedExtensions { get; }
-    IReadOnlyList<IDocumentFormatAdapter> Adapters { get; }
-    bool IsSupported(string filePath);
+    /// Read just the metadata block, leaving content untouched.
+    Task<DocumentMetadata> ParseMetadataAsync(string filePath, System.Threading.CancellationToken ct = default);
+
+    /// Extract the cover image to <paramref name="outputDirectory"/> and return
+    /// the absolute path of the written file, or <c>null</c> when the format
+    /// has no cover (e.g. plain TXT).
+    Task<string?> ExtractCoverAsync(string filePath, string outputDirectory, System.Threading.CancellationToken ct = default);
+
+    /// Enumerate content units (chapters for EPUB, pages for PDF, etc.).
+    Task<IReadOnlyList<ContentUnit>> GetContentUnitsAsync(string filePath, System.Threading.CancellationToken ct = default);
+
+    /// Render one content unit for display.
+    Task<RenderedContent> RenderContentAsync(string filePath, ContentUnit unit, System.Threading.CancellationToken ct = default);
+
+    /// Read a single resource (image, style sheet, etc.) out of the container.
+    /// Returns <c>null</c> when it is unavailable. The return is a <c>byte[]</c> +
+    /// <c>mediaType</c> pair.
+    Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath, System.Threading.CancellationToken ct = default);
 }
 
 /// <summary>

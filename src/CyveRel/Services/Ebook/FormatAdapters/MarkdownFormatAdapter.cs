@@ -25,12 +25,12 @@ public sealed class MarkdownFormatAdapter : IDocumentFormatAdapter
             Title: title,
             Authors: Array.Empty<string>(),
             Languages: Array.Empty<string>(),
-            Publisher: null,
-            Identifiers: Array.Empty<string>(),
+            Identifier: null,
+            Publishers: Array.Empty<string>(),
             Description: null,
-            PublishedAt: null,
-            Tags: Array.Empty<string>(),
-            ExtensionData: null);
+            PublishDate: null,
+            Subjects: Array.Empty<string>(),
+            Extra: null);
     }
 
     public Task<string?> ExtractCoverAsync(string filePath, string outputDirectory, System.Threading.CancellationToken ct = default)
@@ -63,7 +63,7 @@ public sealed class MarkdownFormatAdapter : IDocumentFormatAdapter
         return new RenderedContent(html, ContentRenderType.Html, "text/html");
     }
 
-    public async Task<(byte[] Body, string ContentType)?> ReadResourceAsync(string filePath, string resourcePath,
+    public async Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath,
         System.Threading.CancellationToken ct = default)
     {
         var directory = Path.GetDirectoryName(filePath);

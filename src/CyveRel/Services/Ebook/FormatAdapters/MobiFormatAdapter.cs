@@ -56,9 +56,9 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
         }
     }
 
-    public Task<(byte[] Content, string ContentType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
+    public Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
     {
-        return Task.FromResult<(byte[] Content, string ContentType)?>(null);
+        return Task.FromResult<(byte[] Data, string MediaType)?>(null);
     }
 
     // --------------------------------------------------------------------------------------
@@ -139,14 +139,14 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
     internal static DocumentMetadata FallbackMetadata(string filePath)
     {
         return new DocumentMetadata(
-            title: Path.GetFileNameWithoutExtension(filePath),
-            authors: Array.Empty<string>(),
-            languages: Array.Empty<string>(),
-            publisher: null,
-            identifiers: Array.Empty<string>(),
-            series: null,
-            publicationDate: null,
-            tags: Array.Empty<string>());
+            Title: Path.GetFileNameWithoutExtension(filePath),
+            Authors: Array.Empty<string>(),
+            Languages: Array.Empty<string>(),
+            Identifier: null,
+            Publishers: Array.Empty<string>(),
+            Description: null,
+            PublishDate: null,
+            Subjects: Array.Empty<string>());
     }
 
     internal static async Task<string> ReadMobiContentAsync(string filePath, CancellationToken ct)

@@ -99,9 +99,9 @@ public sealed class RtfFormatAdapter : IDocumentFormatAdapter
         }
     }
 
-    public Task<(byte[] Content, string ContentType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
+    public Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
     {
-        return Task.FromResult<(byte[] Content, string ContentType)?>(null);
+        return Task.FromResult<(byte[] Data, string MediaType)?>(null);
     }
 
     /// <summary>

@@ -70,9 +70,9 @@ public sealed class TxtFormatAdapter : IDocumentFormatAdapter
         return new RenderedContent(wrappedHtml, ContentRenderType.Html, "text/html");
     }
 
-    public Task<(byte[] Content, string ContentType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
+    public Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath, CancellationToken ct = default)
     {
-        return Task.FromResult<(byte[] Content, string ContentType)?>(null);
+        return Task.FromResult<(byte[] Data, string MediaType)?>(null);
     }
 
     private static List<string> SplitIntoSections(string text)

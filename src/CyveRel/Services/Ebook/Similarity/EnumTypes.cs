@@ -2,6 +2,8 @@ namespace CyveRel.Services.Ebook.Similarity;
 
 /// <summary>
 /// Categorizes how two books are related.
+/// How two editions relate. The members are distinct kinds of match, and their order is not a
+/// ranking the interface promises.
 /// </summary>
 public enum EditionLabel
 {
@@ -15,7 +17,7 @@ public enum EditionLabel
     SameIsbn,
 
     /// <summary>Same book, same format (title+author match).</summary>
-    SameBook,
+    DifferentEdition,
 
     /// <summary>Content-similar based on SimHash (possible paraphrase/translation).</summary>
     ContentSimilar,
@@ -23,6 +25,7 @@ public enum EditionLabel
 
 /// <summary>
 /// The reason why two books were matched as similar.
+/// Why a candidate matched, from a byte-identical file down to fuzzy content similarity.
 /// </summary>
 public enum SimilarityMatchReason
 {

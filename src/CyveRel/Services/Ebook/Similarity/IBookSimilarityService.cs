@@ -12,13 +12,13 @@ public interface IBookSimilarityService
     /// local-library row.
     /// </summary>
     Task<IReadOnlyList<SimilarBookMatch>> FindSimilarBooksAsync(
-        string bookId,
+        string? bookId,
         int? localBookId,
         CancellationToken cancellationToken = default);
 
     /// <summary>查找对同一正文的其他版本、格式、附录或包含关系。</summary>
     Task<IReadOnlyList<RelatedBookMatch>> FindRelatedBooksAsync(
-        string bookId,
+        string? bookId,
         int? localBookId,
         CancellationToken cancellationToken = default);
 
@@ -29,17 +29,4 @@ public interface IBookSimilarityService
     Task<DeduplicationIndex> GetDeduplicationIndexAsync(CancellationToken cancellationToken = default);
 
     void InvalidateCache();
-}
-
-/// <summary>
-/// How two editions relate. The members are distinct kinds of match, and their order is not a
-/// ranking the interface promises.
-/// </summary>
-public enum EditionLabel
-{
-    ExactCopy,
-    DifferentFormat,
-    SameIsbn,
-    DifferentEdition,
-    ContentSimilar
 }

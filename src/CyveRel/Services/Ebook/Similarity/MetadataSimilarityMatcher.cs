@@ -78,7 +78,7 @@ public sealed class MetadataSimilarityMatcher : ISimilarityMatcher
             // Format is compared as text ignoring case, and two null formats count as the same
             // format.
             var label = string.Equals(source.Format, candidate.Format, StringComparison.OrdinalIgnoreCase)
-                ? EditionLabel.SameBook
+                ? EditionLabel.DifferentEdition
                 : EditionLabel.DifferentFormat;
 
             // Confidence is the weighted score itself, which PrimaryVersionSelector later adds to

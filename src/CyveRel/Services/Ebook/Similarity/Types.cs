@@ -7,7 +7,7 @@ namespace CyveRel.Services.Ebook.Similarity;
 /// Used as the common representation for cross-source similarity matching.
 /// </summary>
 public sealed record BookDescriptor(
-    string BookId,
+    string? BookId,
     int? LocalBookId,
     string? Title,
     string? Author,
@@ -15,18 +15,18 @@ public sealed record BookDescriptor(
     long? FileSize,
     string? CoverImagePath,
     string Source,
-    DateTime? DateAdded,
-    string? Identifier,
-    string? ContentHash,
-    long? SimHash,
-    ContentIndexStatus ContentIndexStatus);
+    DateTime? DateAdded = null,
+    string? Identifier = null,
+    string? ContentHash = null,
+    long? SimHash = null,
+    ContentIndexStatus ContentIndexStatus = ContentIndexStatus.NotIndexed);
 
 /// <summary>
 /// Represents a book that was matched by similarity analysis.
 /// Contains the book data plus confidence/reason metadata.
 /// </summary>
 public sealed record SimilarBookMatch(
-    string BookId,
+    string? BookId,
     int? LocalBookId,
     string Title,
     string? Author,
@@ -37,6 +37,35 @@ public sealed record SimilarBookMatch(
     SimilarityMatchReason Reason,
     EditionLabel Label,
     double Confidence);
+
+/// <summary>
+/// A related book that is not a duplicate: its normalized title shares at least 0.4 of its words
+/// with the source's title (TitleOverlap).
+/// </summary>
+public sealed record RelatedBookMatch(
+    string? BookId,
+    int? LocalBookId,
+    string Title,
+    string? Author,
+    string? Format,
+    string? CoverImagePath,
+    string Source,
+    double TitleOverlap);
+
+/// <summary>
+/// Library-wide duplicate index: the duplicates to hide (all but the primary of each title and
+/// author group), the books that have several versions, and the parents of split bundles.
+/// </summary>
+public sealed record DeduplicationIndex(
+    IReadOnlySet<string> HiddenBookIds,
+    IReadOnlySet<int> HiddenLocalBookIds,
+    IReadOnlySet<string> MultiVersionBookIds,
+    IReadOnlySet<int> MultiVersionLocalBookIds,
+    IReadOnlySet<string> BundleParentBookIds)
+{
+    public static DeduplicationIndex Empty { get; } = new(
+        new HashSet<string>(), new HashSet<int>(), new HashSet<string>(), new HashSet<int>(), new HashSet<string>());
+}
 
 /// <summary>
 /// Per-book fingerprint result from the content fingerprinting pipeline.

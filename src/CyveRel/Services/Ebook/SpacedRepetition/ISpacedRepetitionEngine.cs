@@ -34,6 +34,7 @@ public interface ISpacedRepetitionEngine
 
 /// <summary>
 /// Skip only moves the review time to now. Mark registers or resets a word, and UnfinishedFail is a
-/// separate action from Fail.
+/// separate action from Fail. Clear forgets the word's progress and Delete removes the word; both set
+/// the review time to now.
 /// </summary>
-public enum SrAction { Pass, Fail, UnfinishedFail, Skip, Mark }
+public enum SrAction { Pass, Fail, UnfinishedFail, Skip, Mark, Clear, Delete }

@@ -11,7 +11,7 @@ namespace CyveRel.Services.Ebook.State;
 /// </summary>
 public interface IReadingStateService
 {
-    Task<ReadingPosition> GetPositionAsync(string bookId, CancellationToken cancellationToken = default);
+    Task<ReadingPosition?> GetPositionAsync(string bookId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Store chapterIndex and cfi as a pair; a CFI read against a different chapter points
     /// somewhere else.

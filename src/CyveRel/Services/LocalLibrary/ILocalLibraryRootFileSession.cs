@@ -21,7 +21,7 @@ public interface ILocalLibraryRootFileSession : IAsyncDisposable
     /// <summary>
     /// providerItemId may be null. The relative path alone must then be enough to locate the file.
     /// </summary>
-    ValueTask<LocalLibraryEnumeratedFile> ResolveFileAsync(
+    ValueTask<LocalLibraryEnumeratedFile?> ResolveFileAsync(
         string relativePath,
         string? providerItemId,
         CancellationToken cancellationToken = default);

@@ -12,5 +12,5 @@ public interface ILocalLibraryRootUiCapabilityService
     /// <summary>
     /// Text shown to the user when NeedsReconnect is true.
     /// </summary>
-    string GetReconnectMessage(LocalLibraryRoot root);
+    string? GetReconnectMessage(LocalLibraryRoot root);
 }

@@ -33,15 +33,15 @@ public interface ILocalLibraryService
     /// CountBooksAsync.
     /// </summary>
     Task<IReadOnlyList<LocalIndexedBook>> ListBooksAsync(string? query, int limit, int offset, IReadOnlyList<LocalBookFormat>? formats = null, CancellationToken cancellationToken = default);
-    Task<int> CountBooksAsync(string? query, IReadOnlyList<LocalBookFormat>? formats = null, CancellationToken cancellationToken = default);
+    Task<int> CountBooksAsync(string? query = null, IReadOnlyList<LocalBookFormat>? formats = null, CancellationToken cancellationToken = default);
     Task<LocalBookInfo?> GetBookInfoAsync(int localBookId, CancellationToken cancellationToken = default);
     Task<LocalBookInfo?> GetBookInfoByFilePathAsync(string filePath, CancellationToken cancellationToken = default);
     Task<LocalScanStatus> GetScanStatusAsync(CancellationToken cancellationToken = default);
     Task<IReadOnlyList<LocalScanIssue>> GetRecentScanIssuesAsync(int limit = 20, CancellationToken cancellationToken = default);
     /// <summary>
-    /// continueMode chooses between resuming a previous run and starting a full scan.
+    /// continueInterrupted chooses between resuming a previous run and starting a full scan.
     /// </summary>
-    Task StartScanAsync(bool continueMode, CancellationToken cancellationToken = default);
+    Task StartScanAsync(bool continueInterrupted = false, CancellationToken cancellationToken = default);
     Task StartScanForRootAsync(int rootId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Cancel ends the run. Pause keeps it resumable through ResumeScanAsync.
@@ -49,7 +49,7 @@ public interface ILocalLibraryService
     Task CancelScanAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Ensures a local-library book is readable by ReaderHost. PDF is registered directly; ebook formats are imported.</summary>
-    Task<string> EnsureReadableBookIdAsync(int localBookId, CancellationToken cancellationToken = default);
+    Task<string?> EnsureReadableBookIdAsync(int localBookId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Re-reads metadata for one book without a full scan.
     /// </summary>

@@ -9,7 +9,10 @@ public sealed record LocalLibraryEnumeratedFile(
     long Size,
     DateTimeOffset LastModifiedAt,
     string? NativePath = null,
-    string? ProviderItemId = null);
+    string? ProviderItemId = null)
+{
+    public string Name => System.IO.Path.GetFileName(RelativePath);
+}
 
 public sealed record LocalLibraryEnumerationIssue(
     string DirectoryPath,

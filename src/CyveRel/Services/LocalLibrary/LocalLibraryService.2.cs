@@ -79,7 +79,7 @@ LIMIT $limit
         return rows;
     }
 
-    public async Task StartScanAsync(bool continueMode, CancellationToken cancellationToken = default)
+    public async Task StartScanAsync(bool continueInterrupted = false, CancellationToken cancellationToken = default)
     {
         await InitializeAsync(cancellationToken);
         await _mutex.WaitAsync(cancellationToken);
@@ -95,7 +95,7 @@ LIMIT $limit
 
             _scanCts = new CancellationTokenSource();
             var token = _scanCts.Token;
-            _scanTask = Task.Run(async () => { await RunScanAsync(continueMode, token); }, token);
+            _scanTask = Task.Run(async () => { await RunScanAsync(continueInterrupted, token); }, token);
         }
         finally
         {

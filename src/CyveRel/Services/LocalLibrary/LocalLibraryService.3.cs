@@ -1,6 +1,4 @@
 using Microsoft.Data.Sqlite;
-using CyveRel.LocalLibrary;
-using CyveRel.LocalLibrary.Parsers;
 
 namespace CyveRel.Services.LocalLibrary;
 
@@ -169,7 +167,7 @@ GROUP BY j.value";
         }
 
         var where = "WHERE " + string.Join(" AND ", conditions);
-        cmd.CommandText = $@"SELECT b.id,b.root_id,r.path,b.relative_path,b.file_path,b.format,b.title,b.author,b.language,b.identifier,b.cover_href,b.cover_image_path,b.parse_status,b.file_size,b.mtime_utc,b.last_scan_utc,b.simhash,b.content_hash,b.authors_json,b.languages_json,b.publishers_json,b.subjects_json
+        cmd.CommandText = $@"SELECT b.id,b.root_id,r.path,b.relative_path,b.file_path,b.format,b.title,b.author,b.language,b.identifier,b.provider_item_id,b.cover_href,b.cover_image_path,b.parse_status,b.file_size,b.mtime_utc,b.last_scan_utc,b.simhash,b.content_hash,b.authors_json,b.languages_json,b.publishers_json,b.subjects_json
 FROM local_books b
 LEFT JOIN library_roots r ON b.root_id=r.id
 {where}
@@ -266,7 +264,7 @@ LIMIT $limit OFFSET $offset";
         }
 
         var where = "WHERE " + string.Join(" AND ", conditions);
-        cmd.CommandText = $@"SELECT b.id,b.root_id,r.path,b.relative_path,b.file_path,b.format,b.title,b.author,b.language,b.identifier,b.cover_href,b.cover_image_path,b.parse_status,b.file_size,b.mtime_utc,b.last_scan_utc,b.simhash,b.content_hash,b.authors_json,b.languages_json,b.publishers_json,b.subjects_json
+        cmd.CommandText = $@"SELECT b.id,b.root_id,r.path,b.relative_path,b.file_path,b.format,b.title,b.author,b.language,b.identifier,b.provider_item_id,b.cover_href,b.cover_image_path,b.parse_status,b.file_size,b.mtime_utc,b.last_scan_utc,b.simhash,b.content_hash,b.authors_json,b.languages_json,b.publishers_json,b.subjects_json
 FROM local_books b
 LEFT JOIN library_roots r ON b.root_id=r.id
 {where}

@@ -1,4 +1,3 @@
-using CyveRel.Data;
 using Microsoft.Data.Sqlite;
 using System.Buffers;
 using System.IO.Compression;

@@ -13,12 +13,12 @@ namespace CyveRel.Services.LocalLibrary
         /// Returns browse groups with their book counts, filtered by format and search, ordered by
         /// count then name, and paged by offset and limit.
         /// </summary>
-        public async Task<IReadOnlyList<BrowseGroup>> GetBrowseDimensionAsync(
+        public async Task<IReadOnlyList<BrowseGroup>> ListGroupsAsync(
             BrowseDimension dimension,
-            IReadOnlyList<LocalBookFormat> formats,
             string? search,
-            int offset,
+            IReadOnlyList<LocalBookFormat>? formats,
             int limit,
+            int offset,
             CancellationToken cancellationToken = default)
         {
             await InitializeAsync(cancellationToken);

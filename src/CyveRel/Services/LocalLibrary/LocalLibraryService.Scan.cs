@@ -448,7 +448,7 @@ public sealed partial class LocalLibraryService
             // The root columns can be null because the LEFT JOIN keeps books whose root row no
             // longer exists.
             rows.Add(new LocalBookCopy(
-                BookId: reader.GetInt32(0),
+                Id: reader.GetInt32(0),
                 RootId: reader.IsDBNull(1) ? null : reader.GetInt32(1),
                 RootPath: reader.IsDBNull(2) ? null : reader.GetString(2),
                 RelativePath: reader.IsDBNull(3) ? null : reader.GetString(3),

@@ -392,7 +392,7 @@ public sealed partial class LocalLibraryService : ILocalLibraryService
         return rows;
     }
 
-    public async Task<int> CountBooksAsync(string? query, IReadOnlyList<LocalBookFormat>? formats = null, CancellationToken cancellationToken = default)
+    public async Task<int> CountBooksAsync(string? query = null, IReadOnlyList<LocalBookFormat>? formats = null, CancellationToken cancellationToken = default)
     {
         await InitializeAsync(cancellationToken);
         await using var conn = Open();

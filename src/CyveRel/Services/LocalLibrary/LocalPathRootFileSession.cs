@@ -92,8 +92,8 @@ public sealed class LocalPathRootFileSession : ILocalLibraryRootFileSession
                 yield return new LocalLibraryEnumeratedFile(
                     RelativePath: TryGetRelativePath(RootPath, filePath),
                     DisplayPath: filePath,
-                    Length: fileInfo.Length,
-                    LastModifiedTimestampUtc: fileInfo.LastWriteTimeUtc,
+                    Size: fileInfo.Length,
+                    LastModifiedAt: fileInfo.LastWriteTimeUtc,
                     NativePath: filePath,
                     null);
             }
@@ -134,8 +134,8 @@ public sealed class LocalPathRootFileSession : ILocalLibraryRootFileSession
             new LocalLibraryEnumeratedFile(
                 RelativePath: normalized,
                 DisplayPath: combined,
-                Length: info.Length,
-                LastModifiedTimestampUtc: info.LastWriteTimeUtc,
+                Size: info.Length,
+                LastModifiedAt: info.LastWriteTimeUtc,
                 NativePath: combined,
                 providerItemId));
     }

@@ -20,4 +20,16 @@ public static class LibraryCopyMatcher
 
         return identifierMatch || hashMatch;
     }
+
+    /// <summary>
+    /// True when a folder on the file's relative path is hidden (its name starts with '.'), where
+    /// sync clients keep recovery copies. With requireReadableMarker that folder must also name
+    /// itself one ("recover" in its name, ignoring case). The file name is never the folder.
+    /// </summary>
+    public static bool IsHiddenRecoveryDirectory(string? relativePath, string name, bool requireReadableMarker)
+    {
+        var folders = (relativePath ?? name).Split('/', '\\', StringSplitOptions.RemoveEmptyEntries).SkipLast(1);
+        return folders.Any(folder => folder.Length > 1 && folder[0] == '.' && folder != ".."
+            && (!requireReadableMarker || folder.Contains("recover", StringComparison.OrdinalIgnoreCase)));
+    }
 }

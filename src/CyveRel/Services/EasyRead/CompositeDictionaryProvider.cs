@@ -1,4 +1,4 @@
-using NxReader.Core.EasyRead;
+using CyveRel.Services.EasyRead.Models;
 
 namespace CyveRel.Services.EasyRead;
 

@@ -3,6 +3,9 @@ using CyveRel.Services.Ebook.FormatAdapters;
 using CyveRel.Services.LocalLibrary;
 using NxReader.Core.Models;
 using NxReader.Blazor.Services;
+using BookChapter = CyveRel.Ebook.Core.BookChapter;
+using BookmarkEntry = CyveRel.Ebook.Core.BookmarkEntry;
+using ReadingPosition = CyveRel.Ebook.Core.ReadingPosition;
 
 namespace CyveRel.Services.Ebook
 {

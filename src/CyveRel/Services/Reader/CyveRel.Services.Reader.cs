@@ -1,10 +1,11 @@
 using System.Diagnostics.CodeAnalysis;
 using CyveRel.Ebook.Core;
-using JalvaTia.Core.Contracts;
-using JalvaTia.Core.Models;
+using NxReader.Core.Contracts;
+using NxReader.Core.Models;
 using JalvaTia.Core.Services;
 using CyveRel.Services.Ebook;
 using CyveRel.Services.WebReader;
+using BookChapter = CyveRel.Ebook.Core.BookChapter;
 
 namespace CyveRel.Services.Reader;
 

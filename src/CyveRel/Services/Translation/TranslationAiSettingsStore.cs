@@ -18,7 +18,7 @@ public sealed class TranslationAiSettingsStore : ITranslationAiSettingsStore
     {
         var settings = _store.GetSettings(AiWorkflowIds.Translation);
         return new TranslationAiSettings(
-            settings.Mode,
+            (TranslationAiMode)settings.Mode,
             settings.ProviderId,
             settings.ModelId,
             settings.Endpoint);
@@ -32,7 +32,7 @@ public sealed class TranslationAiSettingsStore : ITranslationAiSettingsStore
         _store.SetSettings(
             AiWorkflowIds.Translation,
             new AiWorkflowSettings(
-                settings.Mode,
+                (AiWorkflowMode)settings.Mode,
                 settings.ProviderId,
                 settings.ModelId,
                 settings.Endpoint));

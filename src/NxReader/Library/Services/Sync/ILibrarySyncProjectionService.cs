@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using NextUI.Core.Identity;
-using NextUI.Identity.Security;
 using NextUI.Sync;
 using CyveRel.Ebook.Core;
 using CyveRel.Services.LocalLibrary;

@@ -1,7 +1,5 @@
 using System.Threading.Tasks;
 using NextUI.Core.Identity;
-using NextUI.Core.UserState;
-using NextUI.Identity.Security;
 using NextUI.Sync;
 
 namespace NxReader.Library.Services.Sync;

@@ -1,5 +1,4 @@
 using NextUI.Core.Identity;
-using NextUI.Core.UserState;
 using NextUI.Identity.ServerProfile;
 using NextUI.Sync;
 

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Data.Sqlite;
 using NextUI.Core.Identity;
-using NextUI.Identity.Security;
 using NextUI.Identity.ServerProfile;
 using NextUI.Sync;
 using CyveRel.Ebook.Core;

@@ -105,7 +105,7 @@ public class WebBrowser : ComponentBase
             if (_saving)
             {
                 inner.OpenComponent<SxProgressRing>(38);
-                inner.AddComponentParameter(39, "Size", "ControlSize.Small");
+                inner.AddComponentParameter(39, "Size", ControlSize.Small);
                 inner.CloseComponent();
                 inner.OpenElement(40, "span");
                 inner.AddContent(41, T("WebBrowser.Saving"));
@@ -356,7 +356,7 @@ public class WebBrowser : ComponentBase
 
             // Save using WebReaderService
             var article = await WebReaderService.SaveArticleFromExtractedAsync(
-                url, title, content, null, new Uri(url).Host, excerpt, lang);
+                url, title, content, null, new Uri(url).Host, excerpt, lang, null);
 
             // The typed address is cleared only after a successful save, so on failure it stays in
             // the box for another try.

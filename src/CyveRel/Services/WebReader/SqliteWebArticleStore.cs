@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using RalsanixNxReader.Shared;
 
 namespace CyveRel.Services.WebReader;
 

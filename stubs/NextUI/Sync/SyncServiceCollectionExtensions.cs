@@ -1,4 +1,4 @@
-// Stand-in for NextUI.Sync's registration entry: sync options, the engine, the per-user database
+// Stand-in for NextUI.Sync's registration entry: sync options, the engine, the default database
 // accessor, the log store, the status service and the syncable entity list.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -30,7 +30,7 @@ public static class SyncServiceCollectionExtensions
         configure(options);
         services.TryAddSingleton(options);
         services.TryAddSingleton<ISyncEngine, SyncEngine>();
-        services.TryAddSingleton<ISyncableDbContextAccessor, CurrentUserSyncableDbContextAccessor>();
+        services.TryAddSingleton<ISyncableDbContextAccessor, DefaultSyncableDbContextAccessor>();
         services.TryAddSingleton<SyncLogStore>();
         services.TryAddSingleton<ISyncStatusService>(sp => sp.GetRequiredService<SyncStatusService>());
         return services;

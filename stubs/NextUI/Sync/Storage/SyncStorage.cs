@@ -1,5 +1,5 @@
 // Stand-in for NextUI.Sync.Storage: the syncable entity base, the per-user syncable database and
-// its tables, and the sync log store. Surface only; the storage comes with "Library sync:
+// its tables, the default database accessor, and the sync log store. Surface only; the storage comes with "Library sync:
 // projection, the sync engine and materialization".
 using System.Linq.Expressions;
 
@@ -48,7 +48,7 @@ public interface ISyncableDbContextAccessor
     Task<SyncableDbContext?> GetCurrentAsync(CancellationToken ct = default);
 }
 
-public sealed class CurrentUserSyncableDbContextAccessor : ISyncableDbContextAccessor
+public sealed class DefaultSyncableDbContextAccessor : ISyncableDbContextAccessor
 {
     public Task<SyncableDbContext?> GetCurrentAsync(CancellationToken ct = default) =>
         throw new NotSupportedException("Pending: Library sync: projection, the sync engine and materialization");

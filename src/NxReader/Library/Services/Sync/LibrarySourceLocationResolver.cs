@@ -110,15 +110,14 @@ public sealed class LibrarySourceLocationResolver : ILibrarySourceLocationResolv
                 return false;
             }
 
-            // The shared flag written by ResolveSource is not read back. Shared is always null
-            // here.
+            // The registration carries no shared flag; the materializer applies the one written by
+            // ResolveSource to the root afterwards.
             registration = new LocalLibraryRootRegistration(
                 replayRootPath!,
-                Shared: null,
                 Provider: location.Provider,
                 ProviderStableSourceKey: location.ProviderStableSourceKey,
-                Container: location.Container,
-                Account: location.Account,
+                ProviderContainer: location.Container,
+                ProviderAccount: location.Account,
                 ProviderRootRelativePath: location.ProviderRootRelativePath);
             return true;
         }
@@ -155,11 +154,10 @@ public sealed class LibrarySourceLocationResolver : ILibrarySourceLocationResolv
 
             registration = new LocalLibraryRootRegistration(
                 replayRootPath!,
-                Shared: null,
                 Provider: location.Provider,
                 ProviderStableSourceKey: location.ProviderStableSourceKey,
-                Container: location.Container,
-                Account: location.Account,
+                ProviderContainer: location.Container,
+                ProviderAccount: location.Account,
                 ProviderRootRelativePath: location.ProviderRootRelativePath);
             return true;
         }

@@ -684,7 +684,7 @@ public sealed class LibrarySyncMaterializationService : ILibrarySyncMaterializat
 
         // Counts first so the whole index can be fetched in a single page. Books whose info lookup
         // returns null are left out.
-        var indexedBooks = await _localLibraryService.ListBooksAsync(limit: totalBooks, offset: 0, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var indexedBooks = await _localLibraryService.ListBooksAsync(query: null, limit: totalBooks, offset: 0, cancellationToken: cancellationToken).ConfigureAwait(false);
         var result = new Dictionary<int, LocalBookInfo>();
         foreach (var book in indexedBooks)
         {
@@ -740,13 +740,14 @@ public sealed class LibrarySyncMaterializationService : ILibrarySyncMaterializat
                 continue;
             }
 
-            // The empty `with` makes a copy so setting LastOpenedAt below leaves the CurrentBook
-            // held in resolvedBooks untouched; the second pass below can then still see the
-            // unmerged record.
-            var mergedBook = resolved.CurrentBook with { };
-            mergedBook.LastOpenedAt = entry.LastOpenedAtTicks is long lastOpenedAtTicks
-                ? new DateTimeOffset(lastOpenedAtTicks, TimeSpan.Zero)
-                : resolved.CurrentBook.LastOpenedAt;
+            // The `with` makes a copy, so the CurrentBook held in resolvedBooks stays untouched;
+            // the second pass below can then still see the unmerged record.
+            var mergedBook = resolved.CurrentBook with
+            {
+                LastOpenedAt = entry.LastOpenedAtTicks is long lastOpenedAtTicks
+                    ? new DateTimeOffset(lastOpenedAtTicks, TimeSpan.Zero)
+                    : resolved.CurrentBook.LastOpenedAt
+            };
 
             finalBooks[mergedBook.Id] = mergedBook;
             remoteContentToBookId[contentId] = mergedBook.Id;
@@ -1142,24 +1143,23 @@ public sealed class LibrarySyncMaterializationService : ILibrarySyncMaterializat
                 copy.RelativePath,
                 copy.FilePath,
                 LocalBookFormat.Unknown,
-                Title: null,
-                Author: null,
-                Language: null,
+                Title: string.Empty,
+                Author: string.Empty,
+                Language: string.Empty,
                 Identifier: copy.Identifier,
-                CoverHref: null,
-                CoverImagePath: null,
-                LastScannedAt: "probe",
-                ModifiedAtTicks: 0,
-                IndexedAt: DateTimeOffset.MinValue,
-                LastOpenedAt: DateTimeOffset.MinValue,
-                FileSize: null,
+                CoverHref: string.Empty,
+                CoverImagePath: string.Empty,
+                ParseStatus: "probe",
+                FileSize: 0,
+                LastModifiedAt: DateTimeOffset.MinValue,
+                LastScannedAt: DateTimeOffset.MinValue,
                 ContentHash: copy.ContentHash,
                 Authors: null,
                 Languages: null,
                 Publishers: null,
                 Subjects: null,
                 ProviderItemId: copy.ProviderItemId),
-            Package: null,
+            MetadataJson: null,
             ChaptersJson: null,
             ContentHash: copy.ContentHash,
             Copies: Array.Empty<LocalBookCopy>());

@@ -192,8 +192,8 @@ public sealed class LibrarySyncProjectionService : ILibrarySyncProjectionService
 
         foreach (var collection in snapshot.Collections ?? Enumerable.Empty<BookCollection>())
         {
-            // Only manual collections are synced. Other kinds are skipped along with their items.
-            if (collection.Kind != BookCollectionKind.Manual)
+            // Only user collections are synced. Other kinds are skipped along with their items.
+            if (collection.Kind != BookCollectionKind.User)
                 continue;
 
             // Ebook and web collections use separate "ebook:" and "web:" id prefixes, so equal
@@ -565,22 +565,17 @@ public sealed class LibrarySyncProjectionService : ILibrarySyncProjectionService
             RelativePath: effectiveRelativePath,
             FilePath: filePath,
             Format: LocalBookFormat.Unknown,
-            Title: null,
-            Author: null,
-            Language: null,
-            Publisher: null,
-            SeriesName: null,
-            SeriesIndex: null,
-            Summary: "probe",
-            FileSizeBytes: 0,
-            FileModifiedAt: DateTimeOffset.MinValue,
-            IndexedAt: DateTimeOffset.MinValue,
-            CatalogGeneration: null,
+            Title: string.Empty,
+            Author: string.Empty,
+            Language: string.Empty,
+            Identifier: string.Empty,
+            CoverHref: string.Empty,
+            CoverImagePath: string.Empty,
+            ParseStatus: "probe",
+            FileSize: 0,
+            LastModifiedAt: DateTimeOffset.MinValue,
+            LastScannedAt: DateTimeOffset.MinValue,
             ContentHash: contentHash,
-            Tags: null,
-            Categories: null,
-            Collections: null,
-            SmartCollections: null,
             ProviderItemId: providerItemId);
         return new LocalBookInfo(indexedBook, null, null, contentHash, Array.Empty<LocalBookCopy>());
     }

@@ -107,8 +107,8 @@ public sealed class LibrarySyncStatusService : ISyncStatusService
         StateChanged?.Invoke();
         try
         {
-            // With no projected rows yet, a first round runs without materializing. A forced
-            // projection follows, then a second round that materializes.
+            // With no projected rows yet, a first round runs without materializing. A projection
+            // that keeps the rows just pulled follows, then a second round that materializes.
             if (!await _stateInspector.HasProjectedSyncStateAsync().ConfigureAwait(false))
             {
                 var initialResult = await RunSyncRoundAsync(materializeOnSuccess: false)
@@ -119,7 +119,7 @@ public sealed class LibrarySyncStatusService : ISyncStatusService
                 }
 
                 await _projectionService.ProjectAsync(
-                    new LibrarySyncProjectionOptions(Force: true)).ConfigureAwait(false);
+                    new LibrarySyncProjectionOptions(PreserveExistingState: true)).ConfigureAwait(false);
                 return await RunSyncRoundAsync(materializeOnSuccess: true).ConfigureAwait(false);
             }
 

@@ -68,13 +68,13 @@ public sealed class ReaderSyncContentResolver : IReaderSyncContentResolver
         var normalizedUri = LibraryContentIdentityService.NormalizeSimple(readerBookId);
         if (!string.IsNullOrWhiteSpace(normalizedUri))
         {
-            signatures.Add(new LibraryContentSignatureInput("provider_relative_path", normalizedUri, 60));
+            signatures.Add(new LibraryContentSignatureInput("provider_relative_path", normalizedUri, 60, false));
         }
 
         var metadataTriplet = LibraryContentIdentityService.BuildMetadataTriplet(book.Title, book.Author, book.Language);
         if (!string.IsNullOrWhiteSpace(metadataTriplet))
         {
-            signatures.Add(new LibraryContentSignatureInput("metadata_triplet", metadataTriplet, 10));
+            signatures.Add(new LibraryContentSignatureInput("metadata_triplet", metadataTriplet, 10, false));
         }
 
         // 5. 序列化一套包含 reader 元信息的快照 JSON，下游广泛消化

@@ -478,8 +478,8 @@ public sealed class RemoteIdentityBindingService : IRemoteIdentityBindingService
             currentUser = new BoundLocalCurrentUser(localUser);
         }
 
-        _syncUserStateBridge.NotifyUserChanged(currentUser, displayNameChanged: false);
-        _syncUserStateBridge.NotifySyncSessionChanged(isServerConnected: true, syncUserId: canonicalSyncUserId);
+        _syncUserStateBridge.NotifyUserChanged(currentUser, isGuest: false);
+        _syncUserStateBridge.NotifySyncSessionChanged(isAuthenticated: true, syncUserId: canonicalSyncUserId);
     }
 
     private static string BuildUserInfoEndpoint(ServerProfile profile)

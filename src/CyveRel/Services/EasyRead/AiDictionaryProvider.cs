@@ -6,6 +6,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
+using CyveRel.Services.EasyRead.Models;
 using CyveRel.Services.Ebook;
 
 namespace CyveRel.Services.EasyRead;

@@ -13,6 +13,29 @@ public enum DocumentFormat
 }
 
 /// <summary>
+/// A content unit's kind: Pdf and Djvu have pages, Cbz and Cbr images, Txt sections, the rest
+/// chapters.
+/// </summary>
+public enum ContentUnitKind
+{
+    Chapter,
+    Section,
+    Page,
+    Image
+}
+
+/// <summary>
+/// How RenderedContent.Content is shown: Image is a data: URI, DjvuPage a Djvu page placeholder.
+/// </summary>
+public enum ContentRenderType
+{
+    Html,
+    PlainText,
+    Image,
+    DjvuPage
+}
+
+/// <summary>
 /// Index is zero-based. Reference is an id such as "page-1", and Title is the display label.
 /// </summary>
 public sealed record ContentUnit(

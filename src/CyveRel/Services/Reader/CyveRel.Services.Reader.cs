@@ -48,7 +48,7 @@ public sealed class EbookContentLoader : IContentLoader
         string? baseUrl = null;
         // Only EPUB books get a cache base URL. Other formats keep it null, so SVG links stay as
         // written.
-        if (book.Format == FormatAdapters.DocumentFormat.Epub)
+        if (book.Format == Ebook.FormatAdapters.DocumentFormat.Epub)
         {
             // The token only stops the extraction from starting; once running it is not cancelled.
             baseUrl = await Task.Run(async () => await EnsureExtractedAndGetBaseUrlAsync(book, book.Chapters[chapter]), ct);

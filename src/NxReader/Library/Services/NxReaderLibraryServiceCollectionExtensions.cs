@@ -1,4 +1,5 @@
 using NxReader.Blazor.Services;
+using NxReader.Core;
 using NxReader.Core.Contracts;
 using NxReader.Core.Contracts.Plugins;
 using NxReader.NlpPlugins;

@@ -25,8 +25,8 @@ public enum DocumentFormat
 }
 
 /// <summary>
-/// What a content unit is: Pdf and Djvu list pages, Cbz and Cbr list images, Txt lists sections,
-/// the other formats list chapters.
+/// A content unit's kind: Pdf and Djvu have pages, Cbz and Cbr images, Txt sections, the rest
+/// chapters.
 /// </summary>
 public enum ContentUnitKind
 {
@@ -37,8 +37,7 @@ public enum ContentUnitKind
 }
 
 /// <summary>
-/// How to show RenderedContent.Content: Html markup, PlainText, Image (a data: URI) or DjvuPage
-/// (a placeholder for a DjVu page).
+/// How RenderedContent.Content is shown: Image is a data: URI, DjvuPage a Djvu page placeholder.
 /// </summary>
 public enum ContentRenderType
 {

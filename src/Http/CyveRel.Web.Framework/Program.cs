@@ -1,4 +1,5 @@
 using CyveRel.Services;
+using CyveRel.Web.Framework;
 using CyveRel.Web.Framework.Components;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -7,6 +8,7 @@ builder.WebHost.UseStaticWebAssets();
 
 builder.Services.AddRazorComponents()
     .AddInteractiveServerComponents();
+builder.Services.AddCyveRelApp(builder.Configuration);
 
 var app = builder.Build();
 

@@ -11,3 +11,10 @@ public interface IIdentityService
 
     Task LoginAsync(string userId);
 }
+
+public sealed class IdentityService : IIdentityService
+{
+    public ICurrentUser CurrentUser => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+
+    public Task LoginAsync(string userId) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+}

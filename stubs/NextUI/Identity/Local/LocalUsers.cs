@@ -68,3 +68,20 @@ public sealed class LocalUserRemoteBinding
 
     public DateTimeOffset LinkedAt { get; set; }
 }
+
+public sealed class LocalUserService : ILocalUserService
+{
+    public Task<LocalUser?> GetCurrentUserAsync() => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+
+    public Task<IReadOnlyList<LocalUser>> GetAllUsersAsync() => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+
+    public Task<LocalUser?> GetUserAsync(string userId) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+
+    public Task<LocalUserRemoteBinding?> GetRemoteBindingAsync(string userId, string serverKey) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+
+    public Task UpsertRemoteBindingAsync(string userId, LocalUserRemoteBinding binding) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+
+    public Task UpdateUserAsync(string userId, Action<LocalUser> update) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+
+    public Task<LocalUser> CreateUserAsync(string displayName) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+}

@@ -28,3 +28,8 @@ public interface IServerProfileService
 {
     Task<ServerProfile?> GetActiveProfileAsync();
 }
+
+public sealed class ServerProfileService : IServerProfileService
+{
+    public Task<ServerProfile?> GetActiveProfileAsync() => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+}

@@ -13,3 +13,8 @@ public interface ICanonicalUserIdService
 {
     Task<string> GetOrCreateRemoteCanonicalUserIdAsync(RemoteUserIdentity identity, CancellationToken ct);
 }
+
+public sealed class CanonicalUserIdService : ICanonicalUserIdService
+{
+    public Task<string> GetOrCreateRemoteCanonicalUserIdAsync(RemoteUserIdentity identity, CancellationToken ct) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+}

@@ -125,6 +125,14 @@ public class WebReader : ComponentBase, IDisposable
         builder.CloseElement();
         builder.AddMarkupContent(37, "\n\n");
 
+        // Links to the "all" page and to each collection.
+        builder.OpenElement(272, "div");
+        builder.AddAttribute(273, "class", "web-collection-links");
+        builder.AddMarkupContent(274, $"<a href=\"/web-reader/all\">{System.Net.WebUtility.HtmlEncode(T("WebReader.ViewAll"))}</a>");
+        foreach (var col in _collections)
+            builder.AddMarkupContent(275, $"<a href=\"/web-reader/collection/{Uri.EscapeDataString(col.Id)}\" style=\"border-left:4px solid {System.Net.WebUtility.HtmlEncode(col.Color ?? "transparent")};padding-left:4px;margin-left:12px\">{System.Net.WebUtility.HtmlEncode(col.Name)}</a>");
+        builder.CloseElement();
+
         builder.OpenElement(38, "div");
         builder.AddAttribute(39, "class", "booklist-body");
         builder.AddAttribute(40, Scope);

@@ -100,6 +100,7 @@ public static class NxReaderLibraryServiceCollectionExtensions
         // it did not create.
         services.AddSingleton(new WebReaderRuntimeOptions());
         services.AddSingleton<IWebReaderService, WebReaderService>();
+        services.AddSingleton<CyveRel.Services.WebReader.Cleaning.IAiContentCleaner, CyveRel.Services.WebReader.Cleaning.AiContentCleaner>();
         services.AddSingleton<WebBrowserHostRelay>();
         // Forwarded like the index store, so IWebBrowserHost and WebBrowserHostRelay are the same
         // object.

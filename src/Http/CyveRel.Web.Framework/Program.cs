@@ -15,9 +15,10 @@ var app = builder.Build();
 app.UseAntiforgery();
 
 app.MapStaticAssets();
+app.MapEasyReadCache();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode()
-    .AddAdditionalAssemblies(typeof(AppTranslations).Assembly);
+    .AddAdditionalAssemblies(typeof(AppTranslations).Assembly, typeof(NxReader.Blazor.ReaderPage).Assembly);
 
 app.Run();
 

@@ -36,7 +36,7 @@ public sealed class NxReaderLibraryBookContentProvider : IBookContentProvider
             // An article is shown as one chapter at index 0 with an empty href and the article
             // title, and no cover.
             return new BookInfo(
-                article.Id, article.Title, article.Author,
+                bookId, article.Title, article.Author,
                 article.Language, null,
                 [new BookChapter(0, string.Empty, article.Title)],
                 BuildWebArticleContentVersion(article));

@@ -1,6 +1,7 @@
 // Stand-in for NextUI.Identity.ServerProfile: a sync server profile (its sign-in server and data
-// server) and the service holding the active one. Surface only; it comes with "Accounts: local
-// users, switching user, signing in to a sync server".
+// server) and the service holding the active one, read from the program's settings (`SyncServer:*`).
+using Microsoft.Extensions.Configuration;
+
 namespace NextUI.Identity.ServerProfile;
 
 public sealed class ServerProfile
@@ -29,7 +30,38 @@ public interface IServerProfileService
     Task<ServerProfile?> GetActiveProfileAsync();
 }
 
+/// <summary>
+/// The active profile is the one in the settings: `SyncServer:AuthServerUrl`, `SyncServer:Realm`,
+/// `SyncServer:ClientId` and `SyncServer:DataServerUrl`. With neither server set there is none.
+/// </summary>
 public sealed class ServerProfileService : IServerProfileService
 {
-    public Task<ServerProfile?> GetActiveProfileAsync() => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+    private readonly IConfiguration _configuration;
+
+    public ServerProfileService(IConfiguration configuration)
+    {
+        _configuration = configuration;
+    }
+
+    public Task<ServerProfile?> GetActiveProfileAsync()
+    {
+        var section = _configuration.GetSection("SyncServer");
+        var authUrl = section["AuthServerUrl"];
+        var dataUrl = section["DataServerUrl"];
+        if (string.IsNullOrWhiteSpace(authUrl) && string.IsNullOrWhiteSpace(dataUrl))
+        {
+            return Task.FromResult<ServerProfile?>(null);
+        }
+
+        return Task.FromResult<ServerProfile?>(new ServerProfile
+        {
+            AuthServer = new AuthServerSettings
+            {
+                Url = authUrl ?? string.Empty,
+                ClientId = section["ClientId"] ?? string.Empty,
+                Realm = string.IsNullOrWhiteSpace(section["Realm"]) ? null : section["Realm"]
+            },
+            DataServer = new DataServerSettings { Url = string.IsNullOrWhiteSpace(dataUrl) ? null : dataUrl }
+        });
+    }
 }

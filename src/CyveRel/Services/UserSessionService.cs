@@ -1,3 +1,5 @@
+using NextUI.Identity;
+
 namespace CyveRel.Services;
 
 /// <summary>
@@ -10,5 +12,14 @@ public interface IUserSessionService
 
 public sealed class UserSessionService : IUserSessionService
 {
+    /// <summary>
+    /// The identity service raises its current user's Changed after a switch has been stored, so
+    /// UserSwitched follows the switch.
+    /// </summary>
+    public UserSessionService(IIdentityService identityService)
+    {
+        identityService.CurrentUser.Changed += () => UserSwitched?.Invoke();
+    }
+
     public event Action? UserSwitched;
 }

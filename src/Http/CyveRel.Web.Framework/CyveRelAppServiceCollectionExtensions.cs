@@ -57,6 +57,7 @@ public static class CyveRelAppServiceCollectionExtensions
         services.AddScoped<IGlobalPageService, GlobalPageService>();
 
         // Accounts and the sync server.
+        services.AddSingleton(_ => new IdentityStore(AppDataPaths.AppDataRoot));
         services.AddSingleton<ILocalUserService, LocalUserService>();
         services.AddSingleton<IIdentityService, IdentityService>();
         services.AddSingleton<ICanonicalUserIdService, CanonicalUserIdService>();

@@ -1,5 +1,5 @@
-// Stand-in for NextUI.Core.Identity's current user contract. Surface only; users come with
-// "Accounts: local users, switching user, signing in to a sync server".
+// Stand-in for NextUI.Core.Identity's current user contract; NextUI.Identity.IdentityService holds
+// the signed-in one.
 namespace NextUI.Core.Identity;
 
 public interface ICurrentUser

@@ -1,6 +1,5 @@
 // Stand-in for NextUI.Identity.Local: the local users of this device and their bindings to remote
-// sync accounts. Surface only; it comes with "Accounts: local users, switching user, signing in to
-// a sync server".
+// sync accounts, kept on disk by IdentityStore.
 namespace NextUI.Identity.Local;
 
 public interface ILocalUserService
@@ -71,17 +70,63 @@ public sealed class LocalUserRemoteBinding
 
 public sealed class LocalUserService : ILocalUserService
 {
-    public Task<LocalUser?> GetCurrentUserAsync() => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+    private readonly IdentityStore _store;
 
-    public Task<IReadOnlyList<LocalUser>> GetAllUsersAsync() => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+    public LocalUserService(IdentityStore store)
+    {
+        _store = store;
+    }
 
-    public Task<LocalUser?> GetUserAsync(string userId) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+    public Task<LocalUser?> GetCurrentUserAsync()
+    {
+        var currentUserId = _store.GetCurrentUserId();
+        return Task.FromResult(_store.LoadUsers().FirstOrDefault(user => user.UserId == currentUserId));
+    }
 
-    public Task<LocalUserRemoteBinding?> GetRemoteBindingAsync(string userId, string serverKey) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+    public Task<IReadOnlyList<LocalUser>> GetAllUsersAsync() =>
+        Task.FromResult<IReadOnlyList<LocalUser>>(_store.LoadUsers());
 
-    public Task UpsertRemoteBindingAsync(string userId, LocalUserRemoteBinding binding) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+    public Task<LocalUser?> GetUserAsync(string userId) =>
+        Task.FromResult(_store.LoadUsers().FirstOrDefault(user => user.UserId == userId));
 
-    public Task UpdateUserAsync(string userId, Action<LocalUser> update) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+    public async Task<LocalUserRemoteBinding?> GetRemoteBindingAsync(string userId, string serverKey)
+    {
+        var user = await GetUserAsync(userId);
+        return user is not null && user.RemoteBindings.TryGetValue(serverKey, out var binding) ? binding : null;
+    }
 
-    public Task<LocalUser> CreateUserAsync(string displayName) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+    public Task UpsertRemoteBindingAsync(string userId, LocalUserRemoteBinding binding)
+    {
+        _store.Update(users =>
+        {
+            var user = users.FirstOrDefault(candidate => candidate.UserId == userId)
+                       ?? throw new InvalidOperationException($"Local user '{userId}' does not exist.");
+            user.RemoteBindings[binding.ServerKey] = binding;
+            return user;
+        });
+        return Task.CompletedTask;
+    }
+
+    public Task UpdateUserAsync(string userId, Action<LocalUser> update)
+    {
+        _store.Update(users =>
+        {
+            var user = users.FirstOrDefault(candidate => candidate.UserId == userId)
+                       ?? throw new InvalidOperationException($"Local user '{userId}' does not exist.");
+            update(user);
+            return user;
+        });
+        return Task.CompletedTask;
+    }
+
+    public Task<LocalUser> CreateUserAsync(string displayName)
+    {
+        var created = _store.Update(users =>
+        {
+            var user = new LocalUser { UserId = "u-" + Guid.NewGuid().ToString("N"), DisplayName = displayName.Trim() };
+            users.Add(user);
+            return user;
+        });
+        return Task.FromResult(created);
+    }
 }

@@ -1,5 +1,8 @@
-// Stand-in for NextUI.Identity.Users: the canonical sync user id of a remote account. Surface
-// only; it comes with "Accounts: local users, switching user, signing in to a sync server".
+// Stand-in for NextUI.Identity.Users: the canonical sync user id of a remote account, derived from
+// the account's provider, issuer, realm, client and subject, so it is the same on every device.
+using System.Security.Cryptography;
+using System.Text;
+
 namespace NextUI.Identity.Users;
 
 public sealed record RemoteUserIdentity(
@@ -16,5 +19,15 @@ public interface ICanonicalUserIdService
 
 public sealed class CanonicalUserIdService : ICanonicalUserIdService
 {
-    public Task<string> GetOrCreateRemoteCanonicalUserIdAsync(RemoteUserIdentity identity, CancellationToken ct) => throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+    public Task<string> GetOrCreateRemoteCanonicalUserIdAsync(RemoteUserIdentity identity, CancellationToken ct)
+    {
+        var key = string.Join('\n',
+            identity.ProviderType.Trim().ToLowerInvariant(),
+            identity.Issuer.Trim().TrimEnd('/').ToLowerInvariant(),
+            identity.Realm?.Trim().ToLowerInvariant() ?? string.Empty,
+            identity.ClientId.Trim(),
+            identity.Subject.Trim());
+        var hash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
+        return Task.FromResult("sync-" + hash[..32]);
+    }
 }

@@ -4,6 +4,13 @@ namespace NxReader.Library.Services.Sync;
 
 public sealed class SyncServerProfileBootstrapper : ISyncServerProfileBootstrapper
 {
+    private readonly IServerProfileService _serverProfileService;
+
+    public SyncServerProfileBootstrapper(IServerProfileService serverProfileService)
+    {
+        _serverProfileService = serverProfileService;
+    }
+
     public Task<ServerProfile?> GetHydratedActiveProfileAsync() =>
-        throw new NotSupportedException("Pending: Accounts: local users, switching user, signing in to a sync server");
+        _serverProfileService.GetActiveProfileAsync();
 }

@@ -64,6 +64,11 @@ public static class CyveRelAppServiceCollectionExtensions
         services.AddSingleton<ISyncServerProfileBootstrapper, SyncServerProfileBootstrapper>();
         services.AddSingleton<IRemoteIdentityBindingService, RemoteIdentityBindingService>();
 
+        // The Gutenberg catalogue's own client, sent to the Gutenberg and Gutendex addresses the
+        // settings name.
+        services.AddSingleton<IGutenbergCatalogService>(sp => ActivatorUtilities.CreateInstance<CyveRel.Services.Gutenberg.GutenbergCatalogService>(sp,
+            new HttpClient(new CyveRel.Services.Gutenberg.GutenbergAddressHandler(configuration["Gutenberg:BaseAddress"], configuration["Gutendex:BaseAddress"]))));
+
         return services;
     }
 }

@@ -257,8 +257,8 @@ public sealed class GutenbergCatalogService(
             nodes.AddRange(categories.Select(node => new CyveRel.Services.Ebook.GutenbergCatalogNode(
                 node.Id,
                 node.Name,
-                node.ParentId?.StartsWith("cat-group-", StringComparison.OrdinalIgnoreCase) is true
-                    ? CyveRel.Services.Ebook.GutenbergNodeType.Subtopic
+                node.Id.StartsWith("cat-group-", StringComparison.OrdinalIgnoreCase)
+                    ? CyveRel.Services.Ebook.GutenbergNodeType.CategoryGroup
                     : CyveRel.Services.Ebook.GutenbergNodeType.Category,
                 node.ParentId,
                 node.BookCount,

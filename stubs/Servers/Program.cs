@@ -17,6 +17,7 @@ public class Program
 
         app.MapGet("/", () => "CyveRel stand-in servers");
         app.MapSignIn();
+        app.MapGutenberg();
 
         return app;
     }

@@ -1,7 +1,6 @@
 // Stand-in for NextUI.Core.Sync: the sync status contract and its result types, the syncable
 // table/field attribute, the access token provider and the current-user contracts the sync runtime
-// reads. Surface only; the sync itself comes with "Library sync: projection, the sync engine and
-// materialization".
+// reads. The status service and the engine that use them are in stubs/NextUI/Sync.
 namespace NextUI.Core.Sync;
 
 public interface ISyncStatusService

@@ -1,6 +1,5 @@
-// Stand-in for NextUI.Sync.Services' sync status service. Surface only: it reports that no sync
-// has run, and running one comes with "Library sync: projection, the sync engine and
-// materialization".
+// Stand-in for NextUI.Sync.Services' sync status service: runs one engine round on request and
+// keeps the display state, the last result and time, and why sync stays local.
 using NextUI.Core.Sync;
 using NextUI.Sync.Engine;
 using NextUI.Sync.Storage;
@@ -9,44 +8,73 @@ namespace NextUI.Sync.Services;
 
 public sealed class SyncStatusService : ISyncStatusService
 {
+    private readonly ISyncEngine _engine;
+    private readonly SemaphoreSlim _gate = new(1, 1);
+
     public SyncStatusService(
         ISyncEngine engine,
         ICurrentUserProvider currentUser,
         SyncLogStore? logStore = null,
         ISyncableDbContextAccessor? dbContexts = null)
     {
+        _engine = engine;
     }
 
-    /// <summary>
-    /// The state never changes before a sync can run, so no handler is kept.
-    /// </summary>
-    public event Action? StateChanged
-    {
-        add { }
-        remove { }
-    }
+    public event Action? StateChanged;
 
-    public SyncDisplayState DisplayState => SyncDisplayState.Idle;
+    public SyncDisplayState DisplayState { get; private set; } = SyncDisplayState.Idle;
 
     public SyncProgress CurrentProgress { get; } = new();
 
-    public DateTimeOffset? LastSyncAt => null;
+    public DateTimeOffset? LastSyncAt { get; private set; }
 
-    public SyncResult? LastResult => null;
+    public SyncResult? LastResult { get; private set; }
 
-    public string? DisabledReason => null;
+    public string? DisabledReason { get; private set; }
 
     public IReadOnlyList<SyncLogEntry> RecentLogs => [];
 
-    public SyncPrecheck CheckPreconditions() =>
-        throw new NotSupportedException("Pending: Library sync: projection, the sync engine and materialization");
+    public SyncPrecheck CheckPreconditions() => new();
 
-    public IReadOnlyList<SyncEntityStatus> GetEntityStatuses() =>
-        throw new NotSupportedException("Pending: Library sync: projection, the sync engine and materialization");
+    public IReadOnlyList<SyncEntityStatus> GetEntityStatuses() => [];
 
-    public IReadOnlyList<SyncLogEntry> GetFullLog(SyncLogFilter? filter = null) =>
-        throw new NotSupportedException("Pending: Library sync: projection, the sync engine and materialization");
+    public IReadOnlyList<SyncLogEntry> GetFullLog(SyncLogFilter? filter = null) => [];
 
-    public Task<SyncResult> ManualSyncAsync() =>
-        throw new NotSupportedException("Pending: Library sync: projection, the sync engine and materialization");
+    public async Task<SyncResult> ManualSyncAsync()
+    {
+        await _gate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            DisplayState = SyncDisplayState.Syncing;
+            StateChanged?.Invoke();
+            SyncResult result;
+            try
+            {
+                var round = await _engine.RunRoundAsync().ConfigureAwait(false);
+                DisabledReason = round.DisabledReason;
+                result = new SyncResult
+                {
+                    Success = true,
+                    PushedCount = round.PushedCount,
+                    PulledCount = round.PulledCount,
+                    ErrorMessage = round.DisabledReason,
+                    Timestamp = DateTimeOffset.UtcNow,
+                };
+                LastSyncAt = result.Timestamp;
+            }
+            catch (Exception ex)
+            {
+                result = new SyncResult { Success = false, ErrorMessage = ex.Message, Timestamp = DateTimeOffset.UtcNow };
+            }
+
+            LastResult = result;
+            DisplayState = result.Success ? SyncDisplayState.Idle : SyncDisplayState.Error;
+            StateChanged?.Invoke();
+            return result;
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
 }

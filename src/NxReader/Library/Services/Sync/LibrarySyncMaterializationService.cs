@@ -575,9 +575,9 @@ public sealed class LibrarySyncMaterializationService : ILibrarySyncMaterializat
         {
             cancellationToken.ThrowIfCancellationRequested();
             var localInfo = await _localLibraryService.GetBookInfoByFilePathAsync(book.FilePath, cancellationToken).ConfigureAwait(false);
-            var contentId = localInfo == null
-                ? null
-                : (await _identityService.ResolveBookAsync(book, localInfo, cancellationToken).ConfigureAwait(false)).ContentId;
+            // Resolved as the projection resolves it, so a book with no local-library record (an
+            // imported file) maps to the content id it was projected under.
+            var contentId = (await _identityService.ResolveBookAsync(book, localInfo, cancellationToken).ConfigureAwait(false)).ContentId;
 
             resolved[book.Id] = new ResolvedLocalBookState(
                 book.Id,

@@ -50,7 +50,10 @@ public sealed class RemoteBindingSyncAccessTokenProvider : ISyncAccessTokenProvi
     /// <inheritdoc />
     public async Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken = default)
     {
-        var boundContext = await ResolveContextAsync(cancellationToken).ConfigureAwait(false);
+        // The scope lives for the whole call, so the user service it hands out can still persist
+        // the rotated refresh token after the refresh.
+        using var scope = _scopeFactory.CreateScope();
+        var boundContext = await ResolveContextAsync(scope, cancellationToken).ConfigureAwait(false);
         if (boundContext is null)
         {
             // With no bound local user there is no refresh token to use, so only tokens already
@@ -192,9 +195,8 @@ public sealed class RemoteBindingSyncAccessTokenProvider : ISyncAccessTokenProvi
             out token);
     }
 
-    private async Task<BoundRemoteContext?> ResolveContextAsync(CancellationToken cancellationToken)
+    private async Task<BoundRemoteContext?> ResolveContextAsync(IServiceScope scope, CancellationToken cancellationToken)
     {
-        using var scope = _scopeFactory.CreateScope();
 
         var serverProfileService = scope.ServiceProvider.GetService(typeof(IServerProfileService)) as IServerProfileService;
         var localUserService = scope.ServiceProvider.GetService(typeof(ILocalUserService)) as ILocalUserService;

@@ -1,0 +1,213 @@
+using System.IO.Compression;
+using System.Text;
+using CyveRel.Services;
+using CyveRel.Services.Ebook;
+using CyveRel.Services.WebReader;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using NextUI.Core.Sync;
+using NextUI.Identity.ServerProfile;
+using NextUI.Sync.Engine;
+
+namespace CyveRel.Tests;
+
+[Collection(AppDataCollection.Name)]
+public sealed class LibrarySyncTests
+{
+    [Fact]
+    public async Task Sync_CarriesBookStateAndRemovalsBetweenDevices()
+    {
+        var (server, serverUrl) = await TestApp.StartServersAsync();
+        await using var _ = server;
+        var account = "reader-" + Guid.NewGuid().ToString("N");
+        await using var a = new Device(serverUrl, account);
+        await using var b = new Device(serverUrl, account);
+        var epub = BuildEpub("Sync Test Book");
+
+        var bookA = await a.ImportAsync(epub);
+        var bookB = await b.ImportAsync(epub);
+        a.Use();
+        var library = a.Get<IEbookLibraryService>();
+        await a.Get<IFavoriteStore>().ToggleFavoriteAsync(bookA);
+        await library.SetReadingPositionAsync(bookA, 1, "/4/2");
+        await library.AddBookmarkAsync(bookA, 1, "/4/6", "a note");
+        var collection = await a.Get<ICollectionService>().CreateCollectionAsync("Shelf", "#ff0000", null);
+        await a.Get<ICollectionService>().AddBookToCollectionAsync(collection.Id, bookA);
+        Assert.True((await a.SyncAsync()).Success);
+
+        var first = await b.SyncAsync();
+
+        Assert.True(first.Success, first.ErrorMessage);
+        b.Use();
+        b.Use();
+        Assert.Contains(bookB, await b.Get<IFavoriteStore>().GetFavoritesAsync());
+        var position = await b.Get<IEbookLibraryService>().GetReadingPositionAsync(bookB);
+        Assert.Equal((1, "/4/2"), (position!.ChapterIndex, position.Cfi));
+        Assert.Equal("a note", Assert.Single(await b.Get<IEbookLibraryService>().ListBookmarksAsync(bookB)).Note);
+        var shelf = Assert.Single(await b.Get<ICollectionService>().ListCollectionsAsync(), c => c.Name == "Shelf");
+        Assert.Equal([bookB], shelf.BookIds);
+
+        // A removal on one device removes it on the other.
+        a.Use();
+        await a.Get<IFavoriteStore>().ToggleFavoriteAsync(bookA);
+        Assert.True((await a.SyncAsync()).Success);
+        Assert.True((await b.SyncAsync()).Success);
+        b.Use();
+        Assert.DoesNotContain(bookB, await b.Get<IFavoriteStore>().GetFavoritesAsync());
+    }
+
+    [Fact]
+    public async Task Sync_CarriesWebArticlesAndCollections()
+    {
+        var (server, serverUrl) = await TestApp.StartServersAsync();
+        await using var _ = server;
+        var account = "reader-" + Guid.NewGuid().ToString("N");
+        await using var a = new Device(serverUrl, account);
+        await using var b = new Device(serverUrl, account);
+        a.Use();
+        var web = a.Get<IWebReaderService>();
+        await web.InitializeAsync();
+        var article = new WebArticle("art-1", "https://example.org/story", "A story", "Ann", "Example", "Once", "en", "",
+            DateTimeOffset.UtcNow, "<p>Once upon a time.</p>");
+        await a.Get<IWebArticleStore>().SaveArticleAsync(article);
+        var reading = await web.CreateCollectionAsync("Reading", "#00ff00");
+        await web.AddToCollectionAsync(reading.Id, article.Id);
+        Assert.True((await a.SyncAsync()).Success);
+
+        Assert.True((await b.SyncAsync()).Success);
+
+        b.Use();
+        var webB = b.Get<IWebReaderService>();
+        await webB.InitializeAsync();
+        var pulled = Assert.Single(await webB.ListArticlesAsync());
+        Assert.Equal(("A story", "<p>Once upon a time.</p>"), (pulled.Title, pulled.ContentHtml));
+        var collectionB = Assert.Single(await webB.ListCollectionsAsync());
+        Assert.Equal("Reading", collectionB.Name);
+        Assert.Equal(pulled.Id, Assert.Single(await webB.GetCollectionArticlesAsync(collectionB.Id)).Id);
+
+        a.Use();
+        await web.DeleteArticleAsync(article.Id);
+        Assert.True((await a.SyncAsync()).Success);
+        Assert.True((await b.SyncAsync()).Success);
+        b.Use();
+        Assert.Empty(await webB.ListArticlesAsync());
+    }
+
+    [Fact]
+    public async Task FirstSync_OnEmptyDevice_PullsBeforeItProjects()
+    {
+        var (server, serverUrl) = await TestApp.StartServersAsync();
+        await using var _ = server;
+        var account = "reader-" + Guid.NewGuid().ToString("N");
+        await using var a = new Device(serverUrl, account);
+        await using var b = new Device(serverUrl, account);
+        var bookA = await a.ImportAsync(BuildEpub("Kept Book"));
+        a.Use();
+        await a.Get<IFavoriteStore>().ToggleFavoriteAsync(bookA);
+        Assert.True((await a.SyncAsync()).Success);
+
+        // B has nothing yet: its first sync must not push the removal of A's library.
+        Assert.True((await b.SyncAsync()).Success);
+        Assert.True((await a.SyncAsync()).Success);
+
+        a.Use();
+        Assert.Contains(bookA, await a.Get<IFavoriteStore>().GetFavoritesAsync());
+    }
+
+    [Fact]
+    public async Task Sync_WithNoServerProfile_StaysLocalAndSaysSo()
+    {
+        await using var device = new Device(serverUrl: null, account: "none");
+
+        var result = await device.SyncAsync();
+
+        Assert.True(result.Success);
+        Assert.Equal((0, 0), (result.PushedCount, result.PulledCount));
+        Assert.Equal(SyncEngine.NoServerReason, result.ErrorMessage);
+    }
+
+    /// <summary>
+    /// One device: the program's composition over a data folder (a local user) of its own, with a
+    /// server profile pointing at the stand-in server and a bearer token for the account.
+    /// </summary>
+    private sealed class Device : IAsyncDisposable
+    {
+        private readonly WebApplicationFactory<Program> _factory;
+        private readonly string _userId = AppDataCollection.NewUser();
+
+        public Device(string? serverUrl, string account)
+        {
+            var profile = serverUrl is null
+                ? null
+                : new ServerProfile
+                {
+                    AuthServer = new AuthServerSettings { Url = serverUrl + "/realms/test", ClientId = "cyverel" },
+                    DataServer = new DataServerSettings { Url = serverUrl },
+                };
+            _factory = TestApp.Create().WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
+            {
+                services.AddSingleton<IServerProfileService>(new FixedProfile(profile));
+                services.AddSingleton<ISyncAccessTokenProvider>(new FixedToken(UnsignedJwt(account)));
+            }));
+        }
+
+        public void Use() => AppDataPaths.SetCurrentUser(_userId);
+
+        public T Get<T>() where T : notnull => _factory.Services.GetRequiredService<T>();
+
+        public async Task<string> ImportAsync(byte[] file)
+        {
+            Use();
+            var path = AppDataPaths.CombineUser("book.epub");
+            await File.WriteAllBytesAsync(path, file);
+            var result = await Get<IEbookLibraryService>().ImportBookFromPathAsync(path);
+            return result.Book!.Id;
+        }
+
+        public Task<SyncResult> SyncAsync()
+        {
+            Use();
+            return Get<ISyncStatusService>().ManualSyncAsync();
+        }
+
+        public ValueTask DisposeAsync() => _factory.DisposeAsync();
+    }
+
+    private sealed class FixedProfile(ServerProfile? profile) : IServerProfileService
+    {
+        public Task<ServerProfile?> GetActiveProfileAsync() => Task.FromResult(profile);
+    }
+
+    private sealed class FixedToken(string token) : ISyncAccessTokenProvider
+    {
+        public Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult<string?>(token);
+    }
+
+    private static string UnsignedJwt(string subject)
+    {
+        static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return $"{Part("{\"alg\":\"none\"}")}.{Part($"{{\"sub\":\"{subject}\"}}")}.x";
+    }
+
+    private static byte[] BuildEpub(string title)
+    {
+        using var stream = new MemoryStream();
+        using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
+        {
+            void Add(string name, string text)
+            {
+                using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+                writer.Write(text);
+            }
+
+            Add("mimetype", "application/epub+zip");
+            Add("META-INF/container.xml", """<?xml version="1.0"?><container version="1.0" xmlns="urn:oasis:names:tc:opendocument:xmlns:container"><rootfiles><rootfile full-path="OEBPS/content.opf" media-type="application/oebps-package+xml"/></rootfiles></container>""");
+            Add("OEBPS/content.opf", $"""<?xml version="1.0"?><package xmlns="http://www.idpf.org/2007/opf" version="3.0" unique-identifier="id"><metadata xmlns:dc="http://purl.org/dc/elements/1.1/"><dc:identifier id="id">urn:uuid:{title.GetHashCode():x}</dc:identifier><dc:title>{title}</dc:title><dc:creator>Test Author</dc:creator><dc:language>en</dc:language></metadata><manifest><item id="c1" href="c1.xhtml" media-type="application/xhtml+xml"/><item id="c2" href="c2.xhtml" media-type="application/xhtml+xml"/></manifest><spine><itemref idref="c1"/><itemref idref="c2"/></spine></package>""");
+            Add("OEBPS/c1.xhtml", """<html xmlns="http://www.w3.org/1999/xhtml"><head><title>One</title></head><body><p>Chapter one.</p></body></html>""");
+            Add("OEBPS/c2.xhtml", """<html xmlns="http://www.w3.org/1999/xhtml"><head><title>Two</title></head><body><p>Chapter two.</p></body></html>""");
+        }
+        return stream.ToArray();
+    }
+}

@@ -18,6 +18,7 @@ public class Program
         app.MapGet("/", () => "CyveRel stand-in servers");
         app.MapSignIn();
         app.MapGutenberg();
+        app.MapSyncData();
 
         return app;
     }

@@ -22,6 +22,7 @@ namespace CyveRel.Services.Ebook
         private readonly ILibraryIndexStore _store;
         private readonly CyveRel.Services.Ebook.FormatAdapters.IDocumentFormatRegistry _formatRegistry;
         private readonly EpubHtmlExtractor? _epubExtractor;
+        private readonly IServiceProvider? _services;
         /// <summary>
         /// These two fields are set and cleared together; a cached snapshot is valid only for the
         /// user id stored beside it.
@@ -37,8 +38,10 @@ namespace CyveRel.Services.Ebook
             IEpubParser parser,
             ILibraryIndexStore store,
             CyveRel.Services.Ebook.FormatAdapters.IDocumentFormatRegistry formatRegistry,
-            EpubHtmlExtractor? epubExtractor = null)
+            EpubHtmlExtractor? epubExtractor = null,
+            IServiceProvider? services = null)
         {
+            _services = services;
             _picker = picker;
             _parser = parser;
             _store = store;
@@ -181,6 +184,7 @@ namespace CyveRel.Services.Ebook
 
             await _store.SaveAsync(updated, cancellationToken);
             InvalidateCache();
+            (_services?.GetService(typeof(Similarity.IBookSimilarityService)) as Similarity.IBookSimilarityService)?.InvalidateCache();
             return new BookImportResult(true, "Imported successfully.", book);
         }
 

@@ -761,5 +761,6 @@ ON CONFLICT(user_id) DO UPDATE SET state=$state, updated_utc=$updated
             : $"Scan completed. total={total}, supported={supported}, imported={imported}, skipped={skipped}, failed={failed}, unsupported={unsupported}, inaccessibleDirs={inaccessibleDirs}, inaccessibleRoots={inaccessibleRoots}";
         // A completed scan clears current_file and keeps the last error.
         await UpdateScanStateAsync(ScanRunState.Completed, total, supported, unsupported, inaccessibleDirs, processed, imported, skipped, failed, null, lastError, finishMessage, cancellationToken);
+        (_services?.GetService(typeof(Ebook.Similarity.IBookSimilarityService)) as Ebook.Similarity.IBookSimilarityService)?.InvalidateCache();
     }
 }

@@ -29,6 +29,7 @@ public sealed partial class LocalLibraryService : ILocalLibraryService
     private readonly ManualResetEventSlim _pauseEvent = new(true);
     private readonly ILocalLibraryRootAccessService _rootAccessService;
     private readonly ILocalLibraryProviderItemIdentityService _providerItemIdentityService;
+    private readonly IServiceProvider? _services;
     private readonly SemaphoreSlim _initLock = new(1, 1);
     private string DbPath => AppDataPaths.Combine("local-library.db");
     private CancellationTokenSource? _scanCts;
@@ -43,8 +44,9 @@ public sealed partial class LocalLibraryService : ILocalLibraryService
     private string? _cachedRootIdsUserId;
     private DateTimeOffset _rootIdsCacheTime;
 
-    public LocalLibraryService(IEpubParser epubParser, IEbookLibraryService ebookLibraryService, IContentFingerprintService fingerprintService, IDocumentFormatRegistry formatRegistry, ILocalLibraryRootAccessService rootAccessService, ILocalLibraryProviderItemIdentityService providerItemIdentityService)
+    public LocalLibraryService(IEpubParser epubParser, IEbookLibraryService ebookLibraryService, IContentFingerprintService fingerprintService, IDocumentFormatRegistry formatRegistry, ILocalLibraryRootAccessService rootAccessService, ILocalLibraryProviderItemIdentityService providerItemIdentityService, IServiceProvider? services = null)
     {
+        _services = services;
         _epubParser = epubParser;
         _ebookLibraryService = ebookLibraryService;
         _fingerprintService = fingerprintService;

@@ -219,14 +219,15 @@ public sealed class BoilerplateSequenceBundleDetector : IBundleDetector
                     : clusters[ci + 1].Start
                 : chapters.Count;
 
-            // Only the first sub-book inherits the bundle's cover.
+            // Only the first sub-book inherits the bundle's cover. The range handed on is in spine
+            // indices (BookChapter.Index), which the splitter slices the spine by.
             subBooks.Add(new DetectedSubBook(
                 title,
                 parsedBook.Author,
                 parsedBook.Language,
                 ci == 0 ? parsedBook.CoverHref : null,
-                subBookStart,
-                subBookEnd));
+                chapters[subBookStart].Index,
+                subBookEnd < chapters.Count ? chapters[subBookEnd].Index : chapters[^1].Index + 1));
         }
 
         return subBooks;

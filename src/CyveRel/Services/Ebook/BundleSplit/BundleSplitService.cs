@@ -7,6 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using CyveRel.Ebook.Core;
+using CyveRel.Services.Ebook.FormatAdapters;
+using CyveRel.Services.Ebook.Similarity;
 using CyveRel.Services.LocalLibrary;
 
 namespace CyveRel.Services.Ebook.BundleSplit;
@@ -23,19 +25,25 @@ public sealed class BundleSplitService : IBundleSplitService
     private readonly IEbookLibraryService _ebookLibrary;
     private readonly ILibraryIndexStore _indexStore;
     private readonly CompositeBundleDetector _detector;
+    private readonly IDocumentFormatRegistry _formats;
+    private readonly IBookSimilarityService _similarity;
 
     public BundleSplitService(
         ILocalLibraryService localLibrary,
         IEpubParser parser,
         IEbookLibraryService ebookLibrary,
         ILibraryIndexStore indexStore,
-        CompositeBundleDetector detector)
+        CompositeBundleDetector detector,
+        IDocumentFormatRegistry formats,
+        IBookSimilarityService similarity)
     {
         _localLibrary = localLibrary;
         _parser = parser;
         _ebookLibrary = ebookLibrary;
         _indexStore = indexStore;
         _detector = detector;
+        _formats = formats;
+        _similarity = similarity;
     }
 
     public async Task<BundleDetectionResult> DetectBundleAsync(int localBookId, CancellationToken ct = default)
@@ -51,6 +59,10 @@ public sealed class BundleSplitService : IBundleSplitService
     {
         if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
             return new BundleDetectionResult(false, "File not found.", Array.Empty<DetectedSubBook>());
+
+        // Only formats whose adapter supports it (EPUB) are parsed for bundles.
+        if (_formats.GetAdapter(filePath) is not { SupportsBundleDetection: true })
+            return new BundleDetectionResult(false, "Format does not support bundle detection.", Array.Empty<DetectedSubBook>());
 
         var book = await _parser.ParseAsync(filePath, ct);
         return await _detector.DetectAsync(book, filePath, ct);
@@ -132,6 +144,9 @@ public sealed class BundleSplitService : IBundleSplitService
                 .Select(b => childIds.Contains(b.Id) ? b with { ParentBookId = parentBookId } : b)
                 .ToList();
             await _indexStore.SaveAsync(index with { Books = updatedBooks }, ct);
+            // The library's cached snapshot would otherwise write the books back without parents.
+            _ebookLibrary.InvalidateSnapshotCache();
+            _similarity.InvalidateCache();
         }
 
         // Reports success when at least one volume was imported, even if others were not.

@@ -98,11 +98,11 @@ public sealed class Epub3NavBundleDetector : IBundleDetector
                 var nextHref = NormalizePath(subEntries[i + 1].Href.Split('#')[0]);
                 // If the next entry's file is not in the spine, this range runs to the end of the
                 // spine.
-                end = hrefToIndex.TryGetValue(nextHref, out var ne) ? ne : spine.Count;
+                end = hrefToIndex.TryGetValue(nextHref, out var ne) ? ne : spine[^1].Index + 1;
             }
             else
             {
-                end = spine.Count;
+                end = spine[^1].Index + 1;
             }
 
             // Skip extremely short sections

@@ -70,11 +70,11 @@ public sealed class NcxNavigationBundleDetector : IBundleDetector
             if (i + 1 < subBookEntries.Count)
             {
                 var nextHref = NormalizePath(subBookEntries[i + 1].Href.Split('#')[0]);
-                endIdx = chapterHrefToIndex.TryGetValue(nextHref, out var nextIdx) ? nextIdx : chapters.Count;
+                endIdx = chapterHrefToIndex.TryGetValue(nextHref, out var nextIdx) ? nextIdx : chapters[^1].Index + 1;
             }
             else
             {
-                endIdx = chapters.Count;
+                endIdx = chapters[^1].Index + 1;
             }
 
             // For example, start 3 and next 5 give 2 chapters. A next entry in the same or an
@@ -151,11 +151,11 @@ public sealed class NcxNavigationBundleDetector : IBundleDetector
             if (i + 1 < flatEntries.Count)
             {
                 var nextHref = NormalizePath(flatEntries[i + 1].Href.Split('#')[0]);
-                endIdx = chapterHrefToIndex.TryGetValue(nextHref, out var nextIdx) ? nextIdx : chapters.Count;
+                endIdx = chapterHrefToIndex.TryGetValue(nextHref, out var nextIdx) ? nextIdx : chapters[^1].Index + 1;
             }
             else
             {
-                endIdx = chapters.Count;
+                endIdx = chapters[^1].Index + 1;
             }
 
             if (endIdx - startIdx < MinChaptersForFlat)
@@ -211,11 +211,11 @@ public sealed class NcxNavigationBundleDetector : IBundleDetector
             if (i + 1 < candidates.Count)
             {
                 var nextHref = NormalizePath(candidates[i + 1].Href.Split('#')[0]);
-                endIdx = chapterHrefToIndex.TryGetValue(nextHref, out var nextIdx) ? nextIdx : chapters.Count;
+                endIdx = chapterHrefToIndex.TryGetValue(nextHref, out var nextIdx) ? nextIdx : chapters[^1].Index + 1;
             }
             else
             {
-                endIdx = chapters.Count;
+                endIdx = chapters[^1].Index + 1;
             }
 
             detected.Add(new DetectedSubBook(

@@ -44,14 +44,15 @@ public sealed partial class TocStructureBundleDetector : IBundleDetector
             return Task.FromResult(new BundleDetectionResult(false));
 
         // Chapters before the first heading belong to no sub-book. For example, headings at 2 and
-        // 9 with 20 chapters give [2,9) and [9,20).
+        // 9 with 20 chapters give [2,9) and [9,20) in the chapter list; the ranges handed on are
+        // the chapters' spine indices (BookChapter.Index), which the splitter slices the spine by.
         var detected = new List<DetectedSubBook>();
         for (var i = 0; i < boundaryIndices.Count; i++)
         {
             var start = boundaryIndices[i];
             // There is no minimum section size, so two adjacent headings produce a one-chapter
             // sub-book.
-            var end = (i + 1 < boundaryIndices.Count) ? boundaryIndices[i + 1] : titles.Count;
+            var end = (i + 1 < boundaryIndices.Count) ? titles[boundaryIndices[i + 1]].Index : titles[^1].Index + 1;
             var bookTitle = titles[start].Title.Trim();
 
             detected.Add(new DetectedSubBook(
@@ -59,7 +60,7 @@ public sealed partial class TocStructureBundleDetector : IBundleDetector
                 Author: parsedBook.Author,
                 Language: parsedBook.Language,
                 CoverHref: i == 0 ? parsedBook.CoverHref : null,
-                StartChapterIndex: start,
+                StartChapterIndex: titles[start].Index,
                 EndChapterIndex: end));
         }
 

@@ -23,11 +23,14 @@ public sealed class BookSimilarityService : IBookSimilarityService
     public BookSimilarityService(
         IEbookLibraryService ebookLibrary,
         ILocalLibraryService localLibrary,
-        IEnumerable<ISimilarityMatcher> matchers)
+        IEnumerable<ISimilarityMatcher> matchers,
+        IUserSessionService userSession)
     {
         _ebookLibrary = ebookLibrary;
         _localLibrary = localLibrary;
         _matchers = matchers;
+        // Another user's library has other books.
+        userSession.UserSwitched += InvalidateCache;
     }
 
     public async Task<IReadOnlyList<SimilarBookMatch>> FindSimilarBooksAsync(

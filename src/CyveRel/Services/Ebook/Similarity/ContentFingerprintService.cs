@@ -28,6 +28,13 @@ public sealed partial class ContentFingerprintService(IDocumentFormatRegistry re
     [GeneratedRegex("<[^>]+>", RegexOptions.Compiled)]
     private static partial Regex HtmlTagRegex();
 
+    /// <summary>
+    /// The notices adapters render in place of content they could not read ("in development",
+    /// "Failed to render", "Chapter not found."); such a unit is not the book's text.
+    /// </summary>
+    [GeneratedRegex(@"^\s*([\w() ]{1,20} format (reading|support) is in development\.|Failed to (render|read) \S+ content\.|(Chapter|Document content|Document body) not found\.)", RegexOptions.IgnoreCase)]
+    private static partial Regex PlaceholderRegex();
+
     public async Task<long?> ComputeSimHashAsync(
         string filePath,
         LocalBookFormat format,
@@ -67,6 +74,11 @@ public sealed partial class ContentFingerprintService(IDocumentFormatRegistry re
 
                 var rendered = await adapter.RenderContentAsync(filePath, units[i], ct);
                 var plainText = StripHtml(rendered.Content);
+                if (PlaceholderRegex().IsMatch(plainText))
+                {
+                    continue;
+                }
+
                 textBuilder.Append(plainText);
                 // The space keeps the last word of one unit from fusing with the first word of the
                 // next when tokenized.

@@ -52,8 +52,7 @@ public sealed class MetadataSimilarityMatcher : ISimilarityMatcher
             var candidateAuthor = TextNormalizer.NormalizeAuthor(candidate.Author);
             var hasCandidateAuthor = !string.IsNullOrEmpty(candidateAuthor);
 
-            // Stays 0 unless both sides have an author, and then contributes nothing to the
-            // weighted score below.
+            // Authors are compared only when both sides have one; otherwise the title alone scores.
             double authorOverlap = 0.0;
             if (hasSourceAuthor && hasCandidateAuthor)
             {
@@ -66,8 +65,11 @@ public sealed class MetadataSimilarityMatcher : ISimilarityMatcher
                 }
             }
 
-            // Compute combined confidence: weighted 60% title + 40% author
-            var combinedConfidence = titleOverlap * 0.6 + authorOverlap * 0.4;
+            // Compute combined confidence: weighted 60% title + 40% author, or the title overlap
+            // when an author is missing
+            var combinedConfidence = hasSourceAuthor && hasCandidateAuthor
+                ? titleOverlap * 0.6 + authorOverlap * 0.4
+                : titleOverlap;
 
             // At the exact gates, title 0.8 and author 0.85 give 0.48 + 0.34 = 0.82.
             if (combinedConfidence < MinCombinedConfidence)

@@ -1,9 +1,11 @@
 // Stand-in for NxNlp.LiteLemmaEntity (the maker's NLP library): one entry of the lite English
-// lexicon. Surface only until the lexicon is filled.
+// lexicon, here filled from WordNet (see LiteLemmaLexicon).
 namespace NxNlp;
 
 public sealed class LiteLemmaEntity
 {
+    public static readonly LiteLemmaEntity Empty = new() { IsEmpty = true };
+
     public bool IsEmpty { get; init; }
     public string Key { get; init; } = "";
     public string? DisplayTitle { get; init; }
@@ -11,10 +13,9 @@ public sealed class LiteLemmaEntity
     public string? Def { get; init; }
     public bool IsProperNoun { get; init; }
     public int FreqRank { get; init; }
+    public IReadOnlyList<string> Defs { get; init; } = [];
 
-    public IReadOnlyList<string> GetDefs() =>
-        throw new NotSupportedException("Pending: EasyRead: dictionary, translation, word learning, wordbook and digests");
+    public IReadOnlyList<string> GetDefs() => Defs;
 
-    public string? GetRefId() =>
-        throw new NotSupportedException("Pending: EasyRead: dictionary, translation, word learning, wordbook and digests");
+    public string? GetRefId() => IsEmpty ? null : Key;
 }

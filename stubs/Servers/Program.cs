@@ -16,6 +16,7 @@ public class Program
         var app = builder.Build();
 
         app.MapGet("/", () => "CyveRel stand-in servers");
+        app.MapChat();
 
         return app;
     }

@@ -3,7 +3,8 @@
 // dictionary entries for the words sent (a gloss naming the word and the target language), a
 // "translation" per sentence sent (the sentence marked with the target language), also streamed,
 // CJK text cut into two-character segments, and a chapter digest made of the chapter's own first
-// sentences and most frequent words.
+// sentences and most frequent words, and noise decisions for web article blocks (noise when the
+// block's hint or text names related links, promotion, newsletters or sign-up).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -28,6 +29,7 @@ public static partial class ChatServer
                 : system.Contains("bilingual dictionary") ? Entries(JsonSerializer.Deserialize<string[]>(After(user, "Words: "))!, target)
                 : system.Contains("translator") ? Sentences(JsonSerializer.Deserialize<string[]>(After(user, "Sentences: "))!, target)
                 : system.Contains("chapter analyst") ? Digest(user)
+                : system.Contains("clean web articles") ? NoiseDecisions(After(user, "Blocks:"))
                 : null;
             if (answer is null) return Results.BadRequest("unknown request");
 
@@ -104,6 +106,21 @@ public static partial class ChatServer
             ["qaSecondary"] = Qa(),
         };
     }
+
+    private static JsonNode NoiseDecisions(string blocks) => new JsonObject
+    {
+        ["decisions"] = new JsonArray(BlockLine().Matches(blocks).Select(m => (JsonNode)new JsonObject
+        {
+            ["id"] = int.Parse(m.Groups[1].Value),
+            ["noise"] = NoiseWords().IsMatch(m.Groups[2].Value),
+        }).ToArray()),
+    };
+
+    [GeneratedRegex(@"^(\d+)\. (.*)$", RegexOptions.Multiline)]
+    private static partial Regex BlockLine();
+
+    [GeneratedRegex(@"related|promo|newsletter|subscribe|sign[- ]?up|sponsor", RegexOptions.IgnoreCase)]
+    private static partial Regex NoiseWords();
 
     [GeneratedRegex(@" to (.+?)\.\s")]
     private static partial Regex TargetLanguage();

@@ -14,6 +14,11 @@ public interface IReaderDigestProvider
 
 public interface IReaderDigestWorkflow
 {
+    bool HasApiKey { get; }
+
+    Task<ReaderDigest?> GetAsync(string bookId, int chapterIndex, CancellationToken ct = default);
+
+    Task<ReaderDigest?> GenerateAsync(string bookId, int chapterIndex, string chapterText, CancellationToken ct = default);
 }
 
 public interface IReaderTranslationWorkflowFactory

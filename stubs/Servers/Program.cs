@@ -17,6 +17,8 @@ public class Program
 
         app.MapGet("/", () => "CyveRel stand-in servers");
         app.MapChat();
+        app.MapSignIn();
+        app.MapGutenberg();
 
         return app;
     }

@@ -57,12 +57,18 @@ public static class CyveRelAppServiceCollectionExtensions
         services.AddScoped<IGlobalPageService, GlobalPageService>();
 
         // Accounts and the sync server.
+        services.AddSingleton(_ => new IdentityStore(AppDataPaths.AppDataRoot));
         services.AddSingleton<ILocalUserService, LocalUserService>();
         services.AddSingleton<IIdentityService, IdentityService>();
         services.AddSingleton<ICanonicalUserIdService, CanonicalUserIdService>();
         services.AddSingleton<IServerProfileService, ServerProfileService>();
         services.AddSingleton<ISyncServerProfileBootstrapper, SyncServerProfileBootstrapper>();
         services.AddSingleton<IRemoteIdentityBindingService, RemoteIdentityBindingService>();
+
+        // The Gutenberg catalogue's own client, sent to the Gutenberg and Gutendex addresses the
+        // settings name.
+        services.AddSingleton<IGutenbergCatalogService>(sp => ActivatorUtilities.CreateInstance<CyveRel.Services.Gutenberg.GutenbergCatalogService>(sp,
+            new HttpClient(new CyveRel.Services.Gutenberg.GutenbergAddressHandler(configuration["Gutenberg:BaseAddress"], configuration["Gutendex:BaseAddress"]))));
 
         return services;
     }

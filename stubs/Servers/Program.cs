@@ -19,6 +19,7 @@ public class Program
         app.MapChat();
         app.MapSignIn();
         app.MapGutenberg();
+        app.MapSyncData();
 
         return app;
     }

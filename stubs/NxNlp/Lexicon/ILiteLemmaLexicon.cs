@@ -61,13 +61,13 @@ public sealed class LiteLemmaLexicon : ILiteLemmaLexicon
         {
             if (db.Exceptions[pos].TryGetValue(key, out var bases))
                 foreach (var b in bases)
-                    if (db.Index.ContainsKey(b)) return Lookup(b);
+                    if (db.Index.ContainsKey(b)) return Lookup(b, pos);
             foreach (var (suffix, ending) in Rules[pos])
             {
                 if (key.Length <= suffix.Length || !key.EndsWith(suffix, StringComparison.Ordinal)) continue;
                 var candidate = key[..^suffix.Length] + ending;
                 if (db.Index.TryGetValue(candidate, out var senses) && senses.ContainsKey(pos))
-                    return Lookup(candidate);
+                    return Lookup(candidate, pos);
             }
         }
         return LiteLemmaEntity.Empty;
@@ -75,15 +75,19 @@ public sealed class LiteLemmaLexicon : ILiteLemmaLexicon
 
     private static string Normalize(string word) => word.Trim().ToLowerInvariant().Replace(' ', '_');
 
-    private LiteLemmaEntity Lookup(string key)
+    /// <summary>
+    /// The lemma's senses, those of the part of speech its inflected form was found as first.
+    /// </summary>
+    private LiteLemmaEntity Lookup(string key, string? firstPos = null)
     {
         var db = _db.Value;
         if (!db.Index.TryGetValue(key, out var senses)) return LiteLemmaEntity.Empty;
 
         var defs = new List<string>();
         string? display = null;
-        var properNoun = senses.ContainsKey("noun");
-        foreach (var pos in PartsOfSpeech)
+        // A proper noun is a lemma known only as a noun, written capitalized in all its senses.
+        var properNoun = senses.Count == 1 && senses.ContainsKey("noun");
+        foreach (var pos in PartsOfSpeech.OrderBy(p => p != firstPos))
         {
             if (!senses.TryGetValue(pos, out var offsets)) continue;
             foreach (var offset in offsets)

@@ -3,7 +3,9 @@ using CyveRel.Services.Ebook;
 using CyveRel.Services.ReaderHost;
 using CyveRel.Services.Settings;
 using CyveRel.Services.Translation;
+using CyveRel.Web.Framework.Components.Settings;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using NextUI.App;
 using NextUI.Blazor.Services;
 using NextUI.Core;
 using NextUI.Core.Services;
@@ -33,6 +35,10 @@ public static class CyveRelAppServiceCollectionExtensions
         services.AddNxReaderLibraryReaderHostServices<ReaderHostRouteAssemblyProvider>();
         services.AddNxReaderLibrarySync();
         services.AddCyveRelSettingsPageConfiguration();
+        services.AddSingleton<ISettingsPageConfiguration>(_ => new SettingsPageConfiguration
+        {
+            AdditionalGroups = SettingsPageConfiguration.RenderComponent<TranslationAiSettingsGroup>(),
+        });
 
         // Singleton, as the sync token provider that takes it is one.
         services.AddSingleton(new HttpClient());

@@ -1,5 +1,7 @@
+using Bunit;
 using CyveRel.Services.EasyRead;
 using CyveRel.Services.Ebook.State;
+using CyveRel.Web.Framework;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using NxReader.Core.Contracts;
@@ -173,6 +175,21 @@ public sealed class EasyReadTests
         await annotation.TranslateSentencesAsync("Blorptangle meets snorkelwump.", "en", "de");
 
         Assert.Equal(0, calls.Count);
+    }
+
+    [Fact]
+    public async Task TranslationSettings_CustomEndpointIsTheTranslationProfile()
+    {
+        await using var ctx = new BunitContext();
+        ctx.Services.AddCyveRelApp(new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        var group = ctx.Render<CyveRel.Web.Framework.Components.Settings.TranslationAiSettingsGroup>();
+
+        group.Find("select.translation-ai-mode").Change("Custom");
+        group.Find("input.translation-ai-endpoint").Change("http://127.0.0.1:5090");
+
+        var profile = ctx.Services.GetRequiredService<CyveRel.Services.Translation.ITranslationAiProfileResolver>().Resolve();
+        Assert.Equal("http://127.0.0.1:5090", profile.Endpoint);
+        Assert.Contains("http://127.0.0.1:5090", group.Find(".translation-ai-effective").TextContent);
     }
 
     private sealed class CountingHandler : HttpMessageHandler

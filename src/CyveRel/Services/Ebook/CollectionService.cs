@@ -12,12 +12,14 @@ public sealed class CollectionService : ICollectionService
     private readonly ILibraryIndexStore _store;
     private readonly IEnumerable<ISmartCollectionRule> _rules;
     private readonly ILocalLibraryService _localLibrary;
+    private readonly IEbookLibraryService _library;
 
-    public CollectionService(ILibraryIndexStore store, IEnumerable<ISmartCollectionRule> rules, ILocalLibraryService localLibrary)
+    public CollectionService(ILibraryIndexStore store, IEnumerable<ISmartCollectionRule> rules, ILocalLibraryService localLibrary, IEbookLibraryService library)
     {
         _store = store;
         _rules = rules;
         _localLibrary = localLibrary;
+        _library = library;
     }
 
     public async Task<IReadOnlyList<BookCollection>> ListCollectionsAsync(CancellationToken ct = default)
@@ -70,6 +72,7 @@ public sealed class CollectionService : ICollectionService
 
         var cols = (index.Collections ?? Array.Empty<BookCollection>()).Append(col).ToList();
         await _store.SaveAsync(index with { Collections = cols }, ct);
+        _library.InvalidateSnapshotCache();
         return col;
     }
 
@@ -82,17 +85,20 @@ public sealed class CollectionService : ICollectionService
         if (removed == 0) return false;
 
         await _store.SaveAsync(index with { Collections = cols }, ct);
+        _library.InvalidateSnapshotCache();
         return true;
     }
 
     public async Task AddBookToCollectionAsync(string collectionId, string bookId, CancellationToken ct = default)
     {
         await _store.AddCollectionBookAsync(collectionId, bookId, ct);
+        _library.InvalidateSnapshotCache();
     }
 
     public async Task RemoveBookFromCollectionAsync(string collectionId, string bookId, CancellationToken ct = default)
     {
         await _store.RemoveCollectionBookAsync(collectionId, bookId, ct);
+        _library.InvalidateSnapshotCache();
     }
 
     public async Task<IReadOnlyList<BookRecord>> GetCollectionBooksAsync(string collectionId, CancellationToken ct = default)
@@ -126,6 +132,7 @@ public sealed class CollectionService : ICollectionService
             .Select(c => c.Id == collectionId ? c with { Color = color } : c)
             .ToList();
         await _store.SaveAsync(index with { Collections = cols }, ct);
+        _library.InvalidateSnapshotCache();
     }
 
     public async Task<IReadOnlyList<LocalIndexedBook>> GetSmartCollectionLocalBooksAsync(string collectionId, CancellationToken ct = default)

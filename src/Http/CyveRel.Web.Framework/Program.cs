@@ -15,6 +15,13 @@ var app = builder.Build();
 app.UseAntiforgery();
 
 app.MapStaticAssets();
+// The cover thumbnails LocalBookCover writes, at the address it gives them.
+Directory.CreateDirectory(AppDataPaths.Combine("cover-thumbs"));
+app.UseStaticFiles(new StaticFileOptions
+{
+    FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(AppDataPaths.Combine("cover-thumbs")),
+    RequestPath = "/_cover-thumbs"
+});
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode()
     .AddAdditionalAssemblies(typeof(AppTranslations).Assembly);

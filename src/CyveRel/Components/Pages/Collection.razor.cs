@@ -941,7 +941,7 @@ public class Collection : ComponentBase, IDisposable
 
     private async Task ExtractCoversAsync()
     {
-        var cacheDir = AppDataPaths.Combine("my-library-covers");
+        var cacheDir = AppDataPaths.CombineUser("my-library-covers");
         Directory.CreateDirectory(cacheDir);
 
         foreach (var book in Books)

@@ -835,7 +835,7 @@ public class MyLibrary : ComponentBase, IDisposable
     /// </summary>
     private async Task ExtractCoversIncrementalAsync()
     {
-        var cacheDir = AppDataPaths.Combine("my-library-covers");
+        var cacheDir = AppDataPaths.CombineUser("my-library-covers");
         System.IO.Directory.CreateDirectory(cacheDir);
 
         int batchCount = 0;

@@ -140,6 +140,7 @@ namespace CyveRel.Services.Ebook
             try
             {
                 var coversDir = AppDataPaths.CombineUser("covers");
+                Directory.CreateDirectory(coversDir);
                 // Any failure here is swallowed and coverImagePath stays null.
                 coverImagePath = await adapter.ExtractCoverAsync(filePath, coversDir, cancellationToken);
             }

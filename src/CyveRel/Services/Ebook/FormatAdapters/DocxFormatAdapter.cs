@@ -311,15 +311,17 @@ public sealed class DocxFormatAdapter : IDocumentFormatAdapter
                 .Element(WNs + "pStyle")?
                 .Attribute(WNs + "val")?.Value;
 
-            if (styleName != null && IsHeadingStyle(styleName))
+            // Blank headings are not listed as units (ExtractHeadingsAsync), so they split nothing
+            // either, and unit i stays section i.
+            if (styleName != null && IsHeadingStyle(styleName) && !string.IsNullOrWhiteSpace(GetParagraphText(para)))
             {
                 // Flush current section and start a new one.
                 if (started && current.Count > 0)
                     sections.Add(current);
 
                 // The heading paragraph opens its own section, so each rendered section starts
-                // with its heading.
-                current = [para];
+                // with its heading; text before the first heading stays at the top of the first.
+                current = started ? [para] : [.. current, para];
                 started = true;
             }
             else

@@ -80,7 +80,12 @@ public sealed class Fb2FormatAdapter : IDocumentFormatAdapter
 
         // outputDirectory must already exist, since it is not created here. WriteAllBytesAsync
         // overwrites any file with that name.
-        var outputPath = Path.Combine(outputDirectory, $"cover{ext}");
+        // The name starts with a hash of the path, as EPUB covers do, so books sharing an output
+        // directory get separate files.
+        var hash = Convert.ToHexString(
+            System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(filePath))
+        ).ToLowerInvariant()[..16];
+        var outputPath = Path.Combine(outputDirectory, $"{hash}_cover{ext}");
         await File.WriteAllBytesAsync(outputPath, data, ct);
         return outputPath;
     }

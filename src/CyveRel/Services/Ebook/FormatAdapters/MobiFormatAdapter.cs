@@ -86,6 +86,8 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
 
         int recordListSize = numRecords * 8;
         byte[] recordList = new byte[recordListSize];
+        // The PalmDB header is 78 bytes; the record list follows it directly.
+        stream.Seek(78, SeekOrigin.Begin);
         if (await stream.ReadAsync(recordList.AsMemory(0, recordListSize), ct).ConfigureAwait(false) < recordListSize)
         {
             return FallbackMetadata(filePath);
@@ -108,8 +110,8 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
             return new DocumentMetadata(dbName, Array.Empty<string>(), Array.Empty<string>(), null, Array.Empty<string>(), null, null, Array.Empty<string>());
         }
 
-        uint nameOffset = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(record0.AsSpan(100));
-        uint nameLength = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(record0.AsSpan(104));
+        uint nameOffset = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(record0.AsSpan(84));
+        uint nameLength = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(record0.AsSpan(88));
 
         string? title;
         if (nameOffset > 0 && nameLength > 0 && (nameOffset + nameLength) <= (uint)rec0Read)
@@ -127,9 +129,9 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
         }
 
         string? language = null;
-        if (rec0Read >= 120)
+        if (rec0Read >= 96)
         {
-            uint langCode = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(record0.AsSpan(116));
+            uint langCode = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(record0.AsSpan(92));
             language = DecodeMobiLanguage(langCode);
         }
 
@@ -166,6 +168,8 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
 
         int recordListSize = numRecords * 8;
         byte[] recordList = new byte[recordListSize];
+        // The PalmDB header is 78 bytes; the record list follows it directly.
+        stream.Seek(78, SeekOrigin.Begin);
         if (await stream.ReadAsync(recordList.AsMemory(0, recordListSize), ct).ConfigureAwait(false) < recordListSize)
         {
             throw new InvalidDataException("Could not read record list.");
@@ -270,6 +274,12 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
                 {
                     decompressed.Add(compressed[i++]);
                 }
+            }
+            else if (b >= 0xC0)
+            {
+                // A space followed by the character b ^ 0x80
+                decompressed.Add((byte)' ');
+                decompressed.Add((byte)(b ^ 0x80));
             }
             else if (b >= 0x80)
             {

@@ -242,7 +242,9 @@ public sealed class RtfFormatAdapter : IDocumentFormatAdapter
                     var kwEnd = kwStart;
                     while (kwEnd < rtf.Length && char.IsLetter(rtf[kwEnd])) kwEnd++;
                     var kw = rtf[kwStart..kwEnd];
-                    if (kw is "fonttbl" or "headerl" or "headerr" or "footerl" or "footerr"
+                    // "{\*" opens an ignorable destination (\*\themedata, \*\datastore, ...).
+                    if (kwStart < rtf.Length && rtf[kwStart] == '*') kw = "*";
+                    if (kw is "*" or "info" or "fonttbl" or "headerl" or "headerr" or "footerl" or "footerr"
                         or "fldinst" or "colortbl" or "footnote" or "stylesheet" or "pict" or "object"
                         or "header" or "footer" or "field" or "datafield" or "themedata" or "datastore"
                         or "colorschememapping" or "latentstyles")
@@ -296,10 +298,22 @@ public sealed class RtfFormatAdapter : IDocumentFormatAdapter
                 while (i < rtf.Length && char.IsLetter(rtf[i])) i++;
                 var word = rtf[wordStart..i];
 
+                var paramStart = i;
                 if (i < rtf.Length && (rtf[i] == '-' || char.IsDigit(rtf[i])))
                 {
                     if (rtf[i] == '-') i++;
                     while (i < rtf.Length && char.IsDigit(rtf[i])) i++;
+                }
+
+                // \uN is a UTF-16 unit (negative above 32767), followed by one fallback character
+                // for readers without Unicode, which is skipped.
+                if (word == "u" && int.TryParse(rtf.AsSpan(paramStart, i - paramStart), out var unit))
+                {
+                    result.Append((char)(unit < 0 ? unit + 65536 : unit));
+                    if (i < rtf.Length && rtf[i] == ' ') i++;
+                    if (i + 1 < rtf.Length && rtf[i] == '\\' && rtf[i + 1] == '\'') i += 4;
+                    else if (i < rtf.Length && rtf[i] is not ('\\' or '{' or '}')) i++;
+                    continue;
                 }
 
                 // The match is exact, so "\pard" adds nothing.

@@ -52,6 +52,8 @@ public sealed class MyLibraryTests : IDisposable
         Assert.Contains(expected, html);
         if (ext is "rtf")
             Assert.DoesNotContain("504b", html);
+        if (ext is "epub")
+            Assert.Contains("color: teal", await Get<IEbookLibraryService>().GetChapterCssAsync(book.Id, 0));
         if (ext is "epub" or "txt" or "md" or "fb2" or "docx" or "mobi" or "pdf")
             Assert.Equal("Dune", book.Title);
     }
@@ -181,6 +183,22 @@ public sealed class MyLibraryTests : IDisposable
         Assert.Contains(groups, g => g.Value == "Frank Herbert" && g.BookCount == 1);
         Assert.Equal([book.Id], books.Select(b => b.Id));
         Assert.Equal(1, await library.CountBooksByGroupAsync(BrowseDimension.Author, "Frank Herbert"));
+    }
+
+    [Theory]
+    [InlineData("my-library", "My Library")]
+    [InlineData("my-library?filter=recent", "Recent")]
+    [InlineData("my-library?filter=favorites", "Favorites")]
+    public void NavMenu_LightsOnlyTheCurrentFilter(string address, string expected)
+    {
+        using var scope = _factory.Services.CreateScope();
+        using var ctx = new BunitContext();
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo(address);
+
+        var menu = ctx.Render<CyveRel.Web.Framework.Components.Layout.NavMenu>();
+
+        Assert.Equal([expected], menu.FindAll("a.active").Select(a => a.TextContent));
     }
 
     [Fact]

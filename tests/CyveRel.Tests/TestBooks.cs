@@ -30,7 +30,7 @@ public static class TestBooks
                 ("META-INF/container.xml", Bytes("""<?xml version="1.0"?><container version="1.0" xmlns="urn:oasis:names:tc:opendocument:xmlns:container"><rootfiles><rootfile full-path="OEBPS/content.opf" media-type="application/oebps-package+xml"/></rootfiles></container>""")),
                 ("OEBPS/content.opf", Bytes($"""<?xml version="1.0"?><package xmlns="http://www.idpf.org/2007/opf" version="3.0"><metadata xmlns:dc="http://purl.org/dc/elements/1.1/"><dc:title>{title}</dc:title><dc:creator>{author}</dc:creator><dc:language>en</dc:language><dc:subject>Tests</dc:subject><meta name="cover" content="cover"/></metadata><manifest><item id="cover" href="cover.png" media-type="image/png"/><item id="c1" href="c1.xhtml" media-type="application/xhtml+xml"/></manifest><spine><itemref idref="c1"/></spine></package>""")),
                 ("OEBPS/cover.png", Png),
-                ("OEBPS/c1.xhtml", Bytes($"""<html xmlns="http://www.w3.org/1999/xhtml"><head><title>One</title></head><body><h1>One</h1><p>{text}</p></body></html>"""))); break;
+                ("OEBPS/c1.xhtml", Bytes($$"""<html xmlns="http://www.w3.org/1999/xhtml"><head><title>One</title><style>p { color: teal; }</style></head><body><h1>One</h1><p>{{text}}</p></body></html>"""))); break;
             case "txt": File.WriteAllText(path, text); break;
             case "html": File.WriteAllText(path, $"<html><head><title>{title}</title><meta name=\"author\" content=\"{author}\"></head><body><p>{text}</p></body></html>"); break;
             case "md": File.WriteAllText(path, $"# {title}\n\n{text}\n"); break;

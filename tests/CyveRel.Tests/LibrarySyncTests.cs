@@ -1,15 +1,13 @@
 using System.IO.Compression;
-using System.Text;
 using CyveRel.Services;
 using CyveRel.Services.Ebook;
 using CyveRel.Services.WebReader;
-using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using NextUI.Core.Sync;
-using NextUI.Identity.ServerProfile;
 using NextUI.Sync.Engine;
+using NxReader.Library.Services.Sync;
 
 namespace CyveRel.Tests;
 
@@ -19,11 +17,10 @@ public sealed class LibrarySyncTests
     [Fact]
     public async Task Sync_CarriesBookStateAndRemovalsBetweenDevices()
     {
-        var (server, serverUrl) = await TestApp.StartServersAsync();
+        var (server, serverUrl) = await TestApp.StartServersAsync("--SignIn:Users:nextui-demo:ada=pw");
         await using var _ = server;
-        var account = "reader-" + Guid.NewGuid().ToString("N");
-        await using var a = new Device(serverUrl, account);
-        await using var b = new Device(serverUrl, account);
+        await using var a = await Device.SignedInAsync(serverUrl);
+        await using var b = await Device.SignedInAsync(serverUrl);
         var epub = BuildEpub("Sync Test Book");
 
         var bookA = await a.ImportAsync(epub);
@@ -40,7 +37,6 @@ public sealed class LibrarySyncTests
         var first = await b.SyncAsync();
 
         Assert.True(first.Success, first.ErrorMessage);
-        b.Use();
         b.Use();
         Assert.Contains(bookB, await b.Get<IFavoriteStore>().GetFavoritesAsync());
         var position = await b.Get<IEbookLibraryService>().GetReadingPositionAsync(bookB);
@@ -61,11 +57,10 @@ public sealed class LibrarySyncTests
     [Fact]
     public async Task Sync_CarriesWebArticlesAndCollections()
     {
-        var (server, serverUrl) = await TestApp.StartServersAsync();
+        var (server, serverUrl) = await TestApp.StartServersAsync("--SignIn:Users:nextui-demo:ada=pw");
         await using var _ = server;
-        var account = "reader-" + Guid.NewGuid().ToString("N");
-        await using var a = new Device(serverUrl, account);
-        await using var b = new Device(serverUrl, account);
+        await using var a = await Device.SignedInAsync(serverUrl);
+        await using var b = await Device.SignedInAsync(serverUrl);
         a.Use();
         var web = a.Get<IWebReaderService>();
         await web.InitializeAsync();
@@ -98,11 +93,10 @@ public sealed class LibrarySyncTests
     [Fact]
     public async Task FirstSync_OnEmptyDevice_PullsBeforeItProjects()
     {
-        var (server, serverUrl) = await TestApp.StartServersAsync();
+        var (server, serverUrl) = await TestApp.StartServersAsync("--SignIn:Users:nextui-demo:ada=pw");
         await using var _ = server;
-        var account = "reader-" + Guid.NewGuid().ToString("N");
-        await using var a = new Device(serverUrl, account);
-        await using var b = new Device(serverUrl, account);
+        await using var a = await Device.SignedInAsync(serverUrl);
+        await using var b = await Device.SignedInAsync(serverUrl);
         var bookA = await a.ImportAsync(BuildEpub("Kept Book"));
         a.Use();
         await a.Get<IFavoriteStore>().ToggleFavoriteAsync(bookA);
@@ -119,7 +113,7 @@ public sealed class LibrarySyncTests
     [Fact]
     public async Task Sync_WithNoServerProfile_StaysLocalAndSaysSo()
     {
-        await using var device = new Device(serverUrl: null, account: "none");
+        await using var device = new Device(serverUrl: null);
 
         var result = await device.SyncAsync();
 
@@ -129,31 +123,56 @@ public sealed class LibrarySyncTests
     }
 
     /// <summary>
-    /// One device: the program's composition over a data folder (a local user) of its own, with a
-    /// server profile pointing at the stand-in server and a bearer token for the account.
+    /// One device: the program's composition with the stand-in servers as its sync server, signed in
+    /// to the account "ada" through the account binding, as /account does. The test process has one
+    /// data folder, so a device keeps its sign-in (app.db and the identity folder) aside while the
+    /// other one is in use.
     /// </summary>
     private sealed class Device : IAsyncDisposable
     {
+        private static Device? _inUse;
         private readonly WebApplicationFactory<Program> _factory;
-        private readonly string _userId = AppDataCollection.NewUser();
+        private readonly string _aside = Directory.CreateTempSubdirectory("cyverel-device-").FullName;
 
-        public Device(string? serverUrl, string account)
+        public Device(string? serverUrl)
         {
-            var profile = serverUrl is null
-                ? null
-                : new ServerProfile
-                {
-                    AuthServer = new AuthServerSettings { Url = serverUrl + "/realms/test", ClientId = "cyverel" },
-                    DataServer = new DataServerSettings { Url = serverUrl },
-                };
-            _factory = TestApp.Create().WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
+            _factory = TestApp.Create(serverUrl is null ? null : new Dictionary<string, string?>
             {
-                services.AddSingleton<IServerProfileService>(new FixedProfile(profile));
-                services.AddSingleton<ISyncAccessTokenProvider>(new FixedToken(UnsignedJwt(account)));
-            }));
+                ["SyncServer:AuthServerUrl"] = serverUrl,
+                ["SyncServer:Realm"] = "nextui-demo",
+                ["SyncServer:ClientId"] = "cyverel",
+                ["SyncServer:DataServerUrl"] = serverUrl,
+            });
+            Use();
+            AppDataCollection.NewUser();
         }
 
-        public void Use() => AppDataPaths.SetCurrentUser(_userId);
+        public static async Task<Device> SignedInAsync(string serverUrl)
+        {
+            var device = new Device(serverUrl);
+            var result = await device.Get<IRemoteIdentityBindingService>().BindExistingAccountAsync("ada", "pw");
+            Assert.True(result.Success, result.ErrorMessage);
+            return device;
+        }
+
+        public void Use()
+        {
+            if (_inUse == this) return;
+            _inUse?.Move(toAside: true);
+            Move(toAside: false);
+            _inUse = this;
+        }
+
+        private void Move(bool toAside)
+        {
+            SqliteConnection.ClearAllPools();
+            foreach (var name in new[] { "app.db", "identity" })
+            {
+                var (from, to) = toAside ? (AppDataPaths.Combine(name), Path.Combine(_aside, name)) : (Path.Combine(_aside, name), AppDataPaths.Combine(name));
+                if (File.Exists(from)) File.Move(from, to);
+                if (Directory.Exists(from)) Directory.Move(from, to);
+            }
+        }
 
         public T Get<T>() where T : notnull => _factory.Services.GetRequiredService<T>();
 
@@ -172,23 +191,14 @@ public sealed class LibrarySyncTests
             return Get<ISyncStatusService>().ManualSyncAsync();
         }
 
-        public ValueTask DisposeAsync() => _factory.DisposeAsync();
-    }
-
-    private sealed class FixedProfile(ServerProfile? profile) : IServerProfileService
-    {
-        public Task<ServerProfile?> GetActiveProfileAsync() => Task.FromResult(profile);
-    }
-
-    private sealed class FixedToken(string token) : ISyncAccessTokenProvider
-    {
-        public Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult<string?>(token);
-    }
-
-    private static string UnsignedJwt(string subject)
-    {
-        static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        return $"{Part("{\"alg\":\"none\"}")}.{Part($"{{\"sub\":\"{subject}\"}}")}.x";
+        public async ValueTask DisposeAsync()
+        {
+            // The sign-in is dropped, so a stored one does not override AppDataCollection.NewUser().
+            if (_inUse == this) Move(toAside: true);
+            if (_inUse == this) _inUse = null;
+            Directory.Delete(_aside, recursive: true);
+            await _factory.DisposeAsync();
+        }
     }
 
     private static byte[] BuildEpub(string title)

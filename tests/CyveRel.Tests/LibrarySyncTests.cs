@@ -6,7 +6,10 @@ using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using NextUI.Core.Sync;
+using NextUI.Identity;
+using NextUI.Identity.Local;
 using NextUI.Sync.Engine;
+using NextUI.Sync.Services;
 using NxReader.Library.Services.Sync;
 
 namespace CyveRel.Tests;
@@ -120,6 +123,32 @@ public sealed class LibrarySyncTests
         Assert.True(result.Success);
         Assert.Equal((0, 0), (result.PushedCount, result.PulledCount));
         Assert.Equal(SyncEngine.NoServerReason, result.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task AfterASwitchToAnUnboundUser_SyncStaysLocal_UntilTheBoundUserIsBack()
+    {
+        var (server, serverUrl) = await TestApp.StartServersAsync("--SignIn:Users:nextui-demo:ada=pw");
+        await using var _ = server;
+        await using var device = await Device.SignedInAsync(serverUrl);
+        var identity = device.Get<IIdentityService>();
+        var ada = identity.CurrentUser.UserId;
+        var bob = await device.Get<ILocalUserService>().CreateUserAsync("Bob");
+
+        // As the shell does on UserSwitched.
+        async Task SwitchAsync(string userId)
+        {
+            await identity.LoginAsync(userId);
+            using var scope = device.Get<IServiceScopeFactory>().CreateScope();
+            await scope.ServiceProvider.GetRequiredService<LibrarySyncShellStateCoordinator>().RefreshAsync(identity.CurrentUser);
+        }
+
+        await SwitchAsync(bob.UserId);
+        Assert.Equal(SyncStatusService.NotSignedInReason, (await device.SyncAsync()).ErrorMessage);
+        await SwitchAsync(ada);
+        var back = await device.SyncAsync();
+        Assert.True(back.Success);
+        Assert.Null(back.ErrorMessage);
     }
 
     /// <summary>

@@ -98,6 +98,12 @@ public interface ISyncAccessTokenProvider
 public interface ICurrentUserProvider
 {
     string? UserId { get; }
+
+    bool IsAuthenticated { get; }
+
+    bool HasServerConfigured { get; }
+
+    bool IsLocalMode { get; }
 }
 
 public interface ISyncUserIdProvider

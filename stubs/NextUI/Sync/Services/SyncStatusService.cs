@@ -1,5 +1,6 @@
 // Stand-in for NextUI.Sync.Services' sync status service: runs one engine round on request and
-// keeps the display state, the last result and time, and why sync stays local.
+// keeps the display state, the last result and time, and why sync stays local (no server, or a
+// sync server with no signed-in sync session for the current user).
 using NextUI.Core.Sync;
 using NextUI.Sync.Engine;
 using NextUI.Sync.Storage;
@@ -8,7 +9,10 @@ namespace NextUI.Sync.Services;
 
 public sealed class SyncStatusService : ISyncStatusService
 {
+    public const string NotSignedInReason = "Not signed in to the sync server; the library stays on this device.";
+
     private readonly ISyncEngine _engine;
+    private readonly ICurrentUserProvider _currentUser;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
     public SyncStatusService(
@@ -18,6 +22,7 @@ public sealed class SyncStatusService : ISyncStatusService
         ISyncableDbContextAccessor? dbContexts = null)
     {
         _engine = engine;
+        _currentUser = currentUser;
     }
 
     public event Action? StateChanged;
@@ -50,7 +55,9 @@ public sealed class SyncStatusService : ISyncStatusService
             SyncResult result;
             try
             {
-                var round = await _engine.RunRoundAsync().ConfigureAwait(false);
+                var round = _currentUser is { IsLocalMode: false, HasServerConfigured: true, IsAuthenticated: false }
+                    ? new SyncRoundResult(0, 0, NotSignedInReason)
+                    : await _engine.RunRoundAsync().ConfigureAwait(false);
                 DisabledReason = round.DisabledReason;
                 result = new SyncResult
                 {

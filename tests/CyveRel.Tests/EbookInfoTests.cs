@@ -43,9 +43,6 @@ public class EbookInfoTests
         return path;
     }
 
-    private static string NewFolder() =>
-        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cyverel-info-" + Guid.NewGuid().ToString("N"))).FullName;
-
     private static BunitContext NewContext()
     {
         AppDataCollection.NewUser();
@@ -60,7 +57,7 @@ public class EbookInfoTests
     {
         await using var ctx = NewContext();
         var library = ctx.Services.GetRequiredService<IEbookLibraryService>();
-        var book = (await library.ImportBookFromPathAsync(WriteEpub(NewFolder(), "Harbour Lights", "Chapter 1", "Chapter 2"))).Book!;
+        var book = (await library.ImportBookFromPathAsync(WriteEpub(TestBooks.NewFolder(), "Harbour Lights", "Chapter 1", "Chapter 2"))).Book!;
 
         var page = ctx.Render<EbookInfo>(p => p.Add(x => x.BookId, book.Id));
         page.WaitForAssertion(() => Assert.Equal("Harbour Lights", page.Find(".ebook-info-title").TextContent));
@@ -81,7 +78,7 @@ public class EbookInfoTests
     {
         await using var ctx = NewContext();
         var local = ctx.Services.GetRequiredService<ILocalLibraryService>();
-        var folder = NewFolder();
+        var folder = TestBooks.NewFolder();
         var path = WriteEpub(folder, "Desert Wind", "Chapter 1");
         File.Copy(path, Path.Combine(folder, "copy.epub"));
         await local.AddRootAsync(folder);
@@ -102,7 +99,7 @@ public class EbookInfoTests
     public async Task Split_OfATwoVolumeEpub_YieldsTwoSubBooks()
     {
         await using var ctx = NewContext();
-        var path = WriteEpub(NewFolder(), "The Harbour Collection",
+        var path = WriteEpub(TestBooks.NewFolder(), "The Harbour Collection",
             "Book I", "Chapter 1", "Chapter 2", "Chapter 3", "Book II", "Chapter 1", "Chapter 2", "Chapter 3");
         var parent = (await ctx.Services.GetRequiredService<IEbookLibraryService>().ImportBookFromPathAsync(path)).Book!;
 

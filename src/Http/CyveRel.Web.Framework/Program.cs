@@ -17,7 +17,7 @@ app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode()
-    .AddAdditionalAssemblies(typeof(AppTranslations).Assembly);
+    .AddAdditionalAssemblies(typeof(AppTranslations).Assembly, typeof(NextUI.App.SettingsPage).Assembly);
 
 app.Run();
 

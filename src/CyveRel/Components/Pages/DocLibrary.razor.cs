@@ -78,21 +78,27 @@ public class DocLibrary : ComponentBase, IDisposable
     /// A zero total would divide by zero, so it shows 0. Otherwise the value is rounded and
     /// clamped: 37 of 120 files gives 31, and a processed count above the total still shows 100.
     /// </summary>
-    private int ScanProgressPercent => ScanStatus.TotalFiles <= 0
+    private int ScanProgressPercent => ScanStatus.SupportedFiles <= 0
         ? 0
-        : Math.Clamp((int)Math.Round(ScanStatus.ProcessedFiles * 100d / ScanStatus.TotalFiles), 0, 100);
+        : Math.Clamp((int)Math.Round(ScanStatus.ProcessedFiles * 100d / ScanStatus.SupportedFiles), 0, 100);
 
     private IReadOnlyList<LocalBookFormat> ActiveFormats => ActiveTab switch
     {
         DocTab.Pdf => LocalBookFormatCategories.PdfFormats,
         DocTab.Other => LocalBookFormatCategories.OtherDocumentFormats,
+        DocTab.Ebook => LocalBookFormatCategories.EbookFormats,
         _ => LocalBookFormatCategories.DocumentFormats,
     };
+
+    /// <summary>
+    /// /ebook-library shows the local library's ebook formats on this page, under its own title.
+    /// </summary>
+    private string PageTitle => ActiveTab == DocTab.Ebook ? T("Library.Title") : T("DocLibrary.Title");
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<SxPageTitle>(0);
-        builder.AddComponentParameter(1, "Title", T("DocLibrary.Title"));
+        builder.AddComponentParameter(1, "Title", PageTitle);
         builder.CloseComponent();
 
         builder.OpenElement(3, "div");
@@ -107,7 +113,7 @@ public class DocLibrary : ComponentBase, IDisposable
         builder.OpenElement(12, "div");
         builder.AddAttribute(13, "class", "booklist-title-group");
         builder.OpenElement(15, "h1");
-        builder.AddContent(17, T("DocLibrary.Title"));
+        builder.AddContent(17, PageTitle);
         builder.CloseElement();
         builder.OpenElement(19, "p");
         builder.AddContent(21, T("Common.Total"));
@@ -123,25 +129,32 @@ public class DocLibrary : ComponentBase, IDisposable
         builder.OpenElement(29, "div");
         builder.AddAttribute(30, "class", "booklist-controls");
 
-        // Tabs
-        builder.OpenElement(32, "div");
-        builder.AddAttribute(33, "class", "doc-tab-group");
-        builder.OpenElement(35, "button");
-        builder.AddAttribute(36, "class", $"doc-tab-btn {(ActiveTab == DocTab.All ? "active" : null)}");
-        builder.AddAttribute(37, "onclick", EventCallback.Factory.Create(this, () => SwitchTab(DocTab.All)));
-        builder.AddContent(39, T("DocLibrary.AllDocs"));
-        builder.CloseElement();
-        builder.OpenElement(41, "button");
-        builder.AddAttribute(42, "class", $"doc-tab-btn {(ActiveTab == DocTab.Pdf ? "active" : null)}");
-        builder.AddAttribute(43, "onclick", EventCallback.Factory.Create(this, () => SwitchTab(DocTab.Pdf)));
-        builder.AddContent(45, T("DocLibrary.PdfDocs"));
-        builder.CloseElement();
-        builder.OpenElement(47, "button");
-        builder.AddAttribute(48, "class", $"doc-tab-btn {(ActiveTab == DocTab.Other ? "active" : null)}");
-        builder.AddAttribute(49, "onclick", EventCallback.Factory.Create(this, () => SwitchTab(DocTab.Other)));
-        builder.AddContent(51, T("DocLibrary.OtherDocs"));
-        builder.CloseElement();
-        builder.CloseElement(); // doc-tab-group
+        // Tabs; the ebook library has its scan controls there instead.
+        if (ActiveTab == DocTab.Ebook)
+        {
+            builder.AddContent(31, RenderScanControls());
+        }
+        else
+        {
+            builder.OpenElement(32, "div");
+            builder.AddAttribute(33, "class", "doc-tab-group");
+            builder.OpenElement(35, "button");
+            builder.AddAttribute(36, "class", $"doc-tab-btn {(ActiveTab == DocTab.All ? "active" : null)}");
+            builder.AddAttribute(37, "onclick", EventCallback.Factory.Create(this, () => SwitchTab(DocTab.All)));
+            builder.AddContent(39, T("DocLibrary.AllDocs"));
+            builder.CloseElement();
+            builder.OpenElement(41, "button");
+            builder.AddAttribute(42, "class", $"doc-tab-btn {(ActiveTab == DocTab.Pdf ? "active" : null)}");
+            builder.AddAttribute(43, "onclick", EventCallback.Factory.Create(this, () => SwitchTab(DocTab.Pdf)));
+            builder.AddContent(45, T("DocLibrary.PdfDocs"));
+            builder.CloseElement();
+            builder.OpenElement(47, "button");
+            builder.AddAttribute(48, "class", $"doc-tab-btn {(ActiveTab == DocTab.Other ? "active" : null)}");
+            builder.AddAttribute(49, "onclick", EventCallback.Factory.Create(this, () => SwitchTab(DocTab.Other)));
+            builder.AddContent(51, T("DocLibrary.OtherDocs"));
+            builder.CloseElement();
+            builder.CloseElement(); // doc-tab-group
+        }
 
         // Layout toggle
         builder.OpenElement(53, "div");
@@ -162,7 +175,7 @@ public class DocLibrary : ComponentBase, IDisposable
 
         // Search
         builder.OpenComponent<SxSearch>(70);
-        builder.AddComponentParameter(71, "Placeholder", T("DocLibrary.SearchPlaceholder"));
+        builder.AddComponentParameter(71, "Placeholder", ActiveTab == DocTab.Ebook ? T("Library.SearchPlaceholder") : T("DocLibrary.SearchPlaceholder"));
         builder.AddComponentParameter(72, "Value", SearchText);
         builder.AddComponentParameter(73, "ValueChanged", EventCallback.Factory.Create<string>(this, value =>
         {
@@ -234,14 +247,14 @@ public class DocLibrary : ComponentBase, IDisposable
         builder.OpenElement(106, "span");
         builder.AddContent(108, BottomStatusText);
         builder.CloseElement();
-        if (ScanStatus.TotalFiles > 0)
+        if (ScanStatus.SupportedFiles > 0)
         {
             builder.OpenElement(109, "span");
             builder.AddContent(111, T("Library.Processed"));
             builder.AddContent(112, " ");
             builder.AddContent(113, ScanStatus.ProcessedFiles);
             builder.AddContent(114, "/");
-            builder.AddContent(115, ScanStatus.TotalFiles);
+            builder.AddContent(115, ScanStatus.SupportedFiles);
             builder.AddContent(116, " (");
             builder.AddContent(117, ScanProgressPercent);
             builder.AddContent(118, "%)");
@@ -311,6 +324,7 @@ public class DocLibrary : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         Locale.Changed += HandleLocaleChanged;
+        ActiveTab = RouteTab();
         // Reads the same "doc-library" key that SetLayout writes, so the chosen view survives
         // navigation.
         LayoutMode = LayoutStore.GetMode("doc-library") == ViewLayoutMode.Grid ? BookLayoutMode.Grid : BookLayoutMode.List;
@@ -343,16 +357,9 @@ public class DocLibrary : ComponentBase, IDisposable
 
     protected override async Task OnParametersSetAsync()
     {
-        // The route segment is matched case-insensitively. A missing or unknown value selects the
-        // All tab.
-        var tab = CategoryFilter?.ToLowerInvariant() switch
-        {
-            "pdf" => DocTab.Pdf,
-            "other" => DocTab.Other,
-            _ => DocTab.All,
-        };
-        // OnInitializedAsync has already counted with the default All tab, so only a different tab
-        // needs a recount. For /doc-library nothing is fetched twice.
+        var tab = RouteTab();
+        // OnInitializedAsync has already counted with the route's tab, so only a different tab
+        // needs a recount. Nothing is fetched twice on first load.
         if (tab != ActiveTab)
         {
             ActiveTab = tab;
@@ -371,6 +378,64 @@ public class DocLibrary : ComponentBase, IDisposable
             await JS.InvokeVoidAsync("cyverelLayout.observeWidth", ".ebook-virtual-stage", _selfRef, nameof(OnGridHostWidthChanged));
             await UpdateGridColumnsAsync();
         }
+    }
+
+    private DocTab RouteTab()
+    {
+        if (this is EbookLibrary)
+            return DocTab.Ebook;
+        // The route segment is matched case-insensitively. A missing or unknown value selects the
+        // All tab.
+        return CategoryFilter?.ToLowerInvariant() switch
+        {
+            "pdf" => DocTab.Pdf,
+            "other" => DocTab.Other,
+            _ => DocTab.All,
+        };
+    }
+
+    /// <summary>
+    /// The ebook library's scan controls: refresh (a full scan) and continue, or cancel while a
+    /// scan runs.
+    /// </summary>
+    private RenderFragment RenderScanControls() => builder =>
+    {
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "library-scan-controls");
+        if (ScanStatus.State is ScanRunState.Running or ScanRunState.Paused)
+        {
+            AddScanButton(builder, 2, "stop", T("Common.Cancel"), async () =>
+            {
+                StatusMessage = T("Library.CancelRequested");
+                await LocalLibrary.CancelScanAsync();
+            });
+        }
+        else
+        {
+            AddScanButton(builder, 3, "rotate", T("Common.Refresh"), () => StartScanAsync(false, T("Library.RefreshStarted")));
+            AddScanButton(builder, 4, "forward", T("Library.Continue"), () => StartScanAsync(true, T("Library.ContinueScan")));
+        }
+        builder.CloseElement();
+    };
+
+    private void AddScanButton(RenderTreeBuilder builder, int sequence, string icon, string text, Func<Task> onClick)
+    {
+        builder.OpenRegion(sequence);
+        builder.OpenComponent<SxButton>(0);
+        builder.AddComponentParameter(1, "IconStart", icon);
+        builder.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, onClick));
+        builder.AddAttribute(3, "ChildContent", (RenderFragment)(b => b.AddContent(0, text)));
+        builder.CloseComponent();
+        builder.CloseRegion();
+    }
+
+    private async Task StartScanAsync(bool continueInterrupted, string message)
+    {
+        StatusMessage = message;
+        await LocalLibrary.StartScanAsync(continueInterrupted);
+        // Polling restarts from Running, so the scan's end reloads the list however soon it comes.
+        ScanStatus = ScanStatus with { State = ScanRunState.Running };
+        StartStatusPolling();
     }
 
     private async Task RefreshCountsAsync()
@@ -893,6 +958,8 @@ public class DocLibrary : ComponentBase, IDisposable
                         ScanStatus = latest;
                     if (completedTransition)
                     {
+                        // A notice such as "Refresh started." gives way to the scan's outcome.
+                        StatusMessage = string.Empty;
                         await RefreshCountsAsync();
                         await RefreshVirtualizedAsync();
                     }
@@ -944,5 +1011,5 @@ public class DocLibrary : ComponentBase, IDisposable
     private sealed record GridRow(IReadOnlyList<LocalIndexedBook> Items);
 
     private enum BookLayoutMode { List, Grid }
-    private enum DocTab { All, Pdf, Other }
+    private enum DocTab { All, Pdf, Other, Ebook }
 }

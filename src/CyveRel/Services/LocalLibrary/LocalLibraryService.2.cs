@@ -305,7 +305,7 @@ LIMIT $limit
             author,
             language,
             identifier,
-            null,
+            info.Book.ProviderItemId,
             coverHref,
             coverImagePath,
             metadataJson,
@@ -403,6 +403,11 @@ LIMIT $limit
     public async Task ResumeScanAsync(CancellationToken cancellationToken = default)
     {
         _pauseEvent.Set();
+        // Like pausing, resuming with no running scan leaves the stored state as it is.
+        if (_scanTask is null || _scanTask.IsCompleted)
+        {
+            return;
+        }
         await UpdateScanStateKeepCountsAsync(ScanRunState.Running, cancellationToken);
     }
 
@@ -714,7 +719,8 @@ ON CONFLICT(user_id) DO UPDATE SET state=$state, updated_utc=$updated
                 }
 
                 await UpdateScanStateAsync(
-                    ScanRunState.Running,
+                    // A pause requested while this file ran stays Paused.
+                    _pauseEvent.IsSet ? ScanRunState.Running : ScanRunState.Paused,
                     total,
                     supported,
                     unsupported,
@@ -740,7 +746,8 @@ ON CONFLICT(user_id) DO UPDATE SET state=$state, updated_utc=$updated
                 lastError = $"{Path.GetFileName(probe.Entry.DisplayPath)}: {ex.Message}";
                 await AddScanIssueAsync("file_failed", probe.Entry.DisplayPath, ex.Message, cancellationToken);
                 await UpdateScanStateAsync(
-                    ScanRunState.Running,
+                    // A pause requested while this file ran stays Paused.
+                    _pauseEvent.IsSet ? ScanRunState.Running : ScanRunState.Paused,
                     total,
                     supported,
                     unsupported,

@@ -72,7 +72,7 @@ public sealed partial class LocalLibraryService
             if (!IsKnownFormatHint(format))
             {
                 await AddScanIssueAsync("skipped_unknown_format", file.RelativePath ?? file.Name, "Unsupported local book format.", cancellationToken);
-                continue;
+                // The file still goes on, so the scan counts it as unsupported; processing drops it.
             }
 
             yield return new ScanFileProbe(root.Root, root.AccessiblePath, file, materializedPath, format, rootId, rootId, root.FileSession);

@@ -182,11 +182,11 @@ public class BrowseBooks : ComponentBase, IDisposable
     /// dimension/value/search filter.</summary>
     private async Task<int> RefreshCountIfNeeded(string? search)
     {
-        if (!_needsCountRefresh)
+        // TotalCount is current only once a count has landed; a provider call that arrives while
+        // the first count is in flight counts too, rather than reporting no books.
+        if (!_needsCountRefresh && _hasLoaded)
             return TotalCount;
 
-        // The flag is cleared before the await, so a provider call that arrives while a count is
-        // in flight returns the current TotalCount instead of starting a second count.
         _needsCountRefresh = false;
         var dim = ParsedDimension;
         var val = DecodedValue;

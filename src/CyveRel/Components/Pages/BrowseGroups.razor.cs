@@ -149,9 +149,10 @@ public partial class BrowseGroups : ComponentBase, IDisposable
             "my-library" => null,
             _ => LocalBookFormatCategories.EbookFormats
         };
-        // The flag is taken and cleared before the query, so only the first provider call after a
-        // search or parameter change recounts. Later page requests reuse TotalCount.
-        var refreshCount = _needsCountRefresh;
+        // The flag is taken and cleared before the query, so the first provider call after a
+        // search or parameter change recounts. Later page requests reuse TotalCount once that
+        // count has landed; until then they count too, as TotalCount is not yet current.
+        var refreshCount = _needsCountRefresh || !_hasLoaded;
         _needsCountRefresh = false;
 
         // The queries run off the renderer's context.

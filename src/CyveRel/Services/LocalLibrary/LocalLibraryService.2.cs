@@ -691,7 +691,7 @@ ON CONFLICT(user_id) DO UPDATE SET state=$state, updated_utc=$updated
         // Seeded with the root count so the warning stays visible in lastError for the whole scan
         // unless a file failure replaces it.
         string? lastError = inaccessibleRoots > 0 ? $"Inaccessible roots: {inaccessibleRoots}" : null;
-        await UpdateScanStateAsync(ScanRunState.Running, total, supported, unsupported, inaccessibleDirs, 0, 0, 0, 0, null, lastError, "Scanning...", cancellationToken);
+        await UpdateScanStateAsync(_pauseEvent.IsSet ? ScanRunState.Running : ScanRunState.Paused, total, supported, unsupported, inaccessibleDirs, 0, 0, 0, 0, null, lastError, "Scanning...", cancellationToken);
 
         foreach (var probe in files)
         {

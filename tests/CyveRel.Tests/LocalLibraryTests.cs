@@ -59,7 +59,7 @@ public sealed class LocalLibraryTests : IDisposable
     {
         AppDataCollection.NewUser();
         var folder = NewFolder();
-        for (var i = 0; i < 1500; i++)
+        for (var i = 0; i < 20; i++)
             File.WriteAllText(Path.Combine(folder, $"note{i}.txt"), $"note {i}");
         await Library.AddRootAsync(folder);
 
@@ -68,21 +68,21 @@ public sealed class LocalLibraryTests : IDisposable
         Assert.Equal(ScanRunState.Idle, (await Library.GetScanStatusAsync()).State);
 
         await Library.StartScanAsync();
-        await WaitForAsync(s => s.ProcessedFiles > 0);
         await Library.PauseScanAsync();
-        await Task.Delay(300);
-        var paused = await Library.GetScanStatusAsync();
+        var paused = await WaitForAsync(s => s.State == ScanRunState.Paused && s.SupportedFiles == 20);
         await Task.Delay(300);
         Assert.Equal((ScanRunState.Paused, paused.ProcessedFiles), ((await Library.GetScanStatusAsync()).State, (await Library.GetScanStatusAsync()).ProcessedFiles));
 
         await Library.ResumeScanAsync();
-        var done = await WaitForAsync(s => s.State == ScanRunState.Completed);
-        Assert.Equal(1500, done.ProcessedFiles);
+        Assert.Equal(20, (await WaitForAsync(s => s.State == ScanRunState.Completed)).ProcessedFiles);
 
+        await SettleAsync();
         await Library.StartScanAsync();
-        await WaitForAsync(s => s.State == ScanRunState.Running && s.ProcessedFiles > 0);
+        await Library.PauseScanAsync();
+        // The new scan's own counts, not the last scan's kept by the pause.
+        await WaitForAsync(s => s.State == ScanRunState.Paused && s.SupportedFiles == 20 && s.ProcessedFiles < 20);
         await Library.CancelScanAsync();
-        Assert.Equal(ScanRunState.Cancelled, (await WaitForAsync(s => s.State != ScanRunState.Running)).State);
+        await WaitForAsync(s => s.State == ScanRunState.Cancelled);
     }
 
     [Fact]
@@ -153,10 +153,17 @@ public sealed class LocalLibraryTests : IDisposable
 
     private async Task<LocalScanStatus> ScanAsync(Func<Task> start)
     {
+        await SettleAsync();
         var startedAt = DateTimeOffset.UtcNow;
         await start();
         return await WaitForAsync(s => s.UpdatedAt >= startedAt && s.State is ScanRunState.Completed or ScanRunState.Failed or ScanRunState.Cancelled);
     }
+
+    /// <summary>
+    /// A scan writes its final state a moment before its task ends, and a start request during
+    /// that moment is ignored; this awaits the end of the last scan.
+    /// </summary>
+    private Task SettleAsync() => ((LocalLibraryService)Library).ResetAsync();
 
     private async Task<LocalScanStatus> WaitForAsync(Func<LocalScanStatus, bool> condition)
     {

@@ -691,10 +691,17 @@ ON CONFLICT(user_id) DO UPDATE SET state=$state, updated_utc=$updated
         // Seeded with the root count so the warning stays visible in lastError for the whole scan
         // unless a file failure replaces it.
         string? lastError = inaccessibleRoots > 0 ? $"Inaccessible roots: {inaccessibleRoots}" : null;
-        await UpdateScanStateAsync(_pauseEvent.IsSet ? ScanRunState.Running : ScanRunState.Paused, total, supported, unsupported, inaccessibleDirs, 0, 0, 0, 0, null, lastError, "Scanning...", cancellationToken);
+        await UpdateScanStateAsync(ScanRunState.Running, total, supported, unsupported, inaccessibleDirs, 0, 0, 0, 0, null, lastError, "Scanning...", cancellationToken);
 
         foreach (var probe in files)
         {
+            // A pause requested while the last state was being written is recorded again here,
+            // after that write, so the stored state does not stay Running while paused.
+            if (!_pauseEvent.IsSet)
+            {
+                await UpdateScanStateKeepCountsAsync(ScanRunState.Paused, cancellationToken);
+            }
+
             // Blocks this background thread while paused. Passing the token makes Cancel wake the
             // wait by throwing OperationCanceledException, so a paused scan can still be
             // cancelled.
@@ -719,8 +726,7 @@ ON CONFLICT(user_id) DO UPDATE SET state=$state, updated_utc=$updated
                 }
 
                 await UpdateScanStateAsync(
-                    // A pause requested while this file ran stays Paused.
-                    _pauseEvent.IsSet ? ScanRunState.Running : ScanRunState.Paused,
+                    ScanRunState.Running,
                     total,
                     supported,
                     unsupported,
@@ -746,8 +752,7 @@ ON CONFLICT(user_id) DO UPDATE SET state=$state, updated_utc=$updated
                 lastError = $"{Path.GetFileName(probe.Entry.DisplayPath)}: {ex.Message}";
                 await AddScanIssueAsync("file_failed", probe.Entry.DisplayPath, ex.Message, cancellationToken);
                 await UpdateScanStateAsync(
-                    // A pause requested while this file ran stays Paused.
-                    _pauseEvent.IsSet ? ScanRunState.Running : ScanRunState.Paused,
+                    ScanRunState.Running,
                     total,
                     supported,
                     unsupported,

@@ -16,6 +16,10 @@ public class Program
         var app = builder.Build();
 
         app.MapGet("/", () => "CyveRel stand-in servers");
+        app.MapChat();
+        app.MapSignIn();
+        app.MapGutenberg();
+        app.MapSyncData();
 
         return app;
     }

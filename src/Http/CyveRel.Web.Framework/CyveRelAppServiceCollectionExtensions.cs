@@ -3,7 +3,9 @@ using CyveRel.Services.Ebook;
 using CyveRel.Services.ReaderHost;
 using CyveRel.Services.Settings;
 using CyveRel.Services.Translation;
+using CyveRel.Web.Framework.Components.Settings;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using NextUI.App;
 using NextUI.Blazor.Services;
 using NextUI.Core;
 using NextUI.Core.Services;
@@ -33,6 +35,10 @@ public static class CyveRelAppServiceCollectionExtensions
         services.AddNxReaderLibraryReaderHostServices<ReaderHostRouteAssemblyProvider>();
         services.AddNxReaderLibrarySync();
         services.AddCyveRelSettingsPageConfiguration();
+        services.AddSingleton<ISettingsPageConfiguration>(_ => new SettingsPageConfiguration
+        {
+            AdditionalGroups = SettingsPageConfiguration.RenderComponent<TranslationAiSettingsGroup>(),
+        });
 
         // Singleton, as the sync token provider that takes it is one.
         services.AddSingleton(new HttpClient());
@@ -57,12 +63,18 @@ public static class CyveRelAppServiceCollectionExtensions
         services.AddScoped<IGlobalPageService, GlobalPageService>();
 
         // Accounts and the sync server.
+        services.AddSingleton(_ => new IdentityStore(AppDataPaths.AppDataRoot));
         services.AddSingleton<ILocalUserService, LocalUserService>();
         services.AddSingleton<IIdentityService, IdentityService>();
         services.AddSingleton<ICanonicalUserIdService, CanonicalUserIdService>();
         services.AddSingleton<IServerProfileService, ServerProfileService>();
         services.AddSingleton<ISyncServerProfileBootstrapper, SyncServerProfileBootstrapper>();
         services.AddSingleton<IRemoteIdentityBindingService, RemoteIdentityBindingService>();
+
+        // The Gutenberg catalogue's own client, sent to the Gutenberg and Gutendex addresses the
+        // settings name.
+        services.AddSingleton<IGutenbergCatalogService>(sp => ActivatorUtilities.CreateInstance<CyveRel.Services.Gutenberg.GutenbergCatalogService>(sp,
+            new HttpClient(new CyveRel.Services.Gutenberg.GutenbergAddressHandler(configuration["Gutenberg:BaseAddress"], configuration["Gutendex:BaseAddress"]))));
 
         return services;
     }

@@ -122,8 +122,8 @@ public sealed class LocalLibraryTests : IDisposable
         var settings = await client.GetStringAsync("/settings");
         Assert.Contains("Choose language", settings);
         Assert.Contains("Local Library", settings);
-        Assert.Contains("Ebook Library", await client.GetStringAsync("/ebook-library"));
-        Assert.Contains("Documents", await client.GetStringAsync("/doc-library/pdf"));
+        Assert.Contains("<h1>Ebook Library</h1>", await client.GetStringAsync("/ebook-library"));
+        Assert.Contains("doc-tab-btn active\">PDF<", await client.GetStringAsync("/doc-library/pdf"));
     }
 
     [Fact]

@@ -305,7 +305,7 @@ LIMIT $limit
             author,
             language,
             identifier,
-            null,
+            info.Book.ProviderItemId,
             coverHref,
             coverImagePath,
             metadataJson,
@@ -403,6 +403,11 @@ LIMIT $limit
     public async Task ResumeScanAsync(CancellationToken cancellationToken = default)
     {
         _pauseEvent.Set();
+        // Like pausing, resuming with no running scan leaves the stored state as it is.
+        if (_scanTask is null || _scanTask.IsCompleted)
+        {
+            return;
+        }
         await UpdateScanStateKeepCountsAsync(ScanRunState.Running, cancellationToken);
     }
 
@@ -690,6 +695,13 @@ ON CONFLICT(user_id) DO UPDATE SET state=$state, updated_utc=$updated
 
         foreach (var probe in files)
         {
+            // A pause requested while the last state was being written is recorded again here,
+            // after that write, so the stored state does not stay Running while paused.
+            if (!_pauseEvent.IsSet)
+            {
+                await UpdateScanStateKeepCountsAsync(ScanRunState.Paused, cancellationToken);
+            }
+
             // Blocks this background thread while paused. Passing the token makes Cancel wake the
             // wait by throwing OperationCanceledException, so a paused scan can still be
             // cancelled.

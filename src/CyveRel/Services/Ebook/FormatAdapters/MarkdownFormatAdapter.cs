@@ -128,7 +128,7 @@ public sealed class MarkdownFormatAdapter : IDocumentFormatAdapter
 
         if (body.Count > 0 || currentTitle is not null)
         {
-            sections.Add((currentTitle ?? Path.GetFileNameWithoutExtension("document"), string.Join('\n', body)));
+            sections.Add((currentTitle ?? "Untitled", string.Join('\n', body)));
         }
 
         if (sections.Count == 0)

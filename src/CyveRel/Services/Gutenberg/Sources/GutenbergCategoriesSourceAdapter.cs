@@ -11,13 +11,6 @@ public sealed class GutenbergCategoriesSourceAdapter
     private const string Url = "https://www.gutenberg.org/ebooks/categories";
     private readonly HttpClient _httpClient;
 
-    /// <summary>
-    /// One h2 heading's section, as in the top page. Links before the first heading have no group.
-    /// </summary>
-    private static readonly Regex SectionRegex = new(
-        @"<h2[^>]*>(?<title>[^<]+)</h2>(?<body>.*?)(?=<h2|$)",
-        RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.IgnoreCase);
-
     public GutenbergCategoriesSourceAdapter(HttpClient httpClient)
     {
         _httpClient = httpClient;
@@ -34,12 +27,14 @@ public sealed class GutenbergCategoriesSourceAdapter
         var html = await response.Content.ReadAsStringAsync(cancellationToken);
 
         var nodes = new List<GutenbergSourceNode>();
+        // Links before the first heading have no group.
         var firstHeading = html.IndexOf("<h2", StringComparison.OrdinalIgnoreCase);
         var beforeHeadings = firstHeading < 0 ? html : html[..firstHeading];
         nodes.AddRange(GutenbergBookshelfLinks.Parse(beforeHeadings)
             .Select(link => new GutenbergSourceNode($"cat-{link.Id}", link.Name, "main-categories", link.BookCount, link.Id)));
 
-        foreach (Match section in SectionRegex.Matches(html))
+        // One h2 heading's section each, as on the top page.
+        foreach (Match section in GutenbergTopSourceAdapter.SectionRegex.Matches(html))
         {
             var title = WebUtility.HtmlDecode(section.Groups["title"].Value).Trim();
             var links = GutenbergBookshelfLinks.Parse(section.Groups["body"].Value);

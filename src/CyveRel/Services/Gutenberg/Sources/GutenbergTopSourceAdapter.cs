@@ -15,7 +15,7 @@ public sealed class GutenbergTopSourceAdapter
     /// The body runs lazily up to the next h2 or the end of input, so each match holds one
     /// heading's section. Headings whose text contains tags do not match.
     /// </summary>
-    private static readonly Regex SectionRegex = new(
+    internal static readonly Regex SectionRegex = new(
         @"<h2[^>]*>(?<title>[^<]+)</h2>(?<body>.*?)(?=<h2|$)",
         RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.IgnoreCase);
 

@@ -90,9 +90,10 @@ public sealed class LiteLemmaLexicon : ILiteLemmaLexicon
         foreach (var pos in PartsOfSpeech.OrderBy(p => p != firstPos))
         {
             if (!senses.TryGetValue(pos, out var offsets)) continue;
+            using var reader = new StreamReader(File.OpenRead(Path.Combine(_dir, "data." + pos)));
             foreach (var offset in offsets)
             {
-                var (form, gloss) = ReadSynset(pos, offset, key);
+                var (form, gloss) = ReadSynset(reader, offset, key);
                 if (pos == "noun")
                 {
                     properNoun &= form.Length > 0 && char.IsUpper(form[0]);
@@ -115,14 +116,13 @@ public sealed class LiteLemmaLexicon : ILiteLemmaLexicon
     }
 
     /// <summary>
-    /// Reads the synset line at a byte offset of the data file: the word form as written there and
+    /// Reads the synset line at a byte offset of a data file: the word form as written there and
     /// the definition part of its gloss.
     /// </summary>
-    private (string Form, string Gloss) ReadSynset(string pos, long offset, string key)
+    private static (string Form, string Gloss) ReadSynset(StreamReader reader, long offset, string key)
     {
-        using var stream = File.OpenRead(Path.Combine(_dir, "data." + pos));
-        stream.Seek(offset, SeekOrigin.Begin);
-        using var reader = new StreamReader(stream);
+        reader.BaseStream.Seek(offset, SeekOrigin.Begin);
+        reader.DiscardBufferedData();
         var line = reader.ReadLine() ?? "";
         var bar = line.IndexOf(" | ", StringComparison.Ordinal);
         var fields = (bar < 0 ? line : line[..bar]).Split(' ');

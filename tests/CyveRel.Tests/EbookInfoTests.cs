@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using System.Text;
 using Bunit;
 using CyveRel.Services.Ebook;
 using CyveRel.Services.Ebook.BundleSplit;
@@ -18,30 +16,9 @@ public class EbookInfoTests
     /// An EPUB of the given chapters; a title starting "Book " opens a volume that nests the
     /// chapters after it in the nav.
     /// </summary>
-    private static string WriteEpub(string folder, string title, params string[] chapters)
-    {
-        var path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".epub");
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        void Add(string name, string text) { using var w = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false)); w.Write(text); }
-        Add("mimetype", "application/epub+zip");
-        Add("META-INF/container.xml", """<?xml version="1.0"?><container version="1.0" xmlns="urn:oasis:names:tc:opendocument:xmlns:container"><rootfiles><rootfile full-path="OEBPS/content.opf" media-type="application/oebps-package+xml"/></rootfiles></container>""");
-        var (manifest, spine, nav) = (new StringBuilder(), new StringBuilder(), new StringBuilder());
-        var open = false;
-        for (var i = 0; i < chapters.Length; i++)
-        {
-            manifest.Append($"""<item id="c{i}" href="c{i}.xhtml" media-type="application/xhtml+xml"/>""");
-            spine.Append($"""<itemref idref="c{i}"/>""");
-            Add($"OEBPS/c{i}.xhtml", $"""<html xmlns="http://www.w3.org/1999/xhtml"><head><title>{chapters[i]}</title></head><body><p>{chapters[i]} of {title}.</p></body></html>""");
-            var volume = chapters[i].StartsWith("Book ");
-            if (volume && open) nav.Append("</ol></li>");
-            nav.Append($"""<li><a href="c{i}.xhtml">{chapters[i]}</a>{(volume ? "<ol>" : "</li>")}""");
-            open |= volume;
-        }
-        if (open) nav.Append("</ol></li>");
-        Add("OEBPS/content.opf", $"""<?xml version="1.0"?><package xmlns="http://www.idpf.org/2007/opf" version="3.0" unique-identifier="uid"><metadata xmlns:dc="http://purl.org/dc/elements/1.1/"><dc:identifier id="uid">urn:{Guid.NewGuid()}</dc:identifier><dc:title>{title}</dc:title><dc:creator>Ann Lee</dc:creator><dc:language>en</dc:language></metadata><manifest><item id="nav" href="nav.xhtml" media-type="application/xhtml+xml" properties="nav"/>{manifest}</manifest><spine>{spine}</spine></package>""");
-        Add("OEBPS/nav.xhtml", $"""<?xml version="1.0"?><html xmlns="http://www.w3.org/1999/xhtml" xmlns:epub="http://www.idpf.org/2007/ops"><body><nav epub:type="toc"><ol>{nav}</ol></nav></body></html>""");
-        return path;
-    }
+    private static string WriteEpub(string folder, string title, params string[] chapters) =>
+        TestBooks.SpineEpub(folder, Guid.NewGuid().ToString("N") + ".epub", title, "Ann Lee", $"urn:{Guid.NewGuid()}",
+            chapters.Select((chapter, i) => ($"c{i}.xhtml", (string?)chapter, (string?)$"{chapter} of {title}.")).ToArray());
 
     private static BunitContext NewContext()
     {

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Bunit;
 using CyveRel.Components.Layout;
 using CyveRel.Services.Ebook;
@@ -178,16 +177,7 @@ public sealed class GutenbergTests : IAsyncLifetime
     {
         var dir = Path.Combine(_folder, subfolder);
         Directory.CreateDirectory(dir);
-        using var zip = ZipFile.Open(Path.Combine(dir, $"pg{id}.epub"), ZipArchiveMode.Create);
-        void Add(string name, string text)
-        {
-            using var writer = new StreamWriter(zip.CreateEntry(name).Open());
-            writer.Write(text);
-        }
-
-        Add("mimetype", "application/epub+zip");
-        Add("META-INF/container.xml", """<?xml version="1.0"?><container version="1.0" xmlns="urn:oasis:names:tc:opendocument:xmlns:container"><rootfiles><rootfile full-path="OEBPS/content.opf" media-type="application/oebps-package+xml"/></rootfiles></container>""");
-        Add("OEBPS/content.opf", $"""
+        TestBooks.Epub(Path.Combine(dir, $"pg{id}.epub"), $"""
             <?xml version="1.0" encoding="utf-8"?>
             <package xmlns="http://www.idpf.org/2007/opf" version="3.0" unique-identifier="id">
               <metadata xmlns:dc="http://purl.org/dc/elements/1.1/">
@@ -200,9 +190,9 @@ public sealed class GutenbergTests : IAsyncLifetime
               </manifest>
               <spine><itemref idref="c1"/></spine>
             </package>
-            """);
-        Add("OEBPS/nav.xhtml", """<html xmlns="http://www.w3.org/1999/xhtml" xmlns:epub="http://www.idpf.org/2007/ops"><body><nav epub:type="toc"><ol><li><a href="c1.xhtml">Chapter 1</a></li></ol></nav></body></html>""");
-        Add("OEBPS/c1.xhtml", $"""<html xmlns="http://www.w3.org/1999/xhtml"><head><title>Chapter 1</title></head><body><h1>Chapter 1</h1><p>{title}.</p></body></html>""");
+            """,
+            ("nav.xhtml", """<html xmlns="http://www.w3.org/1999/xhtml" xmlns:epub="http://www.idpf.org/2007/ops"><body><nav epub:type="toc"><ol><li><a href="c1.xhtml">Chapter 1</a></li></ol></nav></body></html>"""),
+            ("c1.xhtml", $"""<html xmlns="http://www.w3.org/1999/xhtml"><head><title>Chapter 1</title></head><body><h1>Chapter 1</h1><p>{title}.</p></body></html>"""));
     }
 
     private sealed class ListProgress : IProgress<string>

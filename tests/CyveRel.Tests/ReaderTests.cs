@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using System.Text;
 using Bunit;
 using CyveRel.Services.Ebook;
 using CyveRel.Services.WebReader;
@@ -17,20 +15,13 @@ namespace CyveRel.Tests;
 [Collection(AppDataCollection.Name)]
 public class ReaderTests
 {
-    private static readonly byte[] Png = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
-
     /// <summary>
     /// A two-chapter EPUB: each chapter links styles/book.css, the second shows images/dot.png.
     /// </summary>
     internal static string BuildEpub()
     {
         var path = Path.Combine(Path.GetTempPath(), "reader-" + Guid.NewGuid().ToString("N") + ".epub");
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        void Add(string name, string text) { using var w = new StreamWriter(zip.CreateEntry(name).Open(), Encoding.UTF8); w.Write(text); }
-        Add("mimetype", "application/epub+zip");
-        Add("META-INF/container.xml", """<?xml version="1.0"?><container version="1.0" xmlns="urn:oasis:names:tc:opendocument:xmlns:container"><rootfiles><rootfile full-path="OEBPS/content.opf" media-type="application/oebps-package+xml"/></rootfiles></container>""");
-        Add("OEBPS/content.opf", $"""
+        return TestBooks.Epub(path, $"""
             <?xml version="1.0"?>
             <package xmlns="http://www.idpf.org/2007/opf" version="3.0" unique-identifier="id">
               <metadata xmlns:dc="http://purl.org/dc/elements/1.1/"><dc:identifier id="id">urn:{Guid.NewGuid()}</dc:identifier><dc:title>Reader Test</dc:title><dc:creator>Ann</dc:creator><dc:language>en</dc:language></metadata>
@@ -42,12 +33,13 @@ public class ReaderTests
               </manifest>
               <spine><itemref idref="c1"/><itemref idref="c2"/></spine>
             </package>
-            """);
-        Add("OEBPS/styles/book.css", "p.pic { color: teal; }");
-        foreach (var (name, body) in new[] { ("c1", "<p>First chapter</p>"), ("c2", """<p class="pic">Second chapter</p><img src="../images/dot.png"/>""") })
-            Add($"OEBPS/text/{name}.xhtml", $"""<?xml version="1.0"?><html xmlns="http://www.w3.org/1999/xhtml"><head><title>{name}</title><link rel="stylesheet" href="../styles/book.css"/></head><body>{body}</body></html>""");
-        using (var s = zip.CreateEntry("OEBPS/images/dot.png").Open()) s.Write(Png);
-        return path;
+            """,
+            ("styles/book.css", TestBooks.Bytes("p.pic { color: teal; }")), ("images/dot.png", TestBooks.Png),
+            ("text/c1.xhtml", Chapter("c1", "<p>First chapter</p>")),
+            ("text/c2.xhtml", Chapter("c2", """<p class="pic">Second chapter</p><img src="../images/dot.png"/>""")));
+
+        static byte[] Chapter(string name, string body) => TestBooks.Bytes(
+            $"""<?xml version="1.0"?><html xmlns="http://www.w3.org/1999/xhtml"><head><title>{name}</title><link rel="stylesheet" href="../styles/book.css"/></head><body>{body}</body></html>""");
     }
 
     private static async Task<string> ImportAsync(IServiceProvider services)
@@ -76,7 +68,7 @@ public class ReaderTests
         Assert.StartsWith("/_easyread-cache/", bootstrap.Content.BaseUrl);
         var image = await factory.CreateClient().GetAsync(bootstrap.Content.BaseUrl + "../images/dot.png");
         Assert.Equal("image/png", image.Content.Headers.ContentType?.MediaType);
-        Assert.Equal(Png, await image.Content.ReadAsByteArrayAsync());
+        Assert.Equal(TestBooks.Png, await image.Content.ReadAsByteArrayAsync());
         Assert.Null(await scope.ServiceProvider.GetRequiredService<IReaderShellContentResolver>().LoadAsync("ebook", "missing", 0));
     }
 

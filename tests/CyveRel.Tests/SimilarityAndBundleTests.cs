@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text;
 using CyveRel.Services;
 using CyveRel.Services.Ebook;
@@ -15,56 +14,12 @@ public class SimilarityAndBundleTests
     private static string NewFolder() =>
         Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cyverel-sim-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    /// <summary>
-    /// Writes an EPUB 3 with the given spine: (file, nav title, body) entries; a null body makes an
-    /// SVG spine item. Nav and NCX nest every entry under the "Book …" entry before it.
-    /// </summary>
-    private static string WriteEpub(string folder, string name, string title, string? author, string identifier,
-        params (string File, string? Title, string? Body)[] spine)
-    {
-        var path = Path.Combine(folder, name);
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        void Add(string entry, string text)
-        {
-            using var w = new StreamWriter(zip.CreateEntry(entry).Open(), new UTF8Encoding(false));
-            w.Write(text);
-        }
-        Add("mimetype", "application/epub+zip");
-        Add("META-INF/container.xml", """<?xml version="1.0"?><container version="1.0" xmlns="urn:oasis:names:tc:opendocument:xmlns:container"><rootfiles><rootfile full-path="OEBPS/content.opf" media-type="application/oebps-package+xml"/></rootfiles></container>""");
-        var manifest = new StringBuilder("<item id=\"nav\" href=\"nav.xhtml\" media-type=\"application/xhtml+xml\" properties=\"nav\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/>");
-        var itemrefs = new StringBuilder();
-        var nav = new StringBuilder();
-        var ncx = new StringBuilder();
-        var open = false;
-        foreach (var (file, chapterTitle, body) in spine)
-        {
-            var id = Path.GetFileNameWithoutExtension(file);
-            manifest.Append($"<item id=\"{id}\" href=\"{file}\" media-type=\"{(body is null ? "image/svg+xml" : "application/xhtml+xml")}\"/>");
-            itemrefs.Append($"<itemref idref=\"{id}\"/>");
-            Add("OEBPS/" + file, body is null
-                ? """<svg xmlns="http://www.w3.org/2000/svg" width="10" height="10"/>"""
-                : $"<html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>{chapterTitle}</title></head><body><p>{body}</p></body></html>");
-            if (chapterTitle is null) continue;
-            var isVolume = chapterTitle.StartsWith("Book ");
-            if (isVolume && open) { nav.Append("</ol></li>"); ncx.Append("</navPoint>"); }
-            nav.Append($"<li><a href=\"{file}\">{chapterTitle}</a>{(isVolume ? "<ol>" : "</li>")}");
-            ncx.Append($"<navPoint id=\"n{id}\"><navLabel><text>{chapterTitle}</text></navLabel><content src=\"{file}\"/>{(isVolume ? "" : "</navPoint>")}");
-            open |= isVolume;
-        }
-        if (open) { nav.Append("</ol></li>"); ncx.Append("</navPoint>"); }
-        var creator = author is null ? "" : $"<dc:creator>{author}</dc:creator>";
-        Add("OEBPS/content.opf", $"""<?xml version="1.0"?><package xmlns="http://www.idpf.org/2007/opf" version="3.0" unique-identifier="uid"><metadata xmlns:dc="http://purl.org/dc/elements/1.1/"><dc:identifier id="uid">{identifier}</dc:identifier><dc:title>{title}</dc:title>{creator}<dc:language>en</dc:language></metadata><manifest>{manifest}</manifest><spine toc="ncx">{itemrefs}</spine></package>""");
-        Add("OEBPS/nav.xhtml", $"""<?xml version="1.0"?><html xmlns="http://www.w3.org/1999/xhtml" xmlns:epub="http://www.idpf.org/2007/ops"><body><nav epub:type="toc"><ol>{nav}</ol></nav></body></html>""");
-        Add("OEBPS/toc.ncx", $"""<?xml version="1.0"?><ncx xmlns="http://www.daisy.org/z3986/2005/ncx/" version="2005-1"><navMap>{ncx}</navMap></ncx>""");
-        return path;
-    }
-
     private static string WriteBook(string folder, string name, string title, string? author, string identifier) =>
-        WriteEpub(folder, name, title, author, identifier, ("c1.xhtml", "Chapter 1", $"The text of {title}."));
+        TestBooks.SpineEpub(folder, name, title, author, identifier, ("c1.xhtml", "Chapter 1", $"The text of {title}."));
 
     /// <summary>Two volumes, each with a title chapter, front matter and an SVG page in its spine.</summary>
     private static string WriteTwoVolumeEpub(string folder) =>
-        WriteEpub(folder, "bundle.epub", "The Harbour Collection", "Ann Lee", "urn:bundle",
+        TestBooks.SpineEpub(folder, "bundle.epub", "The Harbour Collection", "Ann Lee", "urn:bundle",
             ("v1.xhtml", "Book I", "Volume one."), ("v1t.xhtml", "Title Page", "The First Harbour"),
             ("v1r.xhtml", "Copyright", "All rights reserved."), ("v1c1.xhtml", "Chapter 1", "One, chapter one."),
             ("v1p.svg", null, null), ("v1c2.xhtml", "Chapter 2", "One, chapter two."),

@@ -26,11 +26,8 @@ public static class TestBooks
         var path = Path.Combine(folder, $"{title}.{ext}");
         switch (ext)
         {
-            case "epub": Zip(path, ("mimetype", Bytes("application/epub+zip")),
-                ("META-INF/container.xml", Bytes("""<?xml version="1.0"?><container version="1.0" xmlns="urn:oasis:names:tc:opendocument:xmlns:container"><rootfiles><rootfile full-path="OEBPS/content.opf" media-type="application/oebps-package+xml"/></rootfiles></container>""")),
-                ("OEBPS/content.opf", Bytes($"""<?xml version="1.0"?><package xmlns="http://www.idpf.org/2007/opf" version="3.0"><metadata xmlns:dc="http://purl.org/dc/elements/1.1/"><dc:title>{title}</dc:title><dc:creator>{author}</dc:creator><dc:language>en</dc:language><dc:subject>Tests</dc:subject><meta name="cover" content="cover"/></metadata><manifest><item id="cover" href="cover.png" media-type="image/png"/><item id="c1" href="c1.xhtml" media-type="application/xhtml+xml"/></manifest><spine><itemref idref="c1"/></spine></package>""")),
-                ("OEBPS/cover.png", Png),
-                ("OEBPS/c1.xhtml", Bytes($$"""<html xmlns="http://www.w3.org/1999/xhtml"><head><title>One</title><style>p { color: teal; }</style></head><body><h1>One</h1><p>{{text}}</p></body></html>"""))); break;
+            case "epub": Epub(path, $"""<?xml version="1.0"?><package xmlns="http://www.idpf.org/2007/opf" version="3.0"><metadata xmlns:dc="http://purl.org/dc/elements/1.1/"><dc:title>{title}</dc:title><dc:creator>{author}</dc:creator><dc:language>en</dc:language><dc:subject>Tests</dc:subject><meta name="cover" content="cover"/></metadata><manifest><item id="cover" href="cover.png" media-type="image/png"/><item id="c1" href="c1.xhtml" media-type="application/xhtml+xml"/></manifest><spine><itemref idref="c1"/></spine></package>""",
+                ("cover.png", Png), ("c1.xhtml", Bytes($$"""<html xmlns="http://www.w3.org/1999/xhtml"><head><title>One</title><style>p { color: teal; }</style></head><body><h1>One</h1><p>{{text}}</p></body></html>"""))); break;
             case "txt": File.WriteAllText(path, text); break;
             case "html": File.WriteAllText(path, $"<html><head><title>{title}</title><meta name=\"author\" content=\"{author}\"></head><body><p>{text}</p></body></html>"); break;
             case "md": File.WriteAllText(path, $"# {title}\n\n{text}\n"); break;
@@ -46,6 +43,55 @@ public static class TestBooks
             default: throw new ArgumentOutOfRangeException(nameof(ext));
         }
         return path;
+    }
+
+    /// <summary>
+    /// Writes an EPUB: the mimetype, the container pointing at OEBPS/content.opf, that package
+    /// document and the given files under OEBPS/. Returns the path.
+    /// </summary>
+    public static string Epub(string path, string opf, params (string Name, byte[] Data)[] files)
+    {
+        Zip(path, [("mimetype", Bytes("application/epub+zip")), ("META-INF/container.xml", Bytes(Container)),
+            ("OEBPS/content.opf", Bytes(opf)), .. files.Select(f => ("OEBPS/" + f.Name, f.Data))]);
+        return path;
+    }
+
+    public static string Epub(string path, string opf, params (string Name, string Text)[] files) =>
+        Epub(path, opf, files.Select(f => (f.Name, Bytes(f.Text))).ToArray());
+
+    /// <summary>
+    /// Writes an EPUB 3 with the given spine: (file, nav title, body) entries; a null body makes an
+    /// SVG spine item. Nav and NCX nest every entry under the "Book …" entry before it.
+    /// </summary>
+    public static string SpineEpub(string folder, string name, string title, string? author, string identifier,
+        params (string File, string? Title, string? Body)[] spine)
+    {
+        var files = new List<(string Name, string Text)>();
+        var manifest = new StringBuilder("<item id=\"nav\" href=\"nav.xhtml\" media-type=\"application/xhtml+xml\" properties=\"nav\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/>");
+        var itemrefs = new StringBuilder();
+        var nav = new StringBuilder();
+        var ncx = new StringBuilder();
+        var open = false;
+        foreach (var (file, chapterTitle, body) in spine)
+        {
+            var id = Path.GetFileNameWithoutExtension(file);
+            manifest.Append($"<item id=\"{id}\" href=\"{file}\" media-type=\"{(body is null ? "image/svg+xml" : "application/xhtml+xml")}\"/>");
+            itemrefs.Append($"<itemref idref=\"{id}\"/>");
+            files.Add((file, body is null
+                ? """<svg xmlns="http://www.w3.org/2000/svg" width="10" height="10"/>"""
+                : $"<html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>{chapterTitle}</title></head><body><p>{body}</p></body></html>"));
+            if (chapterTitle is null) continue;
+            var isVolume = chapterTitle.StartsWith("Book ");
+            if (isVolume && open) { nav.Append("</ol></li>"); ncx.Append("</navPoint>"); }
+            nav.Append($"<li><a href=\"{file}\">{chapterTitle}</a>{(isVolume ? "<ol>" : "</li>")}");
+            ncx.Append($"<navPoint id=\"n{id}\"><navLabel><text>{chapterTitle}</text></navLabel><content src=\"{file}\"/>{(isVolume ? "" : "</navPoint>")}");
+            open |= isVolume;
+        }
+        if (open) { nav.Append("</ol></li>"); ncx.Append("</navPoint>"); }
+        var creator = author is null ? "" : $"<dc:creator>{author}</dc:creator>";
+        files.Add(("nav.xhtml", $"""<?xml version="1.0"?><html xmlns="http://www.w3.org/1999/xhtml" xmlns:epub="http://www.idpf.org/2007/ops"><body><nav epub:type="toc"><ol>{nav}</ol></nav></body></html>"""));
+        files.Add(("toc.ncx", $"""<?xml version="1.0"?><ncx xmlns="http://www.daisy.org/z3986/2005/ncx/" version="2005-1"><navMap>{ncx}</navMap></ncx>"""));
+        return Epub(Path.Combine(folder, name), $"""<?xml version="1.0"?><package xmlns="http://www.idpf.org/2007/opf" version="3.0" unique-identifier="uid"><metadata xmlns:dc="http://purl.org/dc/elements/1.1/"><dc:identifier id="uid">{identifier}</dc:identifier><dc:title>{title}</dc:title>{creator}<dc:language>en</dc:language></metadata><manifest>{manifest}</manifest><spine toc="ncx">{itemrefs}</spine></package>""", [.. files]);
     }
 
     /// <summary>
@@ -101,7 +147,10 @@ public static class TestBooks
         }
     }
 
-    private static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
+    private const string Container =
+        """<?xml version="1.0"?><container version="1.0" xmlns="urn:oasis:names:tc:opendocument:xmlns:container"><rootfiles><rootfile full-path="OEBPS/content.opf" media-type="application/oebps-package+xml"/></rootfiles></container>""";
+
+    public static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
 
     /// <summary>
     /// A 1×1 PNG.

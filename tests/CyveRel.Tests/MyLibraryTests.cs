@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Bunit;
 using CyveRel.Components.Pages;
 using CyveRel.Ebook.Core;
@@ -6,6 +7,7 @@ using CyveRel.Services.Ebook.Import;
 using CyveRel.Services.LocalLibrary;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using NxReader.Core.Contracts;
 
 namespace CyveRel.Tests;
 
@@ -40,16 +42,25 @@ public sealed class MyLibraryTests : IDisposable
     [InlineData("mobi", "Hello world")]
     [InlineData("azw", "Hello world")]
     [InlineData("azw3", "Hello world")]
-    [InlineData("cbz", "data:image/png;base64,")]
-    [InlineData("pdf", "application/pdf")]
+    [InlineData("cbz", "<img src=\"data:image/png;base64,")]
+    [InlineData("pdf", "type=\"application/pdf\"")]
     [InlineData("djvu", "DJVU")]
     public async Task Import_EachFormat_RendersItsFirstChapter(string ext, string expected)
     {
         var book = await ImportAsync(ext);
 
-        var html = await Get<IEbookLibraryService>().GetChapterHtmlAsync(book.Id, 0);
+        using var scope = _factory.Services.CreateScope();
+        var html = (await scope.ServiceProvider.GetRequiredService<IReaderShellContentResolver>().LoadAsync("ebook", book.Id, 0))!.Content.Html;
 
         Assert.Contains(expected, html);
+        if (ext is "cbz")
+            Assert.Contains($"src=\"data:image/png;base64,{Convert.ToBase64String(TestBooks.Png)}\"", html);
+        if (ext is "pdf")
+        {
+            var file = await _factory.CreateClient().GetAsync(Regex.Match(html, "<object data=\"([^\"]+)\"").Groups[1].Value);
+            Assert.Equal("application/pdf", file.Content.Headers.ContentType?.MediaType);
+            Assert.Equal(await File.ReadAllBytesAsync(book.FilePath), await file.Content.ReadAsByteArrayAsync());
+        }
         if (ext is "rtf")
             Assert.DoesNotContain("504b", html);
         if (ext is "epub")

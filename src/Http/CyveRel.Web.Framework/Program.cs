@@ -16,6 +16,7 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapEasyReadCache();
+app.MapBookFiles();
 // The cover thumbnails LocalBookCover writes, at the address it gives them.
 Directory.CreateDirectory(AppDataPaths.Combine("cover-thumbs"));
 app.UseStaticFiles(new StaticFileOptions

@@ -272,7 +272,10 @@ namespace CyveRel.Services.Ebook
                     chapter.Title,
                     FormatConversions.DefaultContentUnitKind(book.Format));
                 var rendered = await adapter.RenderContentAsync(book.FilePath, unit, cancellationToken);
-                return rendered.Content;
+                // An image page (a comic's) is shown as that image.
+                return rendered.Type == ContentRenderType.Image
+                    ? $"<img src=\"{rendered.Content}\" alt=\"{System.Net.WebUtility.HtmlEncode(chapter.Title)}\" style=\"max-width: 100%;\" />"
+                    : rendered.Content;
             }
 
             return await _parser.ReadChapterHtmlAsync(book.FilePath, chapter.Href, cancellationToken);

@@ -16,6 +16,7 @@ public sealed class EbookContentLoader : IContentLoader
 {
     private readonly IEbookLibraryService _libraryService;
     private const string CacheUrlPrefix = "/_easyread-cache";
+    private const string BookFileUrlPrefix = "/_book-files";
 
     public EbookContentLoader(IEbookLibraryService libraryService) => _libraryService = libraryService;
 
@@ -38,6 +39,11 @@ public sealed class EbookContentLoader : IContentLoader
         var html = await _libraryService.GetChapterHtmlAsync(contentId, chapter, ct);
         // A chapter whose HTML is unavailable yields null, the same as an unknown book.
         if (html == null) return null;
+
+        // A PDF's viewer loads the book's file from the program (BookFileEndpoints), not from the
+        // server's disk.
+        if (book.Format == Ebook.FormatAdapters.DocumentFormat.Pdf)
+            html = html.Replace(new Uri(book.FilePath).AbsoluteUri, $"{BookFileUrlPrefix}/{Uri.EscapeDataString(book.Id)}");
 
         // A missing or unrecognised book language defaults to "en".
         var lang = LanguageDisplayHelper.Normalize(book.Language) ?? "en";

@@ -73,20 +73,22 @@ public class EbookInfoTests
     }
 
     [Fact]
-    public async Task Split_OfATwoVolumeEpub_YieldsTwoSubBooks()
+    public async Task Split_OfAThreeVolumeEpub_ShowsEachVolumesChapters_AndYieldsThreeSubBooks()
     {
         await using var ctx = NewContext();
+        // Each volume's own page is its first chapter: three volumes of three chapters.
         var path = WriteEpub(TestBooks.NewFolder(), "The Harbour Collection",
-            "Book I", "Chapter 1", "Chapter 2", "Chapter 3", "Book II", "Chapter 1", "Chapter 2", "Chapter 3");
+            "Book I", "Chapter 2", "Chapter 3", "Book II", "Chapter 5", "Chapter 6", "Book III", "Chapter 8", "Chapter 9");
         var parent = (await ctx.Services.GetRequiredService<IEbookLibraryService>().ImportBookFromPathAsync(path)).Book!;
 
         var page = ctx.Render<EbookInfo>(p => p.Add(x => x.BookId, parent.Id));
         page.WaitForAssertion(() => Assert.Contains("Bundle Detection", page.Markup));
         await page.FindAll("button").First(b => b.TextContent.Contains("Bundle Detection")).ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".ebook-info-detected li").Count));
+        page.WaitForAssertion(() => Assert.Equal(["Book I (Chapters 1–3)", "Book II (Chapters 4–6)", "Book III (Chapters 7–9)"],
+            page.FindAll(".ebook-info-detected li").Select(l => l.TextContent)));
         await page.FindAll("button").First(b => b.TextContent.Contains("Split into Sub-books")).ClickAsync(new());
 
-        page.WaitForAssertion(() => Assert.Equal(["Book I", "Book II"], page.FindAll(".ebook-info-subbooks li").Select(l => l.TextContent)), TimeSpan.FromSeconds(10));
-        Assert.Equal(2, (await ctx.Services.GetRequiredService<IBundleSplitService>().GetSplitChildrenAsync(parent.Id)).Count);
+        page.WaitForAssertion(() => Assert.Equal(["Book I", "Book II", "Book III"], page.FindAll(".ebook-info-subbooks li").Select(l => l.TextContent)), TimeSpan.FromSeconds(10));
+        Assert.Equal(3, (await ctx.Services.GetRequiredService<IBundleSplitService>().GetSplitChildrenAsync(parent.Id)).Count);
     }
 }

@@ -202,6 +202,32 @@ public sealed class MyLibraryTests : IDisposable
     }
 
     [Fact]
+    public async Task NavMenu_LinksEachBrowseDimensionAndTheCollections_AndFollowsChangesAndTheLanguage()
+    {
+        using var scope = _factory.Services.CreateScope();
+        using var ctx = new BunitContext();
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        var menu = ctx.Render<CyveRel.Web.Framework.Components.Layout.NavMenu>();
+        string Text(string href) => menu.Find($"a[href='{href}']").TextContent;
+
+        foreach (var section in new[] { "my-library", "ebook-library", "doc-library" })
+            Assert.Equal(["Authors", "Languages", "Publishers", "Subjects"],
+                new[] { "author", "language", "publisher", "subject" }.Select(d => Text($"{section}/browse/{d}")));
+        Assert.Equal("套装书", Text("collection/smart:bundles"));
+
+        var created = await Get<ICollectionService>().CreateCollectionAsync("Sci-fi", "#4CAF50", "my-library");
+        menu.WaitForAssertion(() => Assert.Equal("Sci-fi", Text($"collection/{created.Id}")));
+        await Get<ICollectionService>().DeleteCollectionAsync(created.Id);
+        menu.WaitForAssertion(() => Assert.Empty(menu.FindAll($"a[href='collection/{created.Id}']")));
+
+        var locale = Get<NextUI.Core.ILocaleState>();
+        locale.SetCulture("de-DE");
+        menu.WaitForAssertion(() => Assert.Equal("Autoren", Text("my-library/browse/author")));
+        locale.SetCulture("en-US");
+        menu.WaitForAssertion(() => Assert.Equal("Authors", Text("my-library/browse/author")));
+    }
+
+    [Fact]
     public async Task MyLibraryPage_ListsBooks_AndStarredOnesUnderFavorites()
     {
         var dune = await ImportAsync(title: "Dune");

@@ -22,6 +22,8 @@ public sealed class CollectionService : ICollectionService
         _library = library;
     }
 
+    public event Action? CollectionsChanged;
+
     public async Task<IReadOnlyList<BookCollection>> ListCollectionsAsync(CancellationToken ct = default)
     {
         var index = await LoadNormalizedAsync(ct);
@@ -73,6 +75,7 @@ public sealed class CollectionService : ICollectionService
         var cols = (index.Collections ?? Array.Empty<BookCollection>()).Append(col).ToList();
         await _store.SaveAsync(index with { Collections = cols }, ct);
         _library.InvalidateSnapshotCache();
+        CollectionsChanged?.Invoke();
         return col;
     }
 
@@ -86,6 +89,7 @@ public sealed class CollectionService : ICollectionService
 
         await _store.SaveAsync(index with { Collections = cols }, ct);
         _library.InvalidateSnapshotCache();
+        CollectionsChanged?.Invoke();
         return true;
     }
 

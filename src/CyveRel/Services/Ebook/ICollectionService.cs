@@ -8,6 +8,11 @@ namespace CyveRel.Services.Ebook;
 /// </summary>
 public interface ICollectionService
 {
+    /// <summary>
+    /// Raised after a user collection is created or deleted.
+    /// </summary>
+    event Action? CollectionsChanged;
+
     Task<IReadOnlyList<BookCollection>> ListCollectionsAsync(CancellationToken ct = default);
     Task<BookCollection?> GetCollectionAsync(string collectionId, CancellationToken ct = default);
     Task<BookCollection> CreateCollectionAsync(string name, string color, string? source, CancellationToken ct = default);

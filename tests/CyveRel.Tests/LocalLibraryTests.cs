@@ -54,6 +54,20 @@ public sealed class LocalLibraryTests : IDisposable
     }
 
     [Fact]
+    public async Task ScanExtractsAnEpubsCover()
+    {
+        AppDataCollection.NewUser();
+        var folder = NewFolder();
+        TestBooks.Write(folder, "epub", "Covered", "Cover Tester", "text");
+        await Library.AddRootAsync(folder);
+
+        await ScanAsync(() => Library.StartScanAsync());
+
+        var book = Assert.Single(await Library.ListBooksAsync(null, 10, 0, LocalBookFormatCategories.EbookFormats));
+        Assert.True(File.Exists(book.CoverImagePath));
+    }
+
+    [Fact]
     public async Task PauseHoldsTheScanResumeFinishesItAndCancelStopsIt()
     {
         AppDataCollection.NewUser();

@@ -382,11 +382,11 @@ public sealed partial class LocalLibraryService : ILocalLibraryService
 
         if (string.IsNullOrWhiteSpace(coverHref)) return null;
 
-        // The href is relative to the OPF's folder. For example, OPF "OEBPS/content.opf" with href
-        // "images/c.jpg" gives "OEBPS/images/c.jpg", and an OPF at the archive root uses the href
-        // as is.
+        // An href found in the OPF is relative to the OPF's folder. For example, OPF
+        // "OEBPS/content.opf" with href "images/c.jpg" gives "OEBPS/images/c.jpg", and an OPF at
+        // the archive root uses the href as is. The parser's href is already from the archive root.
         var opfDir = Path.GetDirectoryName(opfPath)?.Replace('\\', '/') ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(opfDir))
+        if (string.IsNullOrWhiteSpace(opfDir) || coverHref == parserCoverHref)
             return NormalizeZipPath(coverHref);
 
         return NormalizeZipPath(opfDir + "/" + coverHref);

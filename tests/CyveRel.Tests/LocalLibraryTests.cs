@@ -2,6 +2,7 @@ using Bunit;
 using CyveRel.Components.Settings;
 using CyveRel.Services;
 using CyveRel.Services.Ebook;
+using CyveRel.Services.Ebook.Similarity;
 using CyveRel.Services.LocalLibrary;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -65,6 +66,26 @@ public sealed class LocalLibraryTests : IDisposable
 
         var book = Assert.Single(await Library.ListBooksAsync(null, 10, 0, LocalBookFormatCategories.EbookFormats));
         Assert.True(File.Exists(book.CoverImagePath));
+    }
+
+    [Fact]
+    public async Task RefreshedDocumentMatchingAnotherIsHiddenAsItsDuplicate()
+    {
+        AppDataCollection.NewUser();
+        var folder = NewFolder();
+        foreach (var copy in new[] { "a", "b" })
+            TestBooks.Write(Directory.CreateDirectory(Path.Combine(folder, copy)).FullName, "docx", "Minutes", "Clerk", "text");
+        await Library.AddRootAsync(folder);
+        await ScanAsync(() => Library.StartScanAsync());
+        var similarity = _factory.Services.GetRequiredService<IBookSimilarityService>();
+        var ids = (await Library.ListBooksAsync(null, 10, 0)).Select(b => b.Id).ToList();
+
+        // A scan reads no document's author; a refresh reads it, and the second makes the pair.
+        await Library.RefreshBookMetadataAsync(ids[0]);
+        Assert.Empty((await similarity.GetDeduplicationIndexAsync()).HiddenLocalBookIds);
+        await Library.RefreshBookMetadataAsync(ids[1]);
+
+        Assert.Single((await similarity.GetDeduplicationIndexAsync()).HiddenLocalBookIds);
     }
 
     [Fact]

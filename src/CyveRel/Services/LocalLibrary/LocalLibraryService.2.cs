@@ -320,6 +320,7 @@ LIMIT $limit
             languages,
             publishers,
             subjects);
+        (_services?.GetService(typeof(Ebook.Similarity.IBookSimilarityService)) as Ebook.Similarity.IBookSimilarityService)?.InvalidateCache();
     }
 
     public async Task<string?> EnsureCoverImagePathAsync(int localBookId, CancellationToken cancellationToken = default)

@@ -185,6 +185,25 @@ public sealed class MyLibraryTests : IDisposable
         Assert.Equal(1, await library.CountBooksByGroupAsync(BrowseDimension.Author, "Frank Herbert"));
     }
 
+    [Fact]
+    public async Task BrowseAuthorsPage_SearchListsOnlyItsMatch()
+    {
+        await ImportAsync(title: "Dune");
+        await ImportAsync(title: "Emma", author: "Jane Austen");
+        await ImportAsync(title: "Serjeant", author: "John Arden");
+        using var scope = _factory.Services.CreateScope();
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo("my-library/browse/author");
+
+        var page = ctx.Render<BrowseGroups>(p => p.Add(x => x.Dimension, "author"));
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".ebook-title-link").Count), TimeSpan.FromSeconds(5));
+        page.Find("input.sx-search").Input("Arden");
+
+        page.WaitForAssertion(() => Assert.Equal(["John Arden"], page.FindAll(".ebook-title-link").Select(e => e.TextContent)), TimeSpan.FromSeconds(5));
+    }
+
     [Theory]
     [InlineData("my-library", "My Library")]
     [InlineData("my-library?filter=recent", "Recent")]

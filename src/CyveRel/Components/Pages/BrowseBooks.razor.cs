@@ -180,14 +180,13 @@ public class BrowseBooks : ComponentBase, IDisposable
     /// <summary>Lazily recompute <see cref="TotalCount"/> once per parameter change.
     /// Cached across list-mode and grid-mode providers since both share the same
     /// dimension/value/search filter.</summary>
-    private async Task<int> RefreshCountIfNeeded(string? search)
+    private async Task<int> RefreshCountIfNeeded(string? search, CancellationToken cancellationToken)
     {
         // TotalCount is current only once a count has landed; a provider call that arrives while
-        // the first count is in flight counts too, rather than reporting no books.
+        // a count is in flight counts too, rather than reporting no books.
         if (!_needsCountRefresh && _hasLoaded)
             return TotalCount;
 
-        _needsCountRefresh = false;
         var dim = ParsedDimension;
         var val = DecodedValue;
         var section = Section;
@@ -205,6 +204,10 @@ public class BrowseBooks : ComponentBase, IDisposable
             "doc-library" => await LocalLibrary.CountBooksByGroupAsync(dim, val, search, formats),
             _             => await LocalLibrary.CountBooksByGroupAsync(dim, val, search, formats),
         });
+        // A load Virtualize has cancelled for a newer one leaves the count to that one.
+        if (cancellationToken.IsCancellationRequested)
+            return count;
+        _needsCountRefresh = false;
         TotalCount = count;
         // Setting _hasLoaded here, and not earlier, keeps the empty-result card hidden until a
         // real count exists.
@@ -220,7 +223,7 @@ public class BrowseBooks : ComponentBase, IDisposable
     private async ValueTask<ItemsProviderResult<BookRecord>> ProvideMyLibListItems(ItemsProviderRequest request)
     {
         var search = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText.Trim();
-        var totalCount = await RefreshCountIfNeeded(search);
+        var totalCount = await RefreshCountIfNeeded(search, request.CancellationToken);
         var dim = ParsedDimension;
         var val = DecodedValue;
         var items = await Task.Run(() => EbookLibrary.ListBooksByGroupAsync(dim, val, search, request.Count, request.StartIndex));
@@ -230,7 +233,7 @@ public class BrowseBooks : ComponentBase, IDisposable
     private async ValueTask<ItemsProviderResult<GridRow<BookRecord>>> ProvideMyLibGridRows(ItemsProviderRequest request)
     {
         var search = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText.Trim();
-        var totalCount = await RefreshCountIfNeeded(search);
+        var totalCount = await RefreshCountIfNeeded(search, request.CancellationToken);
         var dim = ParsedDimension;
         var val = DecodedValue;
 
@@ -249,7 +252,7 @@ public class BrowseBooks : ComponentBase, IDisposable
     private async ValueTask<ItemsProviderResult<LocalIndexedBook>> ProvideLocalListItems(ItemsProviderRequest request)
     {
         var search = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText.Trim();
-        var totalCount = await RefreshCountIfNeeded(search);
+        var totalCount = await RefreshCountIfNeeded(search, request.CancellationToken);
         var dim = ParsedDimension;
         var val = DecodedValue;
         var section = Section;
@@ -264,7 +267,7 @@ public class BrowseBooks : ComponentBase, IDisposable
     private async ValueTask<ItemsProviderResult<GridRow<LocalIndexedBook>>> ProvideLocalGridRows(ItemsProviderRequest request)
     {
         var search = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText.Trim();
-        var totalCount = await RefreshCountIfNeeded(search);
+        var totalCount = await RefreshCountIfNeeded(search, request.CancellationToken);
         var dim = ParsedDimension;
         var val = DecodedValue;
         var section = Section;
@@ -322,6 +325,8 @@ public class BrowseBooks : ComponentBase, IDisposable
         if (_myLibGridVirtualize is not null) await _myLibGridVirtualize.RefreshDataAsync();
         if (_localListVirtualize is not null) await _localListVirtualize.RefreshDataAsync();
         if (_localGridVirtualize is not null) await _localGridVirtualize.RefreshDataAsync();
+        // RefreshDataAsync does not redraw the list, so the page draws the rows it now holds.
+        StateHasChanged();
     }
 
     private void SetLayout(ViewLayoutMode mode)

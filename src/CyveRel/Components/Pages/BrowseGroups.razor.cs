@@ -149,11 +149,10 @@ public partial class BrowseGroups : ComponentBase, IDisposable
             "my-library" => null,
             _ => LocalBookFormatCategories.EbookFormats
         };
-        // The flag is taken and cleared before the query, so the first provider call after a
-        // search or parameter change recounts. Later page requests reuse TotalCount once that
-        // count has landed; until then they count too, as TotalCount is not yet current.
+        // A provider call after a search or parameter change recounts, and so does every call
+        // until a load that Virtualize still wants has landed its count (ApplyCountIfNeeded).
+        // Later page requests reuse TotalCount.
         var refreshCount = _needsCountRefresh || !_hasLoaded;
-        _needsCountRefresh = false;
 
         // The queries run off the renderer's context.
         return await Task.Run(async () =>
@@ -185,11 +184,13 @@ public partial class BrowseGroups : ComponentBase, IDisposable
         });
     }
 
-    private async Task ApplyCountIfNeeded(int total, bool refreshed)
+    private async Task ApplyCountIfNeeded(int total, bool refreshed, CancellationToken cancellationToken)
     {
-        if (!refreshed) return;
+        // A load Virtualize has cancelled for a newer one leaves the count to that one.
+        if (!refreshed || cancellationToken.IsCancellationRequested) return;
         TotalCount = total;
         _hasLoaded = true;
+        _needsCountRefresh = false;
         await InvokeAsync(StateHasChanged);
     }
 
@@ -197,12 +198,12 @@ public partial class BrowseGroups : ComponentBase, IDisposable
         ItemsProviderRequest request)
     {
         var search = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText.Trim();
-        // The flag is read before FetchGroupsAsync clears it, so ApplyCountIfNeeded knows whether
-        // the returned total is fresh.
+        // The flag is read before the fetch, so ApplyCountIfNeeded knows whether the returned
+        // total is fresh.
         var wasRefresh = _needsCountRefresh;
         var (items, total) = await FetchGroupsAsync(search, ParsedDimension, Section,
             request.Count, request.StartIndex);
-        await ApplyCountIfNeeded(total, wasRefresh);
+        await ApplyCountIfNeeded(total, wasRefresh, request.CancellationToken);
         return new ItemsProviderResult<BrowseGroup>(items, total);
     }
 
@@ -217,7 +218,7 @@ public partial class BrowseGroups : ComponentBase, IDisposable
         var wasRefresh = _needsCountRefresh;
         var (items, total) = await FetchGroupsAsync(search, ParsedDimension, Section,
             dataCount, dataStart);
-        await ApplyCountIfNeeded(total, wasRefresh);
+        await ApplyCountIfNeeded(total, wasRefresh, request.CancellationToken);
 
         var rows = new List<GridRow>();
         // The last row may hold fewer than GridColumns groups.
@@ -259,6 +260,8 @@ public partial class BrowseGroups : ComponentBase, IDisposable
     {
         if (_listVirtualize != null) await _listVirtualize.RefreshDataAsync();
         if (_gridVirtualize != null) await _gridVirtualize.RefreshDataAsync();
+        // RefreshDataAsync does not redraw the list, so the page draws the rows it now holds.
+        StateHasChanged();
     }
 
     private void SetLayout(ViewLayoutMode mode)

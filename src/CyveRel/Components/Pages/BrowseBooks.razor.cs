@@ -380,14 +380,15 @@ public class BrowseBooks : ComponentBase, IDisposable
     private void HandleLocaleChanged() => _ = InvokeAsync(StateHasChanged);
 
     /// <summary>
-    /// Unsubscribes from the locale event, stops a pending search debounce and releases the
-    /// reference the browser observer holds.
+    /// Unsubscribes from the locale event, stops a pending search debounce, stops the width
+    /// observer and releases the reference it holds.
     /// </summary>
     public void Dispose()
     {
         Locale.Changed -= HandleLocaleChanged;
         _searchCts?.Cancel();
         _searchCts?.Dispose();
+        try { _ = JS.InvokeVoidAsync("cyverelLayout.unobserveWidth", ".ebook-virtual-stage"); } catch { }
         _selfRef?.Dispose();
     }
 

@@ -341,6 +341,7 @@ public partial class BrowseGroups : ComponentBase, IDisposable
         // Cancelling stops a pending debounce from refreshing after disposal.
         _searchCts?.Cancel();
         _searchCts?.Dispose();
+        try { _ = JS.InvokeVoidAsync("cyverelLayout.unobserveWidth", ".ebook-virtual-stage"); } catch { }
         _selfRef?.Dispose();
     }
 }

@@ -938,7 +938,6 @@ public class DocLibrary : ComponentBase, IDisposable
         var token = _pollCts.Token;
         // This is taken after OnInitializedAsync has loaded the real status, so a scan that
         // finished before the page opened does not count as a fresh completion.
-        var previousState = ScanStatus.State;
         var previousStatus = ScanStatus;
         _ = Task.Run(async () =>
         {
@@ -947,11 +946,12 @@ public class DocLibrary : ComponentBase, IDisposable
                 try
                 {
                     var latest = await LocalLibrary.GetScanStatusAsync(token);
-                    // Only the first poll that sees a terminal state, coming from a different
-                    // state, reloads counts and rows. Later polls in the same state just wait.
+                    // Only the first poll that sees a terminal state written since the last poll
+                    // reloads counts and rows. Later polls of the same state just wait, and so does
+                    // one that reads the last scan's end before a new scan has written Running.
                     var completedTransition =
                         latest.State is ScanRunState.Completed or ScanRunState.Cancelled or ScanRunState.Failed
-                        && latest.State != previousState;
+                        && latest.UpdatedAt != previousStatus.UpdatedAt;
                     // Redraws only when a field compared by IsSameStatus has changed.
                     var shouldRefresh = !IsSameStatus(previousStatus, latest);
                     if (shouldRefresh)
@@ -967,7 +967,6 @@ public class DocLibrary : ComponentBase, IDisposable
                     {
                         await InvokeAsync(StateHasChanged);
                     }
-                    previousState = latest.State;
                     previousStatus = latest;
                     // Polls every 700 ms while a scan runs and every 3 s otherwise. Cancelling the
                     // token ends both the delay and the loop.

@@ -4,6 +4,7 @@ using CyveRel.Services;
 using CyveRel.Services.Ebook;
 using CyveRel.Services.Ebook.Similarity;
 using CyveRel.Services.LocalLibrary;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using NextUI.Core;
@@ -158,6 +159,29 @@ public sealed class LocalLibraryTests : IDisposable
         Assert.Contains("Local Library", settings);
         Assert.Contains("<h1>Ebook Library</h1>", await client.GetStringAsync("/ebook-library"));
         Assert.Contains("doc-tab-btn active\">PDF<", await client.GetStringAsync("/doc-library/pdf"));
+    }
+
+    [Fact]
+    public async Task BrowsePageMovedToAnotherSectionListsThatSectionsGroups()
+    {
+        AppDataCollection.NewUser();
+        await AddRootAsync(MakeLibraryFolder());
+        await ScanAsync(() => Library.StartScanAsync());
+        await _factory.Services.GetRequiredService<IEbookLibraryService>().ImportBookFromPathAsync(
+            TestBooks.Write(NewFolder(), "epub", "Dune", "Frank Herbert", "Hello world"));
+        using var scope = _factory.Services.CreateScope();
+        using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        var navigation = context.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo("ebook-library/browse/author");
+        var app = context.Render<CyveRel.Web.Framework.Components.Routes>();
+        string[] Groups() => app.FindAll(".ebook-title-link").Select(e => e.TextContent).Order().ToArray();
+        app.WaitForAssertion(() => Assert.Equal(["Goethe Probe", "Lewis Tester"], Groups()), TimeSpan.FromSeconds(5));
+
+        navigation.NavigateTo("my-library/browse/author");
+
+        app.WaitForAssertion(() => Assert.Equal(["Frank Herbert"], Groups()), TimeSpan.FromSeconds(5));
     }
 
     [Fact]

@@ -16,8 +16,6 @@ using NxReader.Core.Services;
 namespace CyveRel.Components.Pages;
 
 [Route("/ebook-library/browse/{Dimension}/{Value}")]
-[Route("/my-library/browse/{Dimension}/{Value}")]
-[Route("/doc-library/browse/{Dimension}/{Value}")]
 public class BrowseBooks : ComponentBase, IDisposable
 {
     /// <summary>

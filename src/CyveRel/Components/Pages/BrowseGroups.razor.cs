@@ -11,8 +11,6 @@ using CyveRel.Services.LocalLibrary;
 namespace CyveRel.Components.Pages;
 
 [Route("/ebook-library/browse/{Dimension}")]
-[Route("/my-library/browse/{Dimension}")]
-[Route("/doc-library/browse/{Dimension}")]
 public partial class BrowseGroups : ComponentBase, IDisposable
 {
     private bool _hasLoaded;

@@ -124,7 +124,7 @@ public class Collection : ComponentBase, IDisposable
         Books = new List<CyveRel.Ebook.Core.BookRecord>();
         LocalBooks = new List<LocalIndexedBook>();
         SearchText = string.Empty;
-        _coverPaths.Clear();
+        lock (_coverPaths) _coverPaths.Clear();
 
         // Fire and forget. LoadDataAsync swallows every failure, so a failed load still ends in
         // the loaded state with whatever lists were assigned, showing the empty stage when none
@@ -936,8 +936,10 @@ public class Collection : ComponentBase, IDisposable
         return string.Concat(words.Take(2).Select(p => char.ToUpperInvariant(p[0])));
     }
 
-    private string? GetCoverPath(string bookId) =>
-        _coverPaths.GetValueOrDefault(bookId);
+    private string? GetCoverPath(string bookId)
+    {
+        lock (_coverPaths) return _coverPaths.GetValueOrDefault(bookId);
+    }
 
     private async Task ExtractCoversAsync()
     {
@@ -948,12 +950,12 @@ public class Collection : ComponentBase, IDisposable
         {
             // ContainsKey is also true for ids stored with a null path. A book whose cover failed
             // or whose file is missing is not retried until OnParametersSet clears the map.
-            if (_coverPaths.ContainsKey(book.Id)) continue;
+            lock (_coverPaths) { if (_coverPaths.ContainsKey(book.Id)) continue; }
             if (string.IsNullOrWhiteSpace(book.FilePath) || !File.Exists(book.FilePath))
             {
                 // Null records that the book has no cover, so the cover component shows the
                 // fallback text.
-                _coverPaths[book.Id] = null;
+                lock (_coverPaths) _coverPaths[book.Id] = null;
                 continue;
             }
 
@@ -965,18 +967,18 @@ public class Collection : ComponentBase, IDisposable
                 var cached = CoverExtractionService.FindCachedCover(cacheDir, hash);
                 if (cached is not null)
                 {
-                    _coverPaths[book.Id] = cached;
+                    lock (_coverPaths) _coverPaths[book.Id] = cached;
                     continue;
                 }
 
                 var result = await CoverExtractionService.ExtractCoverAsync(
                     book.FilePath, book.CoverHref, cacheDir, hash,
                     book.Title, book.Id);
-                _coverPaths[book.Id] = result;
+                lock (_coverPaths) _coverPaths[book.Id] = result;
             }
             catch
             {
-                _coverPaths[book.Id] = null;
+                lock (_coverPaths) _coverPaths[book.Id] = null;
             }
         }
     }

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -500,10 +501,10 @@ public class Gutenberg : ComponentBase, IDisposable
         foreach (var pair in existingMap)
         {
             // A library book counts as this Gutenberg book when its Identifier contains
-            // "/ebooks/{id}" or its FilePath contains "-{id}.epub". For id 1342 the patterns are
-            // "/ebooks/1342" and "-1342.epub".
+            // "/ebooks/{id}" not followed by another digit, or its FilePath contains "-{id}.epub".
+            // For id 1342 the patterns are "/ebooks/1342" and "-1342.epub".
             var match = existing.FirstOrDefault(book =>
-                book.Identifier?.Contains($"/ebooks/{pair.Key}", StringComparison.OrdinalIgnoreCase) == true
+                Regex.IsMatch(book.Identifier ?? string.Empty, $@"/ebooks/{pair.Key}(?!\d)", RegexOptions.IgnoreCase)
                 || book.FilePath.Contains($"-{pair.Key}.epub", StringComparison.OrdinalIgnoreCase));
             if (match is not null)
             {

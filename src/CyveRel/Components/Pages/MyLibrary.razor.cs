@@ -643,7 +643,7 @@ public class MyLibrary : ComponentBase, IDisposable
                     // that is DeduplicationIndex.Empty, so nothing is hidden or badged.
                     var index = await SimilarityService.GetDeduplicationIndexAsync();
                     _dedupIndex = index;
-                    await InvokeAsync(StateHasChanged);
+                    await RefreshVirtualizedAsync();
                 }
                 catch { }
             });

@@ -1000,11 +1000,12 @@ Sentences: {sentencesJson}";
         Func<string, string, Task>? onSentenceReady)
     {
         // The stream is usually a JSON object cut off mid-way, so a closing brace is appended
-        // after trimming trailing whitespace and a comma. This parses only when the cut falls
-        // right after a complete key/value pair. A cut inside a string or after a colon throws
-        // JsonException, which is swallowed; the pair is picked up on a later attempt or the final
-        // one.
-        var closed = buffer.TrimEnd().TrimEnd(',') + "}";
+        // after trimming trailing whitespace and a comma, unless the buffer already ends with one.
+        // This parses only when the cut falls right after a complete key/value pair. A cut inside a
+        // string or after a colon throws JsonException, which is swallowed; the pair is picked up
+        // on a later attempt or the final one.
+        var trimmedBuffer = buffer.TrimEnd().TrimEnd(',');
+        var closed = trimmedBuffer.EndsWith('}') ? trimmedBuffer : trimmedBuffer + "}";
         try
         {
             var dict = JsonSerializer.Deserialize<Dictionary<string, string>>(closed, AiJsonOptions);

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text;
 using CyveRel.Services;
 using CyveRel.Services.Ebook;
@@ -20,7 +21,7 @@ public class SimilarityAndBundleTests
     /// <summary>Two volumes, each with a title chapter, front matter and an SVG page in its spine.</summary>
     private static string WriteTwoVolumeEpub(string folder) =>
         TestBooks.SpineEpub(folder, "bundle.epub", "The Harbour Collection", "Ann Lee", "urn:bundle",
-            ("v1.xhtml", "Book I", "Volume one."), ("v1t.xhtml", "Title Page", "The First Harbour"),
+            ("v1.xhtml", "Book I", "Volume one. <a href=\"nav.xhtml\">Contents</a>"), ("v1t.xhtml", "Title Page", "The First Harbour"),
             ("v1r.xhtml", "Copyright", "All rights reserved."), ("v1c1.xhtml", "Chapter 1", "One, chapter one."),
             ("v1p.svg", null, null), ("v1c2.xhtml", "Chapter 2", "One, chapter two."),
             ("v1c3.xhtml", "Chapter 3", "One, chapter three."),
@@ -101,6 +102,9 @@ public class SimilarityAndBundleTests
         Assert.Equal(["Book I", "Book II"], children.Select(c => c.Title));
         Assert.Equal(2, (await splitter.GetSplitChildrenAsync(parent.Id)).Count);
         Assert.Contains("Two, chapter three.", await library.GetChapterHtmlAsync(children[1].Id, children[1].Chapters.Count - 1));
+        // Book I links the source's nav document; the volume holds only its own.
+        using (var volume = ZipFile.OpenRead(children[0].FilePath))
+            Assert.Single(volume.Entries, e => e.FullName == "OEBPS/nav.xhtml");
         Assert.Contains(parent.Id, (await services.GetRequiredService<IBookSimilarityService>().GetDeduplicationIndexAsync()).BundleParentBookIds);
 
         var bundles = await services.GetRequiredService<ICollectionService>().GetCollectionBooksAsync("smart:bundles");

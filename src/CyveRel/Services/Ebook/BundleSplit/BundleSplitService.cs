@@ -291,9 +291,11 @@ public sealed class BundleSplitService : IBundleSplitService
             }
         }
 
-        // Filter manifest to only include sub-book resources
+        // Filter manifest to only include sub-book resources; the generated nav document takes
+        // the place of any source item at the same href.
         var subManifest = manifest.Values
-            .Where(m => allIncludedHrefs.Contains(m.Href))
+            .Where(m => allIncludedHrefs.Contains(m.Href)
+                && !string.Equals(m.Href, "nav.xhtml", StringComparison.OrdinalIgnoreCase))
             .ToList();
 
         // Create output file
@@ -330,7 +332,10 @@ public sealed class BundleSplitService : IBundleSplitService
         }
 
         // Write content.opf
-        var opfOut = BuildContentOpf(sub, subManifest, subSpineIdrefs, coverItemId);
+        var opfSpineIdrefs = subSpineIdrefs
+            .Select(id => manifest.TryGetValue(id, out var m) && string.Equals(m.Href, "nav.xhtml", StringComparison.OrdinalIgnoreCase) ? "nav" : id)
+            .ToList();
+        var opfOut = BuildContentOpf(sub, subManifest, opfSpineIdrefs, coverItemId);
         var opfEntryOut = outputArchive.CreateEntry("OEBPS/content.opf");
         await using (var writer = new StreamWriter(opfEntryOut.Open()))
             await writer.WriteAsync(opfOut);

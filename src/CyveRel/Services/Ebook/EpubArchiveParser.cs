@@ -182,7 +182,7 @@ public sealed class EpubArchiveParser : IEpubParser
             // first anchor per file is kept, so later sub-section links never replace the chapter
             // title.
             var hrefWithoutFragment = href.Split('#')[0];
-            var normalized = CombinePath(packageDir, hrefWithoutFragment);
+            var normalized = CombinePath(GetDirectoryName(navPath), hrefWithoutFragment);
             var key = NormalizePath(normalized);
             if (!map.ContainsKey(key))
                 map[key] = title;

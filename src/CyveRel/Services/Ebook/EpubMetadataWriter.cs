@@ -99,13 +99,14 @@ public static class EpubMetadataWriter
         }
 
         // 既存の OPF エントリを削除し、新しいエントリとして書き直す
+        ct.ThrowIfCancellationRequested();
         opfEntry.Delete();
 
         // The entry is recreated under the same normalized path so that container.xml's full-path
         // still resolves to it.
         var newEntry = archive.CreateEntry(NormalizePath(opfPath), CompressionLevel.Optimal);
         using var writeStream = newEntry.Open();
-        await Task.Run(() => opfDoc.Save(writeStream), ct);
+        await Task.Run(() => opfDoc.Save(writeStream));
     }
 
     private static void SetOrCreateElement(XElement parent, XNamespace ns, string localName, string value)

@@ -66,7 +66,7 @@ public sealed class MarkdownFormatAdapter : IDocumentFormatAdapter
     public async Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath,
         System.Threading.CancellationToken ct = default)
     {
-        var directory = Path.GetDirectoryName(filePath);
+        var directory = Path.GetDirectoryName(Path.GetFullPath(filePath));
         if (directory is null) return null;
         var resolved = Path.GetFullPath(Path.Combine(directory, resourcePath));
         var root = Path.EndsInDirectorySeparator(directory) ? directory : directory + Path.DirectorySeparatorChar;

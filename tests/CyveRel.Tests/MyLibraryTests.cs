@@ -179,6 +179,16 @@ public sealed class MyLibraryTests : IDisposable
 
         await favorites.ToggleFavoriteAsync(book.Id);
         Assert.DoesNotContain(book.Id, await favorites.GetFavoritesAsync());
+
+        // A read that fails while the file is held elsewhere caches nothing, so the next toggle
+        // keeps the stored favourites.
+        var path = Path.Combine(_folder, "favorites.json");
+        await new JsonFavoriteStore(path).ToggleFavoriteAsync("kept");
+        var store = new JsonFavoriteStore(path);
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await Assert.ThrowsAnyAsync<IOException>(() => store.GetFavoritesAsync());
+        await store.ToggleFavoriteAsync(book.Id);
+        Assert.True((await new JsonFavoriteStore(path).GetFavoritesAsync()).SetEquals(["kept", book.Id]));
     }
 
     [Fact]

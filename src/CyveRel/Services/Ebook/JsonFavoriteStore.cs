@@ -135,15 +135,15 @@ public sealed class JsonFavoriteStore : IFavoriteStore, IResettable
             return _cache;
         }
 
-        // Any failure here, cancellation included, leaves an empty set cached until Reset or a
-        // user switch.
+        // Invalid JSON leaves an empty set cached until Reset or a user switch. Other failures,
+        // cancellation included, propagate and cache nothing.
         try
         {
             await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             var list = await JsonSerializer.DeserializeAsync<List<string>>(stream, JsonOptions, ct);
             _cache = list is not null ? new HashSet<string>(list) : new HashSet<string>();
         }
-        catch
+        catch (JsonException)
         {
             // 破損時は空で開始
             _cache = new HashSet<string>();

@@ -301,7 +301,7 @@ ORDER BY b.title ASC";
         // queries apply.
         var langs = book.Languages ?? (book.Language is null ? Array.Empty<string>() : [book.Language]);
         return langs.Any(l => string.Equals(
-            LanguageDisplayHelper.GetGroupKey(l), groupKey, StringComparison.OrdinalIgnoreCase));
+            LanguageDisplayHelper.GetGroupKey(l) ?? l, groupKey, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>

@@ -604,7 +604,7 @@ public sealed class RemoteIdentityBindingService : IRemoteIdentityBindingService
             return ProgrammaticRegistrationAvailability.Unavailable(
                 "Creating a new remote account is currently unavailable because the active demo identity server did not respond in time. Sign in with an existing remote account instead.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return ProgrammaticRegistrationAvailability.Unavailable(
                 BuildProgrammaticRegistrationUnavailableMessage(ex.Message));

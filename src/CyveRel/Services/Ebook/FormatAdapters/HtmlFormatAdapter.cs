@@ -72,7 +72,7 @@ public sealed partial class HtmlFormatAdapter : IDocumentFormatAdapter
     public async Task<(byte[] Data, string MediaType)?> ReadResourceAsync(string filePath, string resourcePath,
         System.Threading.CancellationToken ct = default)
     {
-        var directory = Path.GetDirectoryName(filePath);
+        var directory = Path.GetDirectoryName(Path.GetFullPath(filePath));
         if (directory is null) return null;
         var resolved = Path.GetFullPath(Path.Combine(directory, resourcePath));
         // The trailing separator stops a sibling such as "/books-old/x.png" from passing the

@@ -68,11 +68,14 @@ public class SqliteLibraryIndexStoreTests
                 Book("2", "alpha", "Bob", "", authors: ["Bob", "Ann"], languages: ["English"]),
                 Book("3", "Beta", "Cy", "fr"),
                 Book("4", "Delta", "ann", "", languages: ["eng", "en"]),
+                Book("5", "Epsilon", "", "Old English"),
             ], [], []));
 
-        // en-US, English and eng all fall under "en"; book 4 counts once.
-        Assert.Equal([new BrowseGroup("en", 3), new BrowseGroup("fr", 1)],
+        // en-US, English and eng all fall under "en"; book 4 counts once. A value that is no
+        // language tag is a group of its own.
+        Assert.Equal([new BrowseGroup("en", 3), new BrowseGroup("fr", 1), new BrowseGroup("Old English", 1)],
             await store.ListGroupsAsync(BrowseDimension.Language, null, 10, 0));
+        Assert.Equal(["Epsilon"], (await store.ListBooksByGroupAsync(BrowseDimension.Language, "Old English", null, 10, 0)).Select(b => b.Title));
         Assert.Equal([new BrowseGroup("fr", 1)], await store.ListGroupsAsync(BrowseDimension.Language, "fren", 10, 0));
         Assert.Equal(["alpha", "Delta", "Gamma"],
             (await store.ListBooksByGroupAsync(BrowseDimension.Language, "en", null, 10, 0)).Select(b => b.Title));

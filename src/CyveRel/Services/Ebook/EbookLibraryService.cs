@@ -501,7 +501,7 @@ namespace CyveRel.Services.Ebook
             // Languages are compared by their group key rather than the raw value, so a book is
             // found under the same group InMemoryListGroupsAsync puts it in.
             var matchesDim = dimension == BrowseDimension.Language
-                ? (Func<BookRecord, bool>)(b => GetValues(b, dimension).Any(l => string.Equals(LanguageDisplayHelper.GetGroupKey(l), value, StringComparison.OrdinalIgnoreCase)))
+                ? (Func<BookRecord, bool>)(b => GetValues(b, dimension).Any(l => string.Equals(LanguageDisplayHelper.GetGroupKey(l) ?? l, value, StringComparison.OrdinalIgnoreCase)))
                 : b => GetValues(b, dimension).Contains(value, StringComparer.OrdinalIgnoreCase);
             return books
                 .Where(matchesDim)
@@ -521,7 +521,7 @@ namespace CyveRel.Services.Ebook
 
             var books = await ListBooksAsync(cancellationToken);
             var matchesDim = dimension == BrowseDimension.Language
-                ? (Func<BookRecord, bool>)(b => GetValues(b, dimension).Any(l => string.Equals(LanguageDisplayHelper.GetGroupKey(l), value, StringComparison.OrdinalIgnoreCase)))
+                ? (Func<BookRecord, bool>)(b => GetValues(b, dimension).Any(l => string.Equals(LanguageDisplayHelper.GetGroupKey(l) ?? l, value, StringComparison.OrdinalIgnoreCase)))
                 : b => GetValues(b, dimension).Contains(value, StringComparer.OrdinalIgnoreCase);
             return books.Count(b =>
                 matchesDim(b)

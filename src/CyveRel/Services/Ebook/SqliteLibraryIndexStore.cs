@@ -215,7 +215,7 @@ GROUP BY group_value COLLATE ICASE
 
     private static string BooksInGroupSql(BrowseDimension dimension) => $"""
 FROM books b
-WHERE b.id IN (SELECT book_id FROM v WHERE {(dimension == BrowseDimension.Language ? "lang_key(name)" : "name")} = $value COLLATE ICASE)
+WHERE b.id IN (SELECT book_id FROM v WHERE {(dimension == BrowseDimension.Language ? "COALESCE(lang_key(name), name)" : "name")} = $value COLLATE ICASE)
   AND ($search IS NULL OR has_text(b.title, $search) OR has_text(b.author, $search))
 """;
 

@@ -435,9 +435,9 @@ public sealed partial class LocalLibraryService : ILocalLibraryService
         // An unknown id returns null rather than throwing.
         if (!await reader.ReadAsync(cancellationToken)) return null;
         var book = new LocalIndexedBook(reader.GetInt32(0), reader.IsDBNull(1) ? null : reader.GetInt32(1), reader.IsDBNull(2) ? null : reader.GetString(2), reader.IsDBNull(3) ? null : reader.GetString(3), reader.GetString(4), (LocalBookFormat)reader.GetInt32(5), reader.IsDBNull(6) ? null : reader.GetString(6), reader.IsDBNull(7) ? null : reader.GetString(7), reader.IsDBNull(8) ? null : reader.GetString(8), reader.IsDBNull(9) ? null : reader.GetString(9), reader.IsDBNull(11) ? null : reader.GetString(11), reader.IsDBNull(12) ? null : reader.GetString(12), reader.GetString(13), reader.GetInt64(14), DateTimeOffset.Parse(reader.GetString(15)), DateTimeOffset.Parse(reader.GetString(16)), reader.IsDBNull(20) ? null : reader.GetInt64(20), reader.IsDBNull(19) ? null : reader.GetString(19), DeserializeJsonList(reader, 21), DeserializeJsonList(reader, 22), DeserializeJsonList(reader, 23), DeserializeJsonList(reader, 24), reader.IsDBNull(10) ? null : reader.GetString(10));
-        var providerItemId = reader.IsDBNull(9) ? null : reader.GetString(9);
+        var identifier = reader.IsDBNull(9) ? null : reader.GetString(9);
         var contentHash = reader.IsDBNull(19) ? null : reader.GetString(19);
-        var copies = await ListBookCopiesAsync(book.Id, providerItemId, contentHash, cancellationToken);
+        var copies = await ListBookCopiesAsync(book.Id, identifier, contentHash, cancellationToken);
         return new LocalBookInfo(book, reader.IsDBNull(17) ? null : reader.GetString(17), reader.IsDBNull(18) ? null : reader.GetString(18), contentHash, copies);
     }
 

@@ -861,12 +861,12 @@ public class DocLibrary : ComponentBase, IDisposable
         try
         {
             const int maxColumns = 10;
-            const double minStageWidthPx = 0.75;
+            const double gridMinItemWidthRatio = 0.75;
             var columns = await JS.InvokeAsync<int>(
                 "cyverelLayout.getGridColumns",
                 ".ebook-virtual-stage",
                 maxColumns,
-                minStageWidthPx);
+                gridMinItemWidthRatio);
             // At least one column, so chunking and the row-count division stay valid whatever the
             // script returns.
             columns = Math.Max(1, columns);

@@ -5,7 +5,6 @@
 // With no profile (or one without a data server) the round stays local and says so.
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using NextUI.Core.Sync;
 using NextUI.Identity.ServerProfile;
@@ -73,7 +72,7 @@ public sealed class SyncEngine : ISyncEngine
         {
             using var push = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}/push")
             {
-                Content = JsonContent.Create(new SyncChangeSet(pending.Select(ToWire).ToList(), 0)),
+                Content = JsonContent.Create(new SyncChangeSet(pending.ToList(), 0)),
             };
             push.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             using var pushResponse = await http.SendAsync(push, cancellationToken).ConfigureAwait(false);
@@ -93,7 +92,7 @@ public sealed class SyncEngine : ISyncEngine
         var applied = 0;
         foreach (var change in pulled.Changes)
         {
-            if (await db.ApplyRemoteAsync(new SyncRowChange(change.Table, change.Id, change.Version, change.DeletedAt, change.Fields)).ConfigureAwait(false))
+            if (await db.ApplyRemoteAsync(change).ConfigureAwait(false))
             {
                 applied++;
             }
@@ -103,9 +102,6 @@ public sealed class SyncEngine : ISyncEngine
         return new SyncRoundResult(pending.Count, applied, null);
     }
 
-    private static SyncWireChange ToWire(SyncRowChange change) =>
-        new(change.Table, change.Id, change.Version, change.DeletedAt, change.Fields);
-
     private static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         if (response.IsSuccessStatusCode) return;
@@ -113,7 +109,5 @@ public sealed class SyncEngine : ISyncEngine
         throw new HttpRequestException($"The sync server answered {(int)response.StatusCode}: {body}");
     }
 
-    private sealed record SyncWireChange(string Table, string Id, long Version, DateTimeOffset? DeletedAt, JsonObject Fields);
-
-    private sealed record SyncChangeSet(List<SyncWireChange> Changes, long Cursor);
+    private sealed record SyncChangeSet(List<SyncRowChange> Changes, long Cursor);
 }

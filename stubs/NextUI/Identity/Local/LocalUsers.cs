@@ -95,17 +95,8 @@ public sealed class LocalUserService : ILocalUserService
         return user is not null && user.RemoteBindings.TryGetValue(serverKey, out var binding) ? binding : null;
     }
 
-    public Task UpsertRemoteBindingAsync(string userId, LocalUserRemoteBinding binding)
-    {
-        _store.Update(users =>
-        {
-            var user = users.FirstOrDefault(candidate => candidate.UserId == userId)
-                       ?? throw new InvalidOperationException($"Local user '{userId}' does not exist.");
-            user.RemoteBindings[binding.ServerKey] = binding;
-            return user;
-        });
-        return Task.CompletedTask;
-    }
+    public Task UpsertRemoteBindingAsync(string userId, LocalUserRemoteBinding binding) =>
+        UpdateUserAsync(userId, user => user.RemoteBindings[binding.ServerKey] = binding);
 
     public Task UpdateUserAsync(string userId, Action<LocalUser> update)
     {

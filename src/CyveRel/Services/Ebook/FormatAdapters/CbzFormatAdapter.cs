@@ -74,10 +74,7 @@ public sealed class CbzFormatAdapter : IDocumentFormatAdapter
 
         // The name starts with a hash of the path, as EPUB covers do, so books sharing an output
         // directory get separate files.
-        string hash = Convert.ToHexString(
-            System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(filePath))
-        ).ToLowerInvariant()[..16];
-        string outputPath = Path.Combine(outputDirectory, $"{hash}_cover{ext}");
+        string outputPath = EpubFormatAdapter.CoverOutputPath(outputDirectory, filePath, ext);
 
         await using System.IO.Stream entryStream = firstImage.Open();
         await using FileStream fileStream = File.Create(outputPath);

@@ -49,13 +49,7 @@ public sealed class EpubFormatAdapter : IDocumentFormatAdapter
         var ext = Path.GetExtension(normalized);
         // A cover entry without an extension is saved as .jpg.
         if (string.IsNullOrEmpty(ext)) ext = ".jpg";
-        var hash = Convert.ToHexString(
-            SHA256.HashData(Encoding.UTF8.GetBytes(filePath))
-        ).ToLowerInvariant()[..16];
-        // The file name is the first 16 hex digits (8 bytes) of the SHA-256 of the path string,
-        // e.g. "3fa1c09b7d2e4a15_cover.png", so books sharing an output directory get separate
-        // files. A different spelling of the same path gives a different name.
-        var outputPath = Path.Combine(outputDirectory, $"{hash}_cover{ext}");
+        var outputPath = CoverOutputPath(outputDirectory, filePath, ext);
         Directory.CreateDirectory(outputDirectory);
 
         await using var entryStream = entry.Open();
@@ -64,6 +58,19 @@ public sealed class EpubFormatAdapter : IDocumentFormatAdapter
         await entryStream.CopyToAsync(fileStream, ct);
 
         return outputPath;
+    }
+
+    /// <summary>
+    /// The file name is the first 16 hex digits (8 bytes) of the SHA-256 of the path string,
+    /// e.g. "3fa1c09b7d2e4a15_cover.png", so books sharing an output directory get separate
+    /// files. A different spelling of the same path gives a different name.
+    /// </summary>
+    internal static string CoverOutputPath(string outputDirectory, string filePath, string ext)
+    {
+        var hash = Convert.ToHexString(
+            SHA256.HashData(Encoding.UTF8.GetBytes(filePath))
+        ).ToLowerInvariant()[..16];
+        return Path.Combine(outputDirectory, $"{hash}_cover{ext}");
     }
 
     public async Task<IReadOnlyList<ContentUnit>> GetContentUnitsAsync(string filePath, CancellationToken ct = default)

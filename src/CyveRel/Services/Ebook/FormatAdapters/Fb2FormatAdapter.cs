@@ -82,10 +82,7 @@ public sealed class Fb2FormatAdapter : IDocumentFormatAdapter
         // overwrites any file with that name.
         // The name starts with a hash of the path, as EPUB covers do, so books sharing an output
         // directory get separate files.
-        var hash = Convert.ToHexString(
-            System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(filePath))
-        ).ToLowerInvariant()[..16];
-        var outputPath = Path.Combine(outputDirectory, $"{hash}_cover{ext}");
+        var outputPath = EpubFormatAdapter.CoverOutputPath(outputDirectory, filePath, ext);
         await File.WriteAllBytesAsync(outputPath, data, ct);
         return outputPath;
     }

@@ -50,9 +50,9 @@ public sealed class ArticleContentFilter
             if (hint is null)
                 continue;
 
-            var placeholder = $"<!--cyverel-uncertain-{uncertain.Count}-->";
-            uncertain.Add(new UncertainElement(element.OuterHtml, placeholder, hint));
-            element.Replace(document.CreateComment($"cyverel-uncertain-{uncertain.Count - 1}"));
+            var marker = $"cyverel-uncertain-{uncertain.Count}";
+            uncertain.Add(new UncertainElement(element.OuterHtml, $"<!--{marker}-->", hint));
+            element.Replace(document.CreateComment(marker));
         }
 
         return new ContentFilterResult(body.InnerHtml, uncertain);

@@ -24,6 +24,8 @@ public static class SignInServer
         public string? Email { get; set; }
         public string? FirstName { get; set; }
         public string? LastName { get; set; }
+
+        public string Name => string.Join(' ', new[] { FirstName, LastName }.Where(part => !string.IsNullOrWhiteSpace(part)));
     }
 
     private sealed record RefreshGrant(string AccountId, string ClientId, DateTimeOffset ExpiresAt);
@@ -55,7 +57,6 @@ public static class SignInServer
         IResult IssueTokens(HttpContext context, Account account, string clientId)
         {
             var now = DateTimeOffset.UtcNow;
-            var name = string.Join(' ', new[] { account.FirstName, account.LastName }.Where(part => !string.IsNullOrWhiteSpace(part)));
             var payload = new JsonObject
             {
                 ["iss"] = Issuer(context, account.Realm),
@@ -67,7 +68,7 @@ public static class SignInServer
                 ["jti"] = Guid.NewGuid().ToString()
             };
             if (!string.IsNullOrWhiteSpace(account.Email)) payload["email"] = account.Email;
-            if (!string.IsNullOrWhiteSpace(name)) payload["name"] = name;
+            if (!string.IsNullOrWhiteSpace(account.Name)) payload["name"] = account.Name;
 
             var refreshToken = Convert.ToHexString(Guid.NewGuid().ToByteArray()) + Convert.ToHexString(Guid.NewGuid().ToByteArray());
             refreshGrants[refreshToken] = new RefreshGrant(account.Id, clientId, now.AddSeconds(RefreshTokenSeconds));
@@ -136,13 +137,12 @@ public static class SignInServer
         {
             var account = Bearer(context, realm);
             if (account is null) return Results.Unauthorized();
-            var name = string.Join(' ', new[] { account.FirstName, account.LastName }.Where(part => !string.IsNullOrWhiteSpace(part)));
             return Results.Json(new
             {
                 sub = account.Id,
                 preferred_username = account.Username,
                 email = account.Email,
-                name = string.IsNullOrWhiteSpace(name) ? null : name
+                name = string.IsNullOrWhiteSpace(account.Name) ? null : account.Name
             });
         });
 

@@ -57,6 +57,11 @@ public sealed class GutenbergTests : IAsyncLifetime
         Assert.Contains(built.Nodes, n => n is { Name: "Best Books Ever", ParentId: "reading-lists", NodeType: GutenbergNodeType.ReadingList, BookCount: 26 });
         Assert.Equal(built.LastRefreshedAt, cached.LastRefreshedAt);
         Assert.Equal(29, refreshed.NodeBooks["top-7d"].Count);
+
+        // With the site out of reach, the cached catalogue stays.
+        await _server.StopAsync();
+        Assert.Equal(29, (await Catalog.RefreshCatalogAsync()).NodeBooks["top-7d"].Count);
+        Assert.Equal(29, (await Catalog.GetCatalogAsync()).NodeBooks["top-7d"].Count);
     }
 
     [Fact]

@@ -53,6 +53,17 @@ public sealed class LocalLibraryTests : IDisposable
         // A rescan of the root keeps the unchanged files.
         status = await ScanAsync(() => Library.StartScanForRootAsync(root.Id));
         Assert.Equal((0, 4), (status.ImportedBooks, status.SkippedFiles));
+
+        // A full scan keeps the books of a root that is out of reach.
+        var other = NewFolder();
+        File.WriteAllText(Path.Combine(other, "Kept.txt"), "kept");
+        await AddRootAsync(other);
+        await ScanAsync(() => Library.StartScanAsync());
+        Directory.Delete(other, recursive: true);
+        _folders.Remove(other);
+        status = await ScanAsync(() => Library.StartScanAsync());
+        Assert.Equal((ScanRunState.Completed, 4), (status.State, status.ImportedBooks));
+        Assert.Single(await Library.ListBooksAsync("Kept", 10, 0));
     }
 
     [Fact]
@@ -118,6 +129,16 @@ public sealed class LocalLibraryTests : IDisposable
         await WaitForAsync(s => s.State == ScanRunState.Paused && s.SupportedFiles == 20 && s.ProcessedFiles < 20);
         await Library.CancelScanAsync();
         await WaitForAsync(s => s.State == ScanRunState.Cancelled);
+
+        // A pause asked for as a scan ends, here of an empty root, does not hold the next scan.
+        await SettleAsync();
+        var empty = await AddRootAsync(NewFolder());
+        await Library.StartScanForRootAsync(empty.Id);
+        await Library.PauseScanAsync();
+        await WaitForAsync(s => s.State is ScanRunState.Completed or ScanRunState.Paused && s.TotalFiles == 0);
+        await Task.Delay(300);
+        await Library.StartScanAsync();
+        Assert.Equal(20, (await WaitForAsync(s => s.State == ScanRunState.Completed && s.TotalFiles == 20)).ProcessedFiles);
     }
 
     [Fact]
@@ -146,6 +167,8 @@ public sealed class LocalLibraryTests : IDisposable
         AppDataPaths.SetCurrentUser(owner);
         await Library.RemoveRootAsync(other.Id);
         Assert.Equal([kept.Id], (await Library.GetRootsAsync()).Select(r => r.Id));
+        // Its folder goes at the end; as an unreachable root it would keep its books in later tests.
+        await Library.RemoveRootAsync(kept.Id);
     }
 
     [Fact]

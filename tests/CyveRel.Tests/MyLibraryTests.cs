@@ -39,15 +39,16 @@ public sealed class MyLibraryTests : IDisposable
     [InlineData("fb2", "Hello world")]
     [InlineData("docx", "Hello world")]
     [InlineData("rtf", "Hello world 文")]
-    [InlineData("mobi", "Hello world")]
-    [InlineData("azw", "Hello world")]
-    [InlineData("azw3", "Hello world")]
+    [InlineData("mobi", "Hello world 文")]
+    [InlineData("azw", "Hello world —")]
+    [InlineData("azw3", "Hello world 文")]
     [InlineData("cbz", "<img src=\"data:image/png;base64,")]
     [InlineData("pdf", "type=\"application/pdf\"")]
     [InlineData("djvu", "DJVU")]
     public async Task Import_EachFormat_RendersItsFirstChapter(string ext, string expected)
     {
-        var book = await ImportAsync(ext);
+        // The AZW book is in code page 1252, its title too.
+        var book = await ImportAsync(ext, ext is "azw" ? "Düne" : "Dune");
 
         using var scope = _factory.Services.CreateScope();
         var html = (await scope.ServiceProvider.GetRequiredService<IReaderShellContentResolver>().LoadAsync("ebook", book.Id, 0))!.Content.Html;
@@ -65,8 +66,8 @@ public sealed class MyLibraryTests : IDisposable
             Assert.DoesNotContain("504b", html);
         if (ext is "epub")
             Assert.Contains("color: teal", await Get<IEbookLibraryService>().GetChapterCssAsync(book.Id, 0));
-        if (ext is "epub" or "txt" or "md" or "fb2" or "docx" or "mobi" or "pdf")
-            Assert.Equal("Dune", book.Title);
+        if (ext is "epub" or "txt" or "md" or "fb2" or "docx" or "mobi" or "azw" or "pdf")
+            Assert.Equal(ext is "azw" ? "Düne" : "Dune", book.Title);
     }
 
     [Fact]
@@ -154,6 +155,17 @@ public sealed class MyLibraryTests : IDisposable
         Assert.True(await collections.DeleteCollectionAsync(created.Id));
         await library.SetReadingPositionAsync(book.Id, 0, null);
         Assert.Null(await collections.GetCollectionAsync(created.Id));
+    }
+
+    [Fact]
+    public async Task JsonIndexStore_ConcurrentCollectionChanges_AreAllKept()
+    {
+        var store = new JsonLibraryIndexStore();
+        await store.SaveAsync(LibraryIndexSnapshot.Empty with { Collections = [new("c", "Shelf", null, BookCollectionKind.User, null, DateTimeOffset.UtcNow, [])] });
+
+        await Task.WhenAll(Enumerable.Range(0, 20).Select(i => Task.Run(() => store.AddCollectionBookAsync("c", $"book-{i}"))));
+
+        Assert.Equal(20, (await store.LoadAsync()).Collections!.Single().BookIds.Count);
     }
 
     [Fact]

@@ -37,7 +37,8 @@ public static class TestBooks
                 ("docProps/core.xml", Bytes($"""<cp:coreProperties xmlns:cp="http://schemas.openxmlformats.org/package/2006/metadata/core-properties" xmlns:dc="http://purl.org/dc/elements/1.1/"><dc:title>{title}</dc:title><dc:creator>{author}</dc:creator></cp:coreProperties>"""))); break;
             case "cbz": Zip(path, ("page-1.png", Png), ("page-2.png", Png)); break;
             case "rtf": File.WriteAllText(path, $@"{{\rtf1\ansi{{\fonttbl{{\f0 Times;}}}}{{\info{{\title {title}}}{{\author {author}}}}}{{\*\themedata 504b0304}}\f0 {text} \u25991?\par}}"); break;
-            case "mobi" or "azw" or "azw3": File.WriteAllBytes(path, Mobi(title, text)); break;
+            case "mobi" or "azw3": File.WriteAllBytes(path, Mobi(title, Bytes(text + " 文"), 65001)); break;
+            case "azw": File.WriteAllBytes(path, Mobi(title, [.. Bytes(text + " "), 0x97], 1252)); break; // 0x97: "—" in 1252
             case "pdf": File.WriteAllText(path, $"%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n3 0 obj << /Type /Page /Parent 2 0 R >> endobj\n4 0 obj << /Title ({title}) /Author ({author}) >> endobj\ntrailer << /Root 1 0 R /Info 4 0 R >>\n%%EOF\n"); break;
             case "djvu": File.WriteAllBytes(path, [.. "AT&TFORM"u8, 0, 0, 0, 12, .. "DJVUINFO"u8, 0, 0, 0, 0]); break;
             default: throw new ArgumentOutOfRangeException(nameof(ext));
@@ -95,40 +96,55 @@ public static class TestBooks
     }
 
     /// <summary>
-    /// A PalmDB MOBI with one PalmDoc-compressed text record. Each ' x' pair of the text is stored
-    /// as the one byte 'x' ^ 0x80, as PalmDoc does.
+    /// A PalmDB MOBI, its title and text in code page 65001 (UTF-8) or 1252, with two PalmDoc-compressed text records,
+    /// split inside the last character. Each ' x' pair is stored as the one byte 'x' ^ 0x80 and a
+    /// byte above 0x7F behind 0x01, as PalmDoc does. After its text each record holds the bytes of
+    /// a character running on into the next record, then one more trailing entry.
     /// </summary>
-    private static byte[] Mobi(string title, string text)
+    private static byte[] Mobi(string title, byte[] bytes, int codePage)
     {
-        var compressed = new List<byte>();
-        var ascii = Encoding.ASCII.GetBytes(text);
-        for (var i = 0; i < ascii.Length; i++)
-        {
-            if (ascii[i] == ' ' && i + 1 < ascii.Length && ascii[i + 1] is >= 0x40 and < 0x80)
-                compressed.Add((byte)(ascii[++i] ^ 0x80));
-            else
-                compressed.Add(ascii[i]);
-        }
+        var split = bytes.Length - 1;
+        byte[] overlap = codePage == 1252 ? [0x00] : [bytes[split], 0x01];
+        byte[][] records = [[.. Compress(bytes[..split]), .. overlap, 0xEE, 0x82], [.. Compress(bytes[split..]), 0x00, 0xEE, 0x82]];
 
-        var name = Encoding.UTF8.GetBytes(title);
+        var name = codePage == 1252 ? Encoding.Latin1.GetBytes(title) : Encoding.UTF8.GetBytes(title);
         var record0 = new byte[248 + name.Length];
         BigEndian(record0, 0, 2, 2);                         // PalmDoc compression
-        BigEndian(record0, 4, ascii.Length, 4);
-        BigEndian(record0, 8, 1, 2);                         // one text record
+        BigEndian(record0, 4, bytes.Length, 4);
+        BigEndian(record0, 8, records.Length, 2);
         BigEndian(record0, 10, 4096, 2);
         "MOBI"u8.CopyTo(record0.AsSpan(16));
+        BigEndian(record0, 20, 232, 4);                      // MOBI header length
+        BigEndian(record0, 28, codePage, 4);
         BigEndian(record0, 84, 248, 4);                      // full name offset and length
         BigEndian(record0, 88, name.Length, 4);
         BigEndian(record0, 92, 0x09, 4);                     // English
+        BigEndian(record0, 242, 3, 2);                       // run-on character and one entry
         name.CopyTo(record0, 248);
 
-        var header = new byte[78 + 2 * 8 + 2];
+        var header = new byte[78 + 3 * 8 + 2];
         Encoding.ASCII.GetBytes("TestBook").CopyTo(header, 0);
         "BOOKMOBI"u8.CopyTo(header.AsSpan(60));
-        BigEndian(header, 76, 2, 2);
+        BigEndian(header, 76, 3, 2);
         BigEndian(header, 78, header.Length, 4);
         BigEndian(header, 86, header.Length + record0.Length, 4);
-        return [.. header, .. record0, .. compressed];
+        BigEndian(header, 94, header.Length + record0.Length + records[0].Length, 4);
+        return [.. header, .. record0, .. records[0], .. records[1]];
+    }
+
+    private static byte[] Compress(byte[] plain)
+    {
+        var compressed = new List<byte>();
+        for (var i = 0; i < plain.Length; i++)
+        {
+            if (plain[i] == ' ' && i + 1 < plain.Length && plain[i + 1] is >= 0x40 and < 0x80)
+                compressed.Add((byte)(plain[++i] ^ 0x80));
+            else if (plain[i] >= 0x80)
+                compressed.AddRange([0x01, plain[i]]);
+            else
+                compressed.Add(plain[i]);
+        }
+        return [.. compressed];
     }
 
     private static void BigEndian(byte[] target, int offset, int value, int size)

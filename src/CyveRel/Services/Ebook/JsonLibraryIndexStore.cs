@@ -25,6 +25,11 @@ public sealed class JsonLibraryIndexStore : ILibraryIndexStore, IResettable
 
     private string IndexFilePath => _overridePath ?? AppDataPaths.CombineUser("ebook-library-index.json");
     private readonly SemaphoreSlim _gate = new(1, 1);
+    /// <summary>
+    /// Held across the load and the save of a collection change, so two changes do not overwrite
+    /// each other.
+    /// </summary>
+    private readonly SemaphoreSlim _updateGate = new(1, 1);
 
     /// <summary>
     /// 環境変数が設定されていればそのパスを、未設定なら AppDataPaths の解決順に従うデフォルトパスを使う。
@@ -53,12 +58,12 @@ public sealed class JsonLibraryIndexStore : ILibraryIndexStore, IResettable
                 return LibraryIndexSnapshot.Empty;
 
             await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            // A JSON null yields Empty. Any exception, including cancellation, is caught below and
-            // also yields Empty.
+            // A JSON null yields Empty, and so does a file that is not valid JSON (caught below). A
+            // read that fails, or is cancelled, throws, so no caller saves an empty index over it.
             var snapshot = await JsonSerializer.DeserializeAsync<LibraryIndexSnapshot>(stream, JsonOptions, cancellationToken);
             return snapshot ?? LibraryIndexSnapshot.Empty;
         }
-        catch
+        catch (JsonException)
         {
             // 破損時は空インデックスで開始
             return LibraryIndexSnapshot.Empty;
@@ -93,28 +98,45 @@ public sealed class JsonLibraryIndexStore : ILibraryIndexStore, IResettable
         string collectionId, string bookId,
         CancellationToken cancellationToken = default)
     {
-        // Load and save each take the gate on their own. The gate is released in between.
-        var snap = await LoadAsync(cancellationToken);
-        // Null Collections counts as empty. A bookId already present is not added twice. The file
-        // is rewritten even when no collection matches collectionId.
-        var updated = (snap.Collections ?? []).Select(c =>
-            c.Id == collectionId && !c.BookIds.Contains(bookId)
-                ? c with { BookIds = c.BookIds.Append(bookId).ToList() }
-                : c).ToList();
-        await SaveAsync(snap with { Collections = updated }, cancellationToken);
+        // Load and save each take the gate on their own; the update gate keeps other collection
+        // changes out in between.
+        await _updateGate.WaitAsync(cancellationToken);
+        try
+        {
+            var snap = await LoadAsync(cancellationToken);
+            // Null Collections counts as empty. A bookId already present is not added twice. The
+            // file is rewritten even when no collection matches collectionId.
+            var updated = (snap.Collections ?? []).Select(c =>
+                c.Id == collectionId && !c.BookIds.Contains(bookId)
+                    ? c with { BookIds = c.BookIds.Append(bookId).ToList() }
+                    : c).ToList();
+            await SaveAsync(snap with { Collections = updated }, cancellationToken);
+        }
+        finally
+        {
+            _updateGate.Release();
+        }
     }
 
     public async Task RemoveCollectionBookAsync(
         string collectionId, string bookId,
         CancellationToken cancellationToken = default)
     {
-        var snap = await LoadAsync(cancellationToken);
-        // Every occurrence of bookId is removed from the matching collection.
-        var updated = (snap.Collections ?? []).Select(c =>
-            c.Id == collectionId
-                ? c with { BookIds = c.BookIds.Where(id => id != bookId).ToList() }
-                : c).ToList();
-        await SaveAsync(snap with { Collections = updated }, cancellationToken);
+        await _updateGate.WaitAsync(cancellationToken);
+        try
+        {
+            var snap = await LoadAsync(cancellationToken);
+            // Every occurrence of bookId is removed from the matching collection.
+            var updated = (snap.Collections ?? []).Select(c =>
+                c.Id == collectionId
+                    ? c with { BookIds = c.BookIds.Where(id => id != bookId).ToList() }
+                    : c).ToList();
+            await SaveAsync(snap with { Collections = updated }, cancellationToken);
+        }
+        finally
+        {
+            _updateGate.Release();
+        }
     }
 
     /// <summary>

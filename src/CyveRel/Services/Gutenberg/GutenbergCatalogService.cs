@@ -217,8 +217,8 @@ public sealed class GutenbergCatalogService(
 
     /// <summary>
     /// The caller must hold _gate. The three sources are fetched independently, and one that throws
-    /// is skipped. The snapshot is saved even when it holds only the fixed root and top-ranking
-    /// nodes.
+    /// is skipped. When all three throw, a cached catalogue is returned as it is, not overwritten;
+    /// with none cached, the snapshot with only the fixed root and top-ranking nodes is saved.
     /// </summary>
     private async Task<CyveRel.Services.Ebook.GutenbergCatalogSnapshot> RefreshCatalogCoreAsync(CancellationToken cancellationToken)
     {
@@ -232,6 +232,7 @@ public sealed class GutenbergCatalogService(
             new("top-30d", "Last 30 Days Top 100", CyveRel.Services.Ebook.GutenbergNodeType.TopRanking, "top-ranking", 0, "30d")
         };
         var nodeBooks = new Dictionary<string, IReadOnlyList<CyveRel.Services.Ebook.GutenbergBook>>(StringComparer.OrdinalIgnoreCase);
+        var fetched = false;
 
         try
         {
@@ -246,6 +247,7 @@ public sealed class GutenbergCatalogService(
                 if (idx >= 0)
                     nodes[idx] = nodes[idx] with { BookCount = books.Count };
             }
+            fetched = true;
         }
         catch
         {
@@ -263,6 +265,7 @@ public sealed class GutenbergCatalogService(
                 node.ParentId,
                 node.BookCount,
                 node.SourceKey)));
+            fetched = true;
         }
         catch
         {
@@ -278,10 +281,14 @@ public sealed class GutenbergCatalogService(
                 node.ParentId,
                 node.BookCount,
                 node.SourceKey)));
+            fetched = true;
         }
         catch
         {
         }
+
+        if (!fetched && await _catalogStore.LoadAsync(cancellationToken) is var cached && cached != CyveRel.Services.Ebook.GutenbergCatalogSnapshot.Empty)
+            return cached;
 
         var snapshot = new CyveRel.Services.Ebook.GutenbergCatalogSnapshot(DateTimeOffset.UtcNow, nodes, nodeBooks);
         await _catalogStore.SaveAsync(snapshot, cancellationToken);

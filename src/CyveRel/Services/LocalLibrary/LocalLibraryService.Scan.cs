@@ -462,13 +462,14 @@ public sealed partial class LocalLibraryService
     }
 
     /// <summary>
-    /// This removes books from every root. library_roots is left untouched.
+    /// This removes books from every root but the kept ones. library_roots is left untouched.
     /// </summary>
-    private async Task ClearLocalBooksAsync(CancellationToken cancellationToken)
+    private async Task ClearLocalBooksAsync(IEnumerable<int> keptRootIds, CancellationToken cancellationToken)
     {
         await using var conn = Open(); await conn.OpenAsync(cancellationToken);
         await using var cmd = conn.CreateCommand();
-        cmd.CommandText = "DELETE FROM local_books";
+        cmd.CommandText = "DELETE FROM local_books WHERE root_id IS NULL OR root_id NOT IN (SELECT value FROM json_each($kept_root_ids))";
+        cmd.Parameters.AddWithValue("$kept_root_ids", JsonSerializer.Serialize(keptRootIds));
         await cmd.ExecuteNonQueryAsync(cancellationToken);
     }
 }

@@ -93,6 +93,9 @@ LIMIT $limit
                 return;
             }
 
+            // A pause asked for as the last scan finished leaves the event reset, and the new scan
+            // would block at its first file.
+            _pauseEvent.Set();
             _scanCts = new CancellationTokenSource();
             var token = _scanCts.Token;
             _scanTask = Task.Run(async () => { await RunScanAsync(continueInterrupted, token); }, token);
@@ -114,6 +117,7 @@ LIMIT $limit
                 return;
             }
 
+            _pauseEvent.Set();
             _scanCts = new CancellationTokenSource();
             var token = _scanCts.Token;
             _scanTask = Task.Run(async () => { await RunScanForRootAsync(rootId, token); }, token);
@@ -126,8 +130,7 @@ LIMIT $limit
 
     public Task CancelScanAsync(CancellationToken cancellationToken = default)
     {
-        // Set before cancelling. The start methods never set this event, so if it were left reset
-        // after a paused scan was cancelled, the next scan would block at its first file.
+        // Set before cancelling, so a paused scan wakes and observes the cancellation.
         _pauseEvent.Set();
         _scanCts?.Cancel();
         return Task.CompletedTask;
@@ -550,11 +553,11 @@ ON CONFLICT(user_id) DO UPDATE SET state=$state, updated_utc=$updated
             }
 
             // The catalogue is cleared only here, after at least one root proved readable. If
-            // every root is unreachable the method has already returned, so a disconnected drive
-            // or share does not wipe the existing books.
+            // every root is unreachable the method has already returned, and the books of each
+            // unreachable root are kept, so a disconnected drive or share does not wipe its books.
             if (!continueMode)
             {
-                await ClearLocalBooksAsync(cancellationToken);
+                await ClearLocalBooksAsync(roots.Select(r => r.Id).Except(accessibleRoots.Roots.Select(a => a.Root.Id)), cancellationToken);
             }
 
             var total = 0;

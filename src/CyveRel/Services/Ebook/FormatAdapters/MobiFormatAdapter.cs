@@ -116,7 +116,7 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
         string? title;
         if (nameOffset > 0 && nameLength > 0 && (nameOffset + nameLength) <= (uint)rec0Read)
         {
-            title = Encoding.UTF8.GetString(record0, (int)nameOffset, (int)nameLength).Trim();
+            title = DeclaredEncoding(record0).GetString(record0, (int)nameOffset, (int)nameLength).Trim();
         }
         else
         {
@@ -210,7 +210,16 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
             throw new InvalidDataException("No text records found.");
         }
 
-        StringBuilder allText = new StringBuilder();
+        // When the MOBI header (from offset 16) is at least 0xE4 bytes long, the flags at 242 tell
+        // what each text record carries after its text (see TrailingEntriesLength).
+        Encoding textEncoding = DeclaredEncoding(record0);
+        ushort extraDataFlags = rec0Length >= 244 && System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(record0.AsSpan(20)) >= 0xE4
+            ? System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(record0.AsSpan(242))
+            : (ushort)0;
+
+        // A multi-byte character can run on from one text record into the next, so the records
+        // are joined before the text is decoded.
+        var allText = new List<byte>();
         int maxRecords = Math.Min(textRecordCount, numRecords - 1);
 
         for (int i = 1; i <= maxRecords; i++)
@@ -224,6 +233,7 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
             stream.Seek(recStart, SeekOrigin.Begin);
             byte[] recordData = new byte[recSize];
             await stream.ReadExactlyAsync(recordData.AsMemory(0, recSize), ct).ConfigureAwait(false);
+            recordData = recordData[..(recSize - TrailingEntriesLength(recordData, extraDataFlags))];
 
             byte[] decompressed;
             if (compressionType == 2) // PalmDoc compression
@@ -236,10 +246,10 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
                 decompressed = recordData;
             }
 
-            allText.Append(Encoding.UTF8.GetString(decompressed));
+            allText.AddRange(decompressed);
         }
 
-        string text = allText.ToString();
+        string text = textEncoding.GetString(allText.ToArray());
 
         // Attempt to detect HTML or XHTML
         if (text.Contains('<') && (text.Contains("</") || text.Contains("/>")))
@@ -251,6 +261,51 @@ public sealed class MobiFormatAdapter : IDocumentFormatAdapter
         // Wrap plain text inside paragraph/pre blocks
         string escaped = System.Net.WebUtility.HtmlEncode(text);
         return $"<div style=\"white-space: pre-wrap; font-family: serif; font-size: 16px; line-height: 1.8; max-width: 48em; margin: 0 auto; padding: 2em;\">{escaped}</div>";
+    }
+
+    /// <summary>
+    /// The encoding that the MOBI header declares at offset 28 of record 0 for the text and the
+    /// full name: 1252 (Windows Latin) or 65001 (UTF-8).
+    /// </summary>
+    private static Encoding DeclaredEncoding(byte[] record0)
+    {
+        if (record0.Length < 32 || System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(record0.AsSpan(28)) != 1252)
+        {
+            return Encoding.UTF8;
+        }
+
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        return Encoding.GetEncoding(1252);
+    }
+
+    /// <summary>
+    /// The length of what follows the text of a record. Each flag bit above bit 0 adds one entry,
+    /// the lowest bit's entry last; an entry ends with its own length, itself included, written
+    /// backwards 7 bits a byte, its first byte marked by the high bit. Innermost, bit 0 adds the
+    /// bytes of a character that runs on into the next record, counted in the low 2 bits of the
+    /// last of them, plus that byte.
+    /// </summary>
+    private static int TrailingEntriesLength(byte[] record, ushort flags)
+    {
+        int end = record.Length;
+        for (int entries = flags >> 1; entries != 0; entries >>= 1)
+        {
+            if ((entries & 1) == 0) continue;
+            int entryLength = 0;
+            for (int pos = end - 1, shift = 0; pos >= 0 && shift < 28; pos--, shift += 7)
+            {
+                entryLength |= (record[pos] & 0x7F) << shift;
+                if ((record[pos] & 0x80) != 0) break;
+            }
+            end -= entryLength;
+        }
+
+        if ((flags & 1) != 0 && end > 0)
+        {
+            end -= (record[end - 1] & 0x3) + 1;
+        }
+
+        return record.Length - end;
     }
 
     private static byte[] DecompressPalmDoc(byte[] compressed)

@@ -96,10 +96,11 @@ public static class TestBooks
     }
 
     /// <summary>
-    /// A PalmDB MOBI, its title and text in code page 65001 (UTF-8) or 1252, with two PalmDoc-compressed text records,
-    /// split inside the last character. Each ' x' pair is stored as the one byte 'x' ^ 0x80 and a
-    /// byte above 0x7F behind 0x01, as PalmDoc does. After its text each record holds the bytes of
-    /// a character running on into the next record, then one more trailing entry.
+    /// A PalmDB MOBI, its title and text in code page 65001 (UTF-8) or 1252, with two
+    /// PalmDoc-compressed text records, split inside the last character. Each ' x' pair is stored
+    /// as the one byte 'x' ^ 0x80 and a byte above 0x7F behind 0x01, as PalmDoc does. After its
+    /// text each record holds the bytes of a character running on into the next record, then one
+    /// more trailing entry.
     /// </summary>
     private static byte[] Mobi(string title, byte[] bytes, int codePage)
     {
